@@ -1,0 +1,1523 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+
+namespace Selvirio.Rtdb.Ua;
+
+/// <summary>
+/// 单个 OPC UA 客户端连接：UA-TCP 二进制，None / Basic256Sha256 安全通道，
+/// 会话、浏览、读写、历史与订阅。
+/// </summary>
+internal sealed class UaConnection : IDisposable
+{
+    private readonly UaServer _server;
+    private readonly UaChannel _ch;
+    private readonly Thread _recvThread, _pumpThread;
+    private volatile bool _stop;
+    private uint _tokenId, _tokenSeq;
+    private bool _warnedNoTrust;
+    private static readonly System.DateTime UnixEpochUtc = new(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+    private UaSession? _session;
+    private bool _activated;
+    private uint _sessionSeq;
+    private readonly object _sync = new();
+    private readonly Dictionary<string, List<UaStructs.UaReference>> _browseCps = new();
+
+    public UaConnection(UaServer server, TcpClient tcp)
+    {
+        _server = server;
+        _ch = new UaChannel(tcp, 4194304) { IsServerChannel = true, OwnCertificate = server.ServerCertificate };
+        _recvThread = new Thread(RecvLoop) { IsBackground = true, Name = "ua-recv" };
+        _pumpThread = new Thread(PumpLoop) { IsBackground = true, Name = "ua-pump" };
+    }
+
+    public void Run() { _recvThread.Start(); _pumpThread.Start(); }
+
+    /// <summary>查看-客户端：会话/订阅/监控项快照（数据取采集源当前值；只读）。</summary>
+    internal (string Endpoint, string? SessionId, bool Activated, int Subs, int Items,
+        DateTime? LastActivityUtc, IReadOnlyList<UaServer.UaSubscriptionSnap> Subscriptions) ClientInfo()
+    {
+        lock (_sync)
+        {
+            var subs = 0; var items = 0;
+            var snaps = new List<UaServer.UaSubscriptionSnap>();
+            if (_session != null)
+            {
+                subs = _session.Subs.Count;
+                foreach (var s in _session.Subs.Values)
+                {
+                    lock (s.ItemsLock)
+                    {
+                        items += s.Items.Count;
+                        var mis = new List<UaServer.UaMonitoredItemSnap>();
+                        foreach (var mi in s.Items)
+                        {
+                            string val = "-", qual = "-", time = null;
+                            var k = NodeKey.From(mi.Node);
+                            if (k.K == NodeKey.KindType.Var) // 监控项为变量 → 当前值 + 质量 + 源时
+                            {
+                                var tv = _server.Source.ReadTag(k.Dev, k.Meas);
+                                if (tv != null)
+                                {
+                                    val = System.Convert.ToString(tv.Value, System.Globalization.CultureInfo.InvariantCulture) ?? "-";
+                                    qual = (tv.Quality & 0xC0) == 0xC0 ? "Good" : "Bad";
+                                    time = tv.SourceUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff");
+                                }
+                            }
+                            mis.Add(new UaServer.UaMonitoredItemSnap(
+                                mi.Node.Text ?? mi.Node.ToString(), mi.SamplingInterval, mi.ClientHandle, val, qual, time));
+                        }
+                        snaps.Add(new UaServer.UaSubscriptionSnap(s.Id, s.PublishingInterval, mis));
+                    }
+                }
+            }
+            return (_ch.RemoteEndpoint, _session?.Id.ToString(), _session != null && _activated,
+                subs, items, _session?.LastActivityUtc, snaps);
+        }
+    }
+
+    // ======================= 会话状态 =======================
+
+    internal sealed class UaSession
+    {
+        public NodeId Id;
+        public byte[] Nonce = Array.Empty<byte>();
+        public readonly Dictionary<uint, UaSubscription> Subs = new();
+        public uint NextSubId = 1;
+        public System.DateTime LastActivityUtc = System.DateTime.UtcNow;
+    }
+    private readonly ManualResetEventSlim _wake = new(false);
+    /// <summary>待服务的 Publish 请求（等通知到达或保活到期时答复）。</summary>
+    private readonly List<PendingPublish> _pendingPublish = new();
+    private sealed class PendingPublish { public uint RequestId, Handle; }
+
+    // ======================= 接收 / 分发 =======================
+
+    private void RecvLoop()
+    {
+        try
+        {
+            // 首条必须 Hello（UA-TCP 握手）
+            var hello = _ch.Receive();
+            if (hello.Type != UaMsgType.Hello) { _ch.SendError(UaStatus.BadServiceUnsupported.Code, "期望 Hello"); return; }
+            UaHello.Parse(hello);
+            _ch.SendAck(65535, 65535, 4194304, 0);
+
+            while (!_stop)
+            {
+                var msg = _ch.Receive();
+                Process(msg);
+                if (msg.Type == UaMsgType.Close) break;
+            }
+        }
+        catch (System.Exception ex)
+        {
+            // 对端关闭连接是正常结束（OPC UA 无保活 PING），信息级别
+            _server.Log($"[INFO] 连接读取结束 recv-end {_ch.RemoteEndpoint}：{ex.GetType().Name} {ex.Message}");
+        }
+        finally { Dispose(); }
+    }
+
+    private void Process(UaReceived msg)
+    {
+        if (msg.Type == UaMsgType.Open)
+        {
+            HandleOpenSecureChannel(msg); return;
+        }
+        if (msg.Type == UaMsgType.Close)
+        {
+            var cw = new UaWriter(); cw.TypeId(455);
+            UaStructs.WriteResponseHeader(cw, msg.RequestId, UaStatus.Good); cw.UInt32(1 /* CloseSecureChannelResponse */);
+            lock (_sync) _ch.Send(UaMsgType.Close, msg.RequestId, cw.ToArray(), _tokenId, null, null);
+            return;
+        }
+        if (msg.Type != UaMsgType.Msg) return;
+        // MSG：读 typeId
+        var r = new UaReader(msg.Body);
+        var tid = NodeId.ReadFrom(r);
+        // 发现与会话建立/关闭之外的服务须在已激活的会话内调用
+        bool sessionless = tid.Numeric is 422 or 428 or 461 or 467 or 473 or 452;
+        if (!sessionless)
+        {
+            bool active;
+            lock (_sync) active = _session != null && _activated;
+            if (!active) { RespondSessionFault(msg, r); return; }
+        }
+        switch (tid.Numeric)
+        {
+            case 422: HandleFindServers(msg, r); break;
+            case 428: HandleGetEndpoints(msg, r); break;
+            case 461: HandleCreateSession(msg, r); break;
+            case 467: HandleActivateSession(msg, r); break;
+            case 473: HandleCloseSession(msg, r); break;
+            case 452 /* CloseSessionRequest */: HandleCloseSession(msg, r); break;
+            case 631: HandleRead(msg, r); break;
+            case 673: HandleWrite(msg, r); break;
+            case 664: HandleHistoryRead(msg, r); break;       // R18 HistoryReadRequest
+            case 700: HandleHistoryUpdate(msg, r); break;     // HistoryUpdateRequest
+            case 527: HandleBrowse(msg, r); break;
+            case 533: HandleBrowseNext(msg, r); break;
+            case 560: HandleRegisterNodes(msg, r); break;
+            case 554: HandleTranslatePaths(msg, r); break;
+            case 787: HandleCreateSubscription(msg, r); break;
+            case 793: HandleModifySubscription(msg, r); break;
+            case 799: HandleSetPublishingMode(msg, r); break;
+            case 751: HandleCreateMonitoredItems(msg, r); break;
+            case 763: HandleModifyMonitoredItems(msg, r); break;
+            case 781: HandleDeleteMonitoredItems(msg, r); break;
+            case 826: HandlePublish(msg, r); break;
+            case 832: HandleRepublish(msg, r); break;
+            case 841: HandleTransferSubscriptions(msg, r); break;
+            case 847: HandleDeleteSubscriptions(msg, r); break;
+            case 929 /* SendKeepAliveRequest */: HandleSendKeepAlive(msg, r); break;
+            default: RespondUnsupported(msg.RequestId, tid.Numeric); break;
+        }
+    }
+
+    // ======================= OpenSecureChannel =======================
+
+    private void HandleOpenSecureChannel(UaReceived msg)
+    {
+        var r = new UaReader(msg.Body);
+        var tid = NodeId.ReadFrom(r);
+        var req = tid.Numeric == 446 ? UaStructs.OpenSecureChannelRequest.ReadBody(r) : new UaStructs.OpenSecureChannelRequest();
+
+        // 选策略：SecurityPolicyUri 非 None 即 Basic256Sha256（我们仅支持 256）
+        bool secure = !string.IsNullOrEmpty(msg.PolicyUri) && msg.PolicyUri != "http://opcfoundation.org/UA/SecurityPolicy#None";
+        if (secure)
+        {
+            if (msg.PolicyUri != "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256")
+            { _ch.SendError(UaStatus.BadSecurityPolicyRejected.Code, "不支持的 SecurityPolicy：" + msg.PolicyUri); return; }
+            if (!_server.SecureEnabled)
+            { _ch.SendError(UaStatus.BadSecurityPolicyRejected.Code, "服务器未启用 Basic256Sha256"); return; }
+            if (req.SecurityMode != 3) // MessageSecurityMode.SignAndEncrypt
+            { _ch.SendError(UaStatus.BadSecurityModeRejected.Code, "仅支持 SignAndEncrypt（mode=3）"); return; }
+            if (req.ClientNonce.Length == 0)
+            { _ch.SendError(UaStatus.BadNonceInsufficient.Code, "安全通道 clientNonce 不能为空"); return; }
+
+            // 校验客户端证书有效期 + 签名
+            if (msg.SenderCertificate is { Length: > 0 })
+            {
+                using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(msg.SenderCertificate);
+                if (System.DateTime.UtcNow < cert.NotBefore.ToUniversalTime() || System.DateTime.UtcNow > cert.NotAfter.ToUniversalTime())
+                { _ch.SendError(UaStatus.BadCertificateTimeInvalid.Code, "客户端证书不在有效期内"); return; }
+                if (req.ClientSignature.Length > 0 && !UaSecurity.RsaSha256Verify(cert, req.ClientNonce, req.ClientSignature))
+                { _ch.SendError(UaStatus.BadSecurityChecksFailed.Code, "OPN ClientSignature 验签失败"); return; }
+            }
+            // 客户端证书必须在信任目录
+            if (!TrustCheck(msg)) return;
+        }
+
+        bool renew = req.RequestType == 2 /* Renew */ && _ch.ChannelId != 0;
+        uint ch = renew ? _ch.ChannelId : _server.NextChannelId();
+        _ch.ChannelId = ch;
+        uint lifetime = req.RequestedLifetime == 0 ? 3_600_000u : req.RequestedLifetime;
+
+        // 为本次通道派生密钥
+        byte[]? serverNonce = null;
+        if (secure)
+        {
+            if (renew) _ch.CloseToken(_tokenId); // Renew 旧 token 进宽限期（旧延 close，宽限与 expiry 共用）
+            _tokenId = ++_tokenSeq;
+            serverNonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+            var sec = UaSecurity.DeriveKeys(req.ClientNonce, serverNonce, _tokenId, lifetime, _server.EncryptionKeyLength);
+            if (UaChannelDebug.Enabled)
+            {
+                UaChannelDebug.Log($"token id={_tokenId} cNonce={req.ClientNonce.Length}B sNonce={serverNonce.Length}B");
+                UaChannelDebug.Log($"  C2S sig={sec.ClientToServer.SigKey.Length}B enc={sec.ClientToServer.EncKey.Length}B iv={sec.ClientToServer.Iv.Length}B");
+            }
+            _ch.RegisterToken(sec);
+            _ch.PeerCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(msg.SenderCertificate!);
+            _ch.SecurePolicyActive = true;
+        }
+        else if (!renew)
+        {
+            _tokenId = 1;
+        }
+
+        var w = new UaWriter();
+        w.TypeId(449); // OpenSecureChannelResponse
+        // ServerProof = 用服务器证书对 serverNonce 的 RSA-SHA256 签名
+        byte[]? serverProof = secure && _server.ServerCertificate != null && serverNonce != null
+            ? UaSecurity.RsaSha256Sign(_server.ServerCertificate, serverNonce) : null;
+        UaStructs.WriteOpenSecureChannelResponse(w, req.Header.RequestHandle, 0, ch, _tokenId,
+            System.DateTime.UtcNow, lifetime, serverNonce, serverProof);
+        if (_server.Options.NodeIdDialect == "asyncua") UaNodeIdDialect.AsyncuaFourByte = true;
+        lock (_sync) _ch.Send(UaMsgType.Open, msg.RequestId, w.ToArray(), _tokenId,
+            secure ? "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" : "http://opcfoundation.org/UA/SecurityPolicy#None", null);
+    }
+
+    // ======================= 客户端证书信任 =======================
+
+    /// <summary>
+    /// 安全通道的客户端证书必须已在服务器信任目录（按 SHA1 指纹比对）。
+    /// 未配置信任目录时记一次 WARNING 后接受；证书缺失或未受信则拒绝。
+    /// </summary>
+    private bool TrustCheck(UaReceived msg)
+    {
+        var der = msg.SenderCertificate ?? Array.Empty<byte>();
+        if (der.Length == 0)
+        { _ch.SendError(UaStatus.BadUserAccessDenied.Code, "安全通道缺客户端证书"); return false; }
+        // 信任目录未配置/空 = 自签开发态：警告后接受（与 identity 分支同口径，不硬拦部署）
+        if (_server.TrustedThumbs == null)
+        {
+            if (!_warnedNoTrust) { _warnedNoTrust = true; _server.Log($"[WARNING] ua-security: 未配置信任目录，接受客户端证书 thumb={ThumbHex(der)}（{ClientCertName(der)}）"); }
+            return true;
+        }
+        if (!_server.TrustedThumbs.Contains(ThumbHex(der)))
+        {
+            _server.Log($"[WARNING] ua-security: 拒绝未信任客户端证书 thumb={ThumbHex(der)}（{ClientCertName(der)}）");
+            _ch.SendError(UaStatus.BadUserAccessDenied.Code, "客户端证书未受信");
+            return false;
+        }
+        return true;
+    }
+
+    private static string ThumbHex(byte[] der) => System.Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(der));
+
+    private static string ClientCertName(byte[] der)
+    {
+        try { using var c = new System.Security.Cryptography.X509Certificates.X509Certificate2(der); return c.Subject; }
+        catch (System.Exception) { return "?"; }
+    }
+
+    // ======================= Discovery / Session =======================
+
+    private UaSession Session()
+    {
+        if (_session == null)
+            _session = new UaSession { Id = NodeId.Num(1, ++_sessionSeq), Nonce = NewNonce() };
+        _session.LastActivityUtc = System.DateTime.UtcNow;
+        return _session;
+    }
+    private static byte[] NewNonce()
+    {
+        return System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+    }
+
+    private void HandleFindServers(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        var w = new UaWriter(); w.TypeId(425);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        w.Int32(1); UaStructs.WriteApplicationDescription(w, _server.Options.ApplicationUri, "Selvirio RTDB", _server.Options.ApplicationName);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleGetEndpoints(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        var w = new UaWriter(); w.TypeId(431);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        w.Int32(_server.SecureEnabled ? 2 : 1);
+        UaStructs.WriteEndpointDescription(w, _server.EndpointUrl, _server.Options.ApplicationUri, "Selvirio RTDB", _server.Options.ApplicationName, 1 /* None */, null, null, _server.Options.AuthUser.Length > 0, _server.Options.X509Auth);
+        if (_server.SecureEnabled)
+            UaStructs.WriteEndpointDescription(w, _server.EndpointUrl, _server.Options.ApplicationUri, "Selvirio RTDB", _server.Options.ApplicationName, 3 /* SignAndEncrypt */, _server.SecurityPolicyUri, _server.ServerCertificate!.RawData, _server.Options.AuthUser.Length > 0, _server.Options.X509Auth);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleCreateSession(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.CreateSessionRequest.ReadBody(r);
+        UaSession s;
+        lock (_sync)
+        {
+            s = Session();
+            if (req.ClientNonce.Length != 0) s.Nonce = req.ClientNonce;
+        }
+        var cert = _ch.SecurePolicyActive ? _server.ServerCertificate : null; // None 通道不带证书文本
+        byte[]? serverSig = null;
+        if (cert != null && _ch.PeerCertificate != null)
+        {
+            var toSign = new byte[_ch.PeerCertificate.RawData.Length + req.ClientNonce.Length];
+            Buffer.BlockCopy(_ch.PeerCertificate.RawData, 0, toSign, 0, _ch.PeerCertificate.RawData.Length);
+            Buffer.BlockCopy(req.ClientNonce, 0, toSign, _ch.PeerCertificate.RawData.Length, req.ClientNonce.Length);
+            serverSig = UaSecurity.RsaSha256Sign(cert, toSign);
+        }
+        var w = new UaWriter(); w.TypeId(464);
+        UaStructs.WriteCreateSessionResponse(w, req.Header.RequestHandle, s.Id, s.Id,
+            req.RequestedSessionTimeout <= 0 || req.RequestedSessionTimeout > 3_600_000 ? 120_000 : req.RequestedSessionTimeout, s.Nonce,
+            _server.EndpointUrl, _server.Options.ApplicationUri, 3 /* SignAndEncrypt */, cert != null ? _server.SecurityPolicyUri : null, cert?.RawData, serverSig, _server.Options.AuthUser.Length > 0);
+        Send(msg.RequestId, w);
+        _server.Log($"[INFO] 客户端会话创建 remote={_ch.RemoteEndpoint} session={s.Id}");
+    }
+
+    private void HandleActivateSession(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.ActivateSessionRequest.ReadBody(r);
+        UaSession s;
+        lock (_sync) s = Session();
+        var status = CheckIdentity(req, s.Nonce);
+        var w = new UaWriter();
+        if (status.IsGood)
+        {
+            lock (_sync) _activated = true;
+            _server.Log($"[INFO] 客户端会话激活 remote={_ch.RemoteEndpoint} session={s.Id}");
+            w.TypeId(470);
+            UaStructs.WriteActivateSessionResponse(w, req.Header.RequestHandle, s.Nonce);
+        }
+        else
+        {
+            _server.Log($"[WARNING] 会话激活拒绝（身份校验）remote={_ch.RemoteEndpoint}");
+            w.TypeId(397 /* ServiceFault */);
+            UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, status);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    private UaStatus CheckIdentity(UaStructs.ActivateSessionRequest req, byte[]? sessionNonce)
+    {
+        bool isAnon = req.TokenId == NodeId.Null || (req.TokenId.Namespace == 0 && req.TokenId.Numeric == 321);
+        UaChannelDebug.Log($"identity tok={req.TokenId.Namespace}:{req.TokenId.Numeric} user={req.UserName} alg={req.PasswordAlg ?? "null"} pwlen={req.UserPasswordEnc?.Length ?? -1}");
+        if (isAnon)
+        {
+            // Anonymous：仅服务器未启用用户认证时接受
+            if (_server.Options.AuthUser.Length != 0) return UaStatus.BadIdentityTokenRejected;
+            return UaStatus.Good;
+        }
+        // X509IdentityToken（i=327）：校验证书与 UserTokenSignature
+        if (req.TokenId.Namespace == 0 && req.TokenId.Numeric == 327 && req.TokenCertificate is { Length: > 0 })
+        {
+            if (!_server.Options.X509Auth) return UaStatus.BadIdentityTokenRejected;
+            System.Security.Cryptography.X509Certificates.X509Certificate2 cert;
+            try { cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(req.TokenCertificate); }
+            catch (System.Security.Cryptography.CryptographicException) { return UaStatus.BadIdentityTokenRejected; }
+            using (cert)
+            {
+                var now = System.DateTime.UtcNow;
+                if (now < cert.NotBefore.ToUniversalTime() || now > cert.NotAfter.ToUniversalTime())
+                { _server.Log($"[WARNING] ua-x509: 证书过期/未生效 subject={cert.Subject}"); return UaStatus.BadIdentityTokenRejected; }
+                if (_server.TrustedThumbs != null && !_server.TrustedThumbs.Contains(ThumbHex(req.TokenCertificate)))
+                { _server.Log($"[WARNING] ua-x509: 拒绝未受信用户证书 thumb={ThumbHex(req.TokenCertificate)}（{cert.Subject}）"); return UaStatus.BadUserAccessDenied; }
+                // UserTokenSignature 验签 = RSA-SHA256，先按 ServerNonce 验，
+                // 失败再按 ServerCertificate.RawData + ServerNonce 验
+                if (req.UserTokenSig.Length > 0)
+                {
+                    if (string.IsNullOrEmpty(req.UserTokenAlg))
+                    {
+                        // None 安全策略兼容（客户端常对 None 通道不加签）
+                        _server.Log($"[INFO] ua-x509: 未加签挑战（None 通道 asyncua 制式），跳过验签 subject={cert.Subject}");
+                    }
+                    else
+                    {
+                        if (!string.Equals(req.UserTokenAlg, "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", StringComparison.Ordinal) || sessionNonce == null)
+                        { _server.Log($"[WARNING] ua-x509: userTokenSignature 算法/nonce 不符 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
+                        bool ok = UaSecurity.RsaSha256Verify(cert, sessionNonce, req.UserTokenSig);
+                        if (!ok && _server.ServerCertificate != null)
+                        {
+                            var certRaw = _server.ServerCertificate.RawData;
+                            var ext = new byte[certRaw.Length + sessionNonce.Length];
+                            Buffer.BlockCopy(certRaw, 0, ext, 0, certRaw.Length);
+                            Buffer.BlockCopy(sessionNonce, 0, ext, certRaw.Length, sessionNonce.Length);
+                            ok = UaSecurity.RsaSha256Verify(cert, ext, req.UserTokenSig);
+                        }
+                        if (!ok) { _server.Log($"[WARNING] ua-x509: userTokenSignature 验签失败 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
+                    }
+                }
+                _server.Log($"[INFO] ua-x509: 身份接受 subject={cert.Subject}");
+            }
+            return UaStatus.Good;
+        }
+        // UserName + Basic128Rsa15：UserPasswordEnc=RSA 密文 → 服务器私钥解密
+        bool isBasic128 = req.TokenId.Namespace == 0 && req.TokenId.Numeric == 324 && req.UserName != null && req.UserPasswordEnc != null;
+        if (!isBasic128) { _server.Log($"ua-identity: 拒绝未知令牌 tok={req.TokenId.Namespace}:{req.TokenId.Numeric} user={(req.UserName == null ? "null" : "set")} cert={(req.TokenCertificate == null ? "null" : req.TokenCertificate.Length + "B")}"); return UaStatus.BadIdentityTokenRejected; }
+        if (_server.Options.AuthUser.Length == 0) return UaStatus.BadIdentityTokenRejected; // 服务器未启用认证时拒绝 UserName 令牌
+        byte[] pwBytes = req.UserPasswordEnc!;
+        // None 通道 asyncua 客户端常明文发 UserName 密码（PasswordAlg 空），也按明文比对
+        if (!string.IsNullOrEmpty(req.PasswordAlg))
+        {
+            if (!req.PasswordAlg!.EndsWith("Basic128Rsa15", StringComparison.Ordinal) || _server.ServerCertificate == null) return UaStatus.BadIdentityTokenRejected;
+            try
+            {
+                var dec = UaSecurity.DecryptBasic128Rsa15(_server.ServerCertificate, pwBytes);
+                // OPC UA Part 4 §7.36.2.2：解密载荷格式 = [4B little-endian 密码长度][密码][可选 ServerNonce]
+                int off = 0;
+                if (dec.Length >= 4 && BitConverter.ToInt32(dec, 0) == dec.Length - 4) off = 4;
+                int len = dec.Length - off;
+                // 载荷也可是 pw[+ServerNonce]（无长度前缀，兼容 asyncua 客户端）
+                if (sessionNonce != null && sessionNonce.Length > 0 && len >= sessionNonce.Length)
+                {
+                    bool match = true;
+                    for (int k = 0; k < sessionNonce.Length; k++)
+                        if (dec[off + len - sessionNonce.Length + k] != sessionNonce[k]) { match = false; break; }
+                    if (match) len -= sessionNonce.Length;
+                }
+                pwBytes = dec.AsSpan(off, len).ToArray();
+                UaChannelDebug.Log($"  basic128 dec: raw={dec.Length} off={off} pwlen={len} nonce={sessionNonce?.Length ?? 0}");
+            }
+            catch (UaCodecException) { return UaStatus.BadIdentityTokenRejected; }
+            catch (System.Security.Cryptography.CryptographicException) { return UaStatus.BadIdentityTokenRejected; }
+        }
+        bool match2 = req.UserName == _server.Options.AuthUser &&
+                      System.Text.Encoding.UTF8.GetString(pwBytes) == _server.Options.AuthPassword;
+        return match2 ? UaStatus.Good : UaStatus.BadIdentityTokenRejected;
+    }
+
+    private void HandleSendKeepAlive(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        var status = UaStatus.Good;
+        lock (_sync)
+        {
+            if (_session == null) { status = UaStatus.BadSessionIdInvalid; }
+            else _session.LastActivityUtc = System.DateTime.UtcNow;
+        }
+        var w = new UaWriter(); w.TypeId(932);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, status);
+        w.DateTime(System.DateTime.UtcNow);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleCloseSession(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        bool was;
+        lock (_sync)
+        {
+            was = _session != null;
+            StopAllSubscriptions();
+            _session = null;
+            _activated = false;
+        }
+        if (was) _server.Log($"[INFO] 客户端会话关闭 remote={_ch.RemoteEndpoint}");
+        var w = new UaWriter(); w.TypeId(476 /* CloseSessionResponse */);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        Send(msg.RequestId, w);
+    }
+
+    private void StopAllSubscriptions()
+    {
+        if (_session == null) return;
+        foreach (var s in _session.Subs.Values) s.Stopped = true;
+        _session.Subs.Clear();
+    }
+
+    private void Send(uint requestId, UaWriter w)
+    {
+        lock (_sync) _ch.Send(UaMsgType.Msg, requestId, w.ToArray(), _tokenId);
+    }
+
+    private void RespondSessionFault(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        var w = new UaWriter(); w.TypeId(397 /* ServiceFault */);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadSessionIdInvalid);
+        Send(msg.RequestId, w);
+    }
+
+    private void RespondUnsupported(uint requestId, uint typeId)
+    {
+        var w = new UaWriter(); w.UInt32(typeId + 3); // 构造一个匹配的响应 typeId 近似
+        UaStructs.WriteResponseHeader(w, 0, UaStatus.BadServiceUnsupported);
+        Send(requestId, w);
+    }
+
+    public void Dispose()
+    {
+        if (_stop) return;
+        _stop = true;
+        _wake.Set();
+        var remote = _ch.RemoteEndpoint;
+        try { _ch.Dispose(); } catch { }
+        lock (_sync) StopAllSubscriptions();
+        _server.RemoveConnection(this);
+        _server.Log($"[INFO] 客户端连接关闭 remote={remote}");
+    }
+
+    // ======================= R18 HistoryRead / HistoryUpdate =======================
+
+    /// <summary>
+    /// HistoryReadRequest(664) → HistoryReadResponse(667)。
+    /// 仅支持 ReadRawModifiedDetails，且仅 IUaHistorySource 后端支持；否则
+    /// BadHistoryOperationUnsupported。HistoryData 编码：Int32(count) + 每个 DataValue。
+    /// ContinuationPoint 编码：UTF-8 文本 "v1|dev|meas|lastTimeUs|endTextOrMAX"。
+    /// </summary>
+    private void HandleHistoryRead(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.HistoryReadRequest.ReadBody(r);
+        var w = new UaWriter(); w.TypeId(667);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.Int32(req.Nodes.Count);
+        foreach (var n in req.Nodes) WriteHistoryResult(w, req, n);
+        w.Int32(-1); // DiagnosticInfos 空
+        Send(msg.RequestId, w);
+    }
+
+    private void WriteHistoryResult(UaWriter w, UaStructs.HistoryReadRequest req, UaStructs.HistoryReadValueIdEntry n)
+    {
+        UaStatus result = UaStatus.Good;
+        byte[]? cp = null;
+        var dvs = new List<UaDataValue>();
+        var k = NodeKey.From(n.Node);
+
+        if (!req.DetailsRaw) result = UaStatus.BadHistoryOperationUnsupported;
+        else if (req.ReleaseContinuationPoints) result = UaStatus.Good;
+        else if (k.K != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
+        else if (_server.Source is not IUaHistorySource) result = UaStatus.BadHistoryOperationUnsupported;
+        else
+        {
+            // 解析 ContinuationPoint（"v1|dev|meas|lastUs|endText"）或从零起算
+            long sUs = 0, eUs = long.MaxValue;
+            bool badCp = false;
+            if (n.ContinuationPoint is { Length: > 0 })
+            {
+                var s = System.Text.Encoding.UTF8.GetString(n.ContinuationPoint);
+                var parts = s.Split('|');
+                if (parts.Length != 5 || parts[0] != "v1" || parts[1] != k.Dev || parts[2] != k.Meas || !long.TryParse(parts[3], out sUs)) badCp = true;
+                else if (parts[4] == "MAX") eUs = long.MaxValue; else if (!long.TryParse(parts[4], out eUs)) badCp = true;
+            }
+            else
+            {
+                var sUtc = UaStructs.HistoryReadRequest.EffectiveStart(req.StartUtc);
+                var eUtc = UaStructs.HistoryReadRequest.EffectiveEnd(req.EndUtc);
+                sUs = sUtc.HasValue ? ToUnixUs(sUtc.Value) : long.MinValue;
+                eUs = eUtc.HasValue ? ToUnixUs(eUtc.Value) : long.MaxValue;
+            }
+            if (badCp) result = UaStatus.BadContinuationPointInvalid;
+            else
+            {
+                int cap = req.NumValuesPerNode > 0 ? (int)req.NumValuesPerNode + 1 : 0;
+                var src = ((IUaHistorySource)_server.Source).ReadRaw(k.Dev, k.Meas, sUs, eUs, cap);
+                var serverTs = System.DateTime.UtcNow;
+                bool capped = false;
+                for (int i = 0; i < src.Count; i++)
+                {
+                    if (req.NumValuesPerNode > 0 && i == (int)req.NumValuesPerNode) { capped = true; break; }
+                    var t = src[i];
+                    var st = (t.Quality & 0xC0) == 0xC0 ? UaStatus.Good : UaStatus.BadCommunicationError;
+                    dvs.Add(new UaDataValue(new UaVariant(t.Value), st, t.SourceUtc, serverTs));
+                }
+                if (capped && src.Count > 0)
+                {
+                    var lastUs = TimeUsOf(src[(int)req.NumValuesPerNode]);
+                    var endText = eUs == long.MaxValue ? "MAX" : eUs.ToString();
+                    cp = System.Text.Encoding.UTF8.GetBytes($"v1|{k.Dev}|{k.Meas}|{lastUs}|{endText}");
+                }
+            }
+        }
+
+        w.UInt32(result.Code);
+        w.ByteString(cp);
+        var inner = new UaWriter();
+        inner.Int32(dvs.Count);
+        foreach (var dv in dvs) dv.WriteTo(inner);
+        new UaExtensionObject(NodeId.Num(0, /* HistoryData */ 658), inner.ToArray()).WriteTo(w);
+    }
+
+    private void HandleHistoryUpdate(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.HistoryUpdateRequest.ReadBody(r);
+        var w = new UaWriter(); w.TypeId(703);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.Int32(req.Details.Count);
+        foreach (var eo in req.Details) WriteHistoryUpdateResult(w, eo);
+        w.Int32(-1);
+        Send(msg.RequestId, w);
+    }
+
+    private void WriteHistoryUpdateResult(UaWriter w, UaExtensionObject eo)
+    {
+        UaStatus result = UaStatus.Good;
+        int replaced = 0;
+        if (eo.TypeId.Numeric != /* UpdateDataDetails */ 682 || eo.Encoded == null)
+            result = UaStatus.BadHistoryOperationUnsupported;
+        else
+        {
+            var rr = new UaReader(eo.Encoded);
+            var nid = NodeId.ReadFrom(rr);
+            var k = NodeKey.From(nid);
+            rr.Int32(); // PerformUpdateType
+            int count = rr.Int32();
+            var dvs = new List<UaTagValue>();
+
+            if (k.K != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
+            else if (_server.Source is not IUaHistoryUpdate writer) result = UaStatus.BadHistoryOperationUnsupported;
+            else
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    var dv = UaDataValue.ReadFrom(rr);
+                    if (!dv.SourceTimestamp.HasValue || dv.Value.Value == null)
+                    { result = UaStatus.BadHistoryOperationInvalid; dvs.Clear(); break; }
+                    ushort q = dv.Status.IsGood ? (ushort)0xC0 : (ushort)0;
+                    dvs.Add(new UaTagValue(dv.Value.Value!, q, dv.SourceTimestamp!.Value));
+                }
+                if (result.IsGood)
+                {
+                    try { result = writer.UpdateHistory(k.Dev, k.Meas, dvs) ?? UaStatus.Good; }
+                    catch (System.Exception) { result = UaStatus.BadHistoryOperationInvalid; }
+                    if (result.IsGood) replaced = dvs.Count;
+                }
+            }
+        }
+        w.UInt32(result.Code);
+        w.Int32(replaced);
+        for (int i = 0; i < replaced; i++) w.UInt32(UaStatus.Good.Code);
+        w.Int32(-1);
+    }
+
+    private static long ToUnixUs(System.DateTime utc) => (utc.ToUniversalTime() - UnixEpochUtc).Ticks / 10L;
+    private static long TimeUsOf(UaTagValue t) => ToUnixUs(t.SourceUtc);
+
+    // ======================= Browse / Read =======================
+
+    /// <summary>把 NodeId 分类：系统 Root/Objects/Server 虚拟节点 + rtdb/标签设备树。</summary>
+    private readonly struct NodeKey
+    {
+        public NodeKey(KindType k, string dev = "", string meas = "") { K = k; Dev = dev; Meas = meas; }
+        public KindType K { get; } public string Dev { get; } public string Meas { get; }
+
+        public enum KindType { Root84, Objects85, Rtdb, Dev, Var, ServerState, TypeNode, Unknown }
+
+        public static NodeKey From(NodeId id)
+        {
+            if (id.Namespace == 0)
+                return id.Numeric switch
+                {
+                    84 => new NodeKey(KindType.Root84),
+                    85 => new NodeKey(KindType.Objects85),
+                    2259 => new NodeKey(KindType.ServerState),
+                    63 => new NodeKey(KindType.TypeNode),
+                    _ => new NodeKey(KindType.Unknown)
+                };
+            if (id.Namespace == 1 && id.Text != null)
+            {
+                var t = id.Text;
+                if (t == "rtdb") return new NodeKey(KindType.Rtdb);
+                if (t.StartsWith("dev/", System.StringComparison.Ordinal)) return new NodeKey(KindType.Dev, t[4..]);
+                int dot = t.IndexOf('.');
+                if (dot > 0 && dot < t.Length - 1) return new NodeKey(KindType.Var, t[..dot], t[(dot + 1)..]);
+            }
+            return new NodeKey(KindType.Unknown);
+        }
+
+        public NodeId ToNodeId() => K switch
+        {
+            KindType.Root84 => NodeId.Num(0, 84),
+            KindType.Objects85 => NodeId.Num(0, 85),
+            KindType.Rtdb => NodeId.Str(1, "rtdb"),
+            KindType.Dev => NodeId.Str(1, "dev/" + Dev),
+            KindType.Var => NodeId.Str(1, Dev + "." + Meas),
+            KindType.ServerState => NodeId.Num(0, 2259),
+            KindType.TypeNode => NodeId.Num(0, 63),
+            _ => NodeId.Null
+        };
+    }
+
+    private static readonly NodeId OrganizesType = NodeId.Num(0, 35);
+    private static readonly NodeId HasComponentType = NodeId.Num(0, 47);
+    private static readonly NodeId HasTypeDefType = NodeId.Num(0, 40);
+    private static readonly NodeId BaseDataVarType = NodeId.Num(0, 63);
+
+    private static UaStructs.UaReference Ref(NodeId refType, bool forward, NodeId target, ushort bnNs, string bn, string displayName, uint nodeClass, NodeId typeDef) =>
+        new()
+        {
+            ReferenceType = refType, IsForward = forward,
+            Target = new ExpandedNodeId(target, target.Namespace, false, 0, null),
+            BrowseNameNs = bnNs, BrowseName = bn, DisplayName = displayName, NodeClass = nodeClass,
+            TypeDefinition = new ExpandedNodeId(typeDef, typeDef.Namespace, false, 0, null)
+        };
+
+    private List<UaStructs.UaReference> BrowseForward(NodeKey key)
+    {
+        var refs = new List<UaStructs.UaReference>();
+        switch (key.K)
+        {
+            case NodeKey.KindType.Root84:
+                // Root → Objects（运维工具走 Root 能到的业务树）
+                refs.Add(Ref(OrganizesType, true, NodeId.Num(0, 85), 0, "Objects", "Objects", 1, NodeId.Null));
+                break;
+            case NodeKey.KindType.Objects85:
+                refs.Add(Ref(OrganizesType, true, NodeId.Str(1, "rtdb"), 1, "rtdb", "RTDB", /* Object */ 1, NodeId.Null));
+                break;
+            case NodeKey.KindType.Rtdb:
+                // 每设备一个 Object
+                foreach (var d in _server.Source.ListTags().Select(t => t.Device).Distinct(System.StringComparer.Ordinal).OrderBy(d => d, System.StringComparer.Ordinal))
+                    refs.Add(Ref(OrganizesType, true, NodeId.Str(1, "dev/" + d), 1, d, d, 1, NodeId.Null));
+                break;
+            case NodeKey.KindType.Dev:
+                foreach (var t in _server.Source.ListTags().Where(t => t.Device == key.Dev).OrderBy(t => t.Measurement, System.StringComparer.Ordinal))
+                    refs.Add(Ref(HasComponentType, true, NodeId.Str(1, t.Device + "." + t.Measurement),
+                        1, t.Measurement, t.Measurement, /* Variable */ 2, BaseDataVarType));
+                break;
+            case NodeKey.KindType.Var:
+                refs.Add(Ref(HasTypeDefType, true, BaseDataVarType, 0, "HasTypeDefinition", "HasTypeDefinition", 0, NodeId.Null));
+                break;
+        }
+        return refs;
+    }
+
+    /// <summary>Inverse 方向：从子往"上"走的引用。Objects→Root、子→父。</summary>
+    private static List<UaStructs.UaReference> BrowseBackward(NodeKey key, string appName)
+    {
+        return key.K switch
+        {
+            NodeKey.KindType.Objects85 => new() { Ref(OrganizesType, false, NodeId.Num(0, 84), 0, "Objects", "Objects", 1, NodeId.Null) },
+            NodeKey.KindType.Rtdb => new() { Ref(OrganizesType, false, NodeId.Num(0, 85), 0, "Objects", "Objects", 1, NodeId.Null) },
+            NodeKey.KindType.Dev => new() { Ref(OrganizesType, false, NodeId.Str(1, "rtdb"), 1, "rtdb", "RTDB", 1, NodeId.Null) },
+            NodeKey.KindType.Var => new() { Ref(HasComponentType, false, NodeId.Str(1, "dev/" + key.Dev), 1, key.Dev, key.Dev, 1, NodeId.Null) },
+            _ => new()
+        };
+    }
+
+    private static bool RefTypeMatches(NodeId want, NodeId candidate)
+    {
+        // 命名空间 0：空/References 通配，NonHierarchical 仅 HasTypeDefinition，层级类引用匹配 Organizes/HasComponent；其余按字面量比较
+        if (want.Namespace != 0) return want == candidate;
+        return want.Numeric switch
+        {
+            0 or 31 => true,
+            32 => candidate == HasTypeDefType,
+            33 or 34 or 35 => candidate == OrganizesType || candidate == HasComponentType,
+            _ => want == candidate,
+        };
+    }
+
+    private static bool ClassMatches(uint mask, uint nodeClass) => mask == 0 || (mask & nodeClass) != 0;
+
+    private void HandleBrowse(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.BrowseRequest.ReadBody(r);
+        var w = new UaWriter(); w.TypeId(530);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.Int32(req.NodesToBrowse.Count);
+        foreach (var b in req.NodesToBrowse)
+        {
+            var key = NodeKey.From(b.Node);
+            if (key.K == NodeKey.KindType.Unknown) { w.UInt32(UaStatus.BadNodeIdUnknown.Code); w.ByteString(null); w.Int32(0); continue; }
+            var refs = new List<UaStructs.UaReference>();
+            if (b.Direction is 0 or 2) refs.AddRange(BrowseForward(key));
+            if (b.Direction is 1 or 2) refs.AddRange(BrowseBackward(key, _server.Options.ApplicationName));
+            var filtered = refs.Where(rd => RefTypeMatches(b.ReferenceType, rd.ReferenceType) && ClassMatches(b.NodeClassMask, rd.NodeClass)).ToList();
+            w.UInt32(UaStatus.Good.Code);
+            w.ByteString(null); // 无续点；结果全量返回
+            w.Int32(filtered.Count);
+            foreach (var rd in filtered)
+            {
+                rd.ReferenceType.WriteTo(w);
+                w.Byte(rd.IsForward ? (byte)1 : (byte)0);
+                rd.Target.WriteTo(w);
+                new QualifiedName(rd.BrowseNameNs, rd.BrowseName).WriteTo(w);
+                new LocalizedText(null, rd.DisplayName).WriteTo(w);
+                w.UInt32(rd.NodeClass);
+                rd.TypeDefinition.WriteTo(w);
+            }
+        }
+        w.Int32(-1); // DiagnosticInfos 空
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleBrowseNext(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        bool release = r.Byte() != 0;
+        int n = r.Int32();
+        for (int i = 0; i < n; i++) r.ByteString();
+        var w = new UaWriter(); w.TypeId(536);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        w.Int32(n);
+        for (int i = 0; i < n; i++)
+        {
+            w.UInt32(release ? UaStatus.Good.Code : UaStatus.BadContinuationPointInvalid.Code);
+            w.ByteString(null);
+            w.Int32(0);
+        }
+        w.Int32(-1);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleRegisterNodes(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        int n = r.Int32();
+        var ids = new NodeId[n];
+        for (int i = 0; i < n; i++) ids[i] = NodeId.ReadFrom(r);
+        var w = new UaWriter(); w.TypeId(563);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        w.Int32(n);
+        foreach (var id in ids) id.WriteTo(w);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleTranslatePaths(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        int n = r.Int32();
+        var w = new UaWriter(); w.TypeId(557);
+        UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+        w.Int32(n);
+        for (int i = 0; i < n; i++)
+        {
+            var start = NodeId.ReadFrom(r);
+            int rc = r.Int32();
+            var names = new QualifiedName[rc];
+            for (int j = 0; j < rc; j++)
+            {
+                var _ = NodeId.ReadFrom(r);
+                byte fwd = r.Byte();
+                byte inv = r.Byte();
+                names[j] = QualifiedName.ReadFrom(r);
+            }
+            NodeId? cur = start;
+            bool ok = true;
+            for (int j = 0; j < rc && ok; j++)
+            {
+                var key = NodeKey.From(cur.Value);
+                var refs = BrowseForward(key);
+                var hit = refs.Find(rd => string.Equals(rd.BrowseName, names[j].Name, System.StringComparison.Ordinal));
+                if (hit == null) { ok = false; break; }
+                cur = hit.Target.Node;
+            }
+            w.UInt32(ok ? UaStatus.Good.Code : UaStatus.BadBrowseNameInvalid.Code);
+            w.Int32(ok ? 1 : 0);
+            if (ok)
+            {
+                var target = cur!.Value;
+                new ExpandedNodeId(target, target.Namespace, false, 0, null).WriteTo(w);
+                w.UInt32(0); // RemainingPathIndex
+            }
+        }
+        w.Int32(-1);
+        Send(msg.RequestId, w);
+    }
+
+    // ======================= Read（当前值主路径）=======================
+
+    private static int BuiltinTypeId(string dataType) => dataType.Trim().ToLowerInvariant() switch
+    {
+        "boolean" or "bool" => 1,
+        "sbyte" => 2,
+        "byte" => 3,
+        "int16" or "short" => 4,
+        "uint16" => 5,
+        "long" or "int64" or "int32" or "int" => 6,
+        "uint32" => 7,
+        "uint64" => 9,
+        "float" or "single" => 10,
+        "double" => 11,
+        "string" => 12,
+        "datetime" => 13,
+        _ => 12
+    };
+
+    private UaStatus ReadAttr(NodeKey key, uint attr, out UaDataValue dv)
+    {
+        var now = System.DateTime.UtcNow;
+        dv = UaDataValue.Bad(UaStatus.BadAttributeIdInvalid);
+        // 通用节点元数据（任意已知节点类型都返）
+        if (key.K != NodeKey.KindType.Unknown)
+        {
+            if (attr == UaAttributeIds.NodeId) { dv = GoodV(new UaVariant(key.ToNodeId()), now); return UaStatus.Good; }
+            if (attr is 6 or 7) // WriteMask / UserWriteMask
+            { dv = GoodV(new UaVariant(0u), now); return UaStatus.Good; }
+        }
+        switch (key.K)
+        {
+            case NodeKey.KindType.Var:
+            {
+                var tv = _server.Source.ReadTag(key.Dev, key.Meas);
+                if (attr == UaAttributeIds.Value)
+                {
+                    if (tv is null) { dv = new UaDataValue(UaVariant.Null, UaStatus.BadNodeIdUnknown, now, now); return UaStatus.BadNodeIdUnknown; }
+                    var st = (tv.Quality & 0xC0) == 0xC0 ? UaStatus.Good : UaStatus.BadCommunicationError;
+                    dv = new UaDataValue(new UaVariant(tv.Value), st, tv.SourceUtc, now);
+                    return UaStatus.Good;
+                }
+                if (attr == UaAttributeIds.DataType)
+                {
+                    var m = FindTagMeta(key);
+                    if (m == null) return FailAttr(out dv, now);
+                    dv = GoodV(new UaVariant(NodeId.Num(0, (uint)BuiltinTypeId(m.DataType))), now);
+                    return UaStatus.Good;
+                }
+                if (attr == UaAttributeIds.ValueRank) { dv = GoodV(new UaVariant(-1), now); return UaStatus.Good; }
+                if (attr == UaAttributeIds.AccessLevel || attr == UaAttributeIds.UserAccessLevel)
+                {
+                    var m = FindTagMeta(key);
+                    if (m == null) return FailAttr(out dv, now);
+                    // CurrentRead=0x01 + CurrentWrite=0x02
+                    dv = GoodV(new UaVariant((byte)(m.Writable ? 0x01 | 0x02 : 0x01)), now);
+                    return UaStatus.Good;
+                }
+                if (attr == UaAttributeIds.Description) { dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good; }
+                if (attr == UaAttributeIds.BrowseName) { dv = GoodV(new UaVariant(new QualifiedName(1, key.Meas)), now); return UaStatus.Good; }
+                if (attr == UaAttributeIds.DisplayName) { dv = GoodV(new UaVariant(new LocalizedText(null, key.Meas)), now); return UaStatus.Good; }
+                if (attr == UaAttributeIds.NodeClass) { dv = GoodV(new UaVariant(2), now); return UaStatus.Good; } // Variable
+                return FailAttr(out dv, now);
+            }
+            case NodeKey.KindType.ServerState: // Server/ServerStatus/State = Int32 Running(0)
+                switch (attr)
+                {
+                    case UaAttributeIds.Value: dv = GoodV(new UaVariant(0), now); return UaStatus.Good;
+                    case UaAttributeIds.DataType: dv = GoodV(new UaVariant(NodeId.Num(0, 6)), now); return UaStatus.Good;
+                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(2), now); return UaStatus.Good;
+                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "State")), now); return UaStatus.Good;
+                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "State")), now); return UaStatus.Good;
+                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, "Current state of the server.")), now); return UaStatus.Good;
+                    default: return FailAttr(out dv, now);
+                }
+            case NodeKey.KindType.Root84:
+            case NodeKey.KindType.Objects85:
+            case NodeKey.KindType.Rtdb:
+            case NodeKey.KindType.Dev:
+            {
+                // 系统/设备文件夹节点（Object）
+                var name = key.K switch {
+                    NodeKey.KindType.Root84 or NodeKey.KindType.Objects85 => "Objects",
+                    NodeKey.KindType.Rtdb => "rtdb",
+                    _ => key.Dev };
+                bool isSys = key.K <= NodeKey.KindType.Objects85;
+                switch (attr)
+                {
+                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(1), now); return UaStatus.Good; // Object
+                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(isSys ? (ushort)0 : (ushort)1, name)), now); return UaStatus.Good;
+                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, name)), now); return UaStatus.Good;
+                    case UaAttributeIds.EventNotifier: dv = GoodV(new UaVariant((byte)0), now); return UaStatus.Good;
+                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
+                    default: return FailAttr(out dv, now);
+                }
+            }
+            case NodeKey.KindType.TypeNode:
+                switch (attr)
+                {
+                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(8), now); return UaStatus.Good;
+                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "BaseDataVariableType")), now); return UaStatus.Good;
+                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "BaseDataVariableType")), now); return UaStatus.Good;
+                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
+                    default: return FailAttr(out dv, now);
+                }
+        }
+        dv = new UaDataValue(UaVariant.Null, UaStatus.BadNodeIdUnknown, now, now);
+        return UaStatus.BadNodeIdUnknown;
+    }
+
+    private UaTagRef? FindTagMeta(NodeKey key)
+    {
+        foreach (var t in _server.Source.ListTags()) if (t.Device == key.Dev && t.Measurement == key.Meas) return t;
+        return null;
+    }
+
+    private static UaDataValue GoodV(UaVariant v, System.DateTime now) => new(v, UaStatus.Good, now, now);
+
+    private static UaStatus FailAttr(out UaDataValue dv, System.DateTime now)
+    { dv = new UaDataValue(UaVariant.Null, UaStatus.BadAttributeIdInvalid, now, now); return UaStatus.BadAttributeIdInvalid; }
+
+    private void HandleRead(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.ReadRequest.ReadBody(r);
+        var w = new UaWriter(); w.TypeId(634);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.Int32(req.NodesToRead.Count);
+        foreach (var n in req.NodesToRead)
+        {
+            var key = NodeKey.From(n.Node);
+            ReadAttr(key, n.AttributeId, out var dv);
+            dv.WriteTo(w);
+        }
+        w.Int32(-1);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleWrite(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.WriteRequest.ReadBody(r);
+        var results = new UaStatus[req.NodesToWrite.Count];
+        for (int i = 0; i < req.NodesToWrite.Count; i++)
+        {
+            var nw = req.NodesToWrite[i];
+            var key = NodeKey.From(nw.Node);
+            if (key.K != NodeKey.KindType.Var)
+                { results[i] = UaStatus.BadNodeIdUnknown; continue; } // 只有标签 Variable 可写
+            if (nw.AttributeId != UaAttributeIds.Value)
+                { results[i] = UaStatus.BadAttributeIdInvalid; continue; }
+            var meta = FindTagMeta(key);
+            if (meta is null) { results[i] = UaStatus.BadNodeIdUnknown; continue; }
+            if (!meta.Writable) { results[i] = UaStatus.BadNotWritable; continue; }
+            var val = nw.Value.Value.Value;
+            if (val is null || nw.Value.Value.IsArray)
+                { results[i] = UaStatus.BadNotSupported; continue; }
+            // 写入经 IUaSource.TryWrite 下发 RTDB
+            bool writeOk = _server.Source.TryWrite(key.Dev, key.Meas, val, out _);
+            // 下发失败 → OPC UA 写入失败
+            results[i] = writeOk ? UaStatus.Good : UaStatus.BadNotWritable;
+        }
+        var w = new UaWriter(); w.TypeId(676);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.Int32(results.Length);
+        foreach (var rs in results) w.UInt32(rs.Code);
+        w.Int32(-1);
+        Send(msg.RequestId, w);
+    }
+
+    // ======================= M2 Subscription / MonitoredItem =======================
+
+    /// <summary>间隔（毫秒）非正或 NaN 时用默认值，否则限制在 50–600000 之间。</summary>
+    private static double ClampInterval(double requested, double def) =>
+        requested <= 0 || double.IsNaN(requested) ? def : Math.Clamp(requested, 50, 600_000);
+
+    private void HandleCreateSubscription(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.CreateSubscriptionRequest.ReadBody(r);
+        UaConnection.UaSession s;
+        UaSubscription sub;
+        double pi;
+        uint kka, lcount, maxk;
+        lock (_sync)
+        {
+            s = Session();
+            pi = ClampInterval(req.RequestedPublishingInterval, 500);
+            kka = Math.Max(req.RequestedMaxKeepAliveCount, 2);
+            lcount = Math.Max(req.RequestedLifetimeCount, 3);
+            var id = s.NextSubId++;
+            sub = new UaSubscription(id, pi, lcount, kka) { Enabled = req.PublishingEnabled };
+            s.Subs[sub.Id] = sub;
+        }
+        var sampler = new Thread(() => SamplerLoop(sub)) { IsBackground = true, Name = "ua-sampler-" + sub.Id };
+        sub.Sampler = sampler;
+        sampler.Start();
+        _wake.Set();
+        // 响应
+        var w = new UaWriter(); w.TypeId(790);
+        UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
+        w.UInt32(sub.Id);
+        w.Double(sub.PublishingInterval);
+        w.UInt32(sub.LifetimeCount);
+        w.UInt32(sub.KeepAliveCount);
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleModifySubscription(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        uint sid = r.UInt32();
+        double pi = r.Double();
+        uint lc = r.UInt32();
+        uint kk = r.UInt32();
+        var w = new UaWriter(); w.TypeId(796);
+        lock (_sync)
+        {
+            var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
+            if (sub == null)
+            {
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadSubscriptionIdInvalid);
+                w.Double(0); w.UInt32(0); w.UInt32(0);
+            }
+            else
+            {
+                lock (sub.ItemsLock)
+                {
+                    sub.PublishingInterval = ClampInterval(pi, sub.PublishingInterval);
+                    sub.LifetimeCount = Math.Max(lc, 3);
+                    sub.KeepAliveCount = Math.Max(kk, 2);
+                }
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+                w.Double(sub.PublishingInterval);
+                w.UInt32(sub.LifetimeCount);
+                w.UInt32(sub.KeepAliveCount);
+            }
+        }
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleSetPublishingMode(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        bool enable = r.Byte() != 0;
+        int n = r.Int32();
+        var ids = new uint[n];
+        var results = new UaStatus[n];
+        for (int i = 0; i < n; i++) ids[i] = r.UInt32();
+        var w = new UaWriter(); w.TypeId(802);
+        lock (_sync)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                var sub = _session != null && _session.Subs.TryGetValue(ids[i], out var s) ? s : null;
+                results[i] = sub == null ? UaStatus.BadSubscriptionIdInvalid : UaStatus.Good;
+                if (sub != null) sub.Enabled = enable;
+            }
+            UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+            w.Int32(n);
+            foreach (var rs in results) w.UInt32(rs.Code);
+            w.Int32(-1);
+        }
+        _wake.Set();
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleCreateMonitoredItems(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        uint sid = r.UInt32();
+        uint tsToReturn = r.UInt32(); // timestampsToReturn
+        int n = r.Int32();
+        var items = new UaStructs.MonitoredItemCreateRequest[n];
+        for (int i = 0; i < n; i++) items[i] = UaStructs.MonitoredItemCreateRequest.Read(r);
+        var w = new UaWriter(); w.TypeId(754);
+        lock (_sync)
+        {
+            var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
+            if (sub == null)
+            {
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadSubscriptionIdInvalid);
+            }
+            else
+            {
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+                w.Int32(n);
+                foreach (var mr in items)
+                {
+                    var key = NodeKey.From(mr.ItemToMonitor.Node);
+                    UaStatus itemResult;
+                    var it = new UaMonitoredItem
+                    {
+                        ClientHandle = mr.ClientHandle,
+                        Node = mr.ItemToMonitor.Node,
+                        AttrId = mr.ItemToMonitor.AttributeId,
+                        SamplingInterval = ClampInterval(mr.SamplingInterval, sub.PublishingInterval),
+                    };
+                    uint itemId = 0, revised = Math.Max(mr.QueueSize, 1);
+                    if (key.K == NodeKey.KindType.Unknown) itemResult = UaStatus.BadNodeIdUnknown;
+                    else if (it.AttrId == UaAttributeIds.EventNotifier)
+                    {
+                        lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
+                        itemResult = UaStatus.Good;
+                    }
+                    else if (it.AttrId != UaAttributeIds.Value)
+                    {
+                        itemResult = UaStatus.BadAttributeIdInvalid;
+                    }
+                    else if (key.K is not (NodeKey.KindType.Var or NodeKey.KindType.ServerState))
+                    {
+                        // 文件夹/类型等节点的 Value 监控：接受但不产生变化
+                        lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
+                        itemResult = UaStatus.Good;
+                    }
+                    else if (!TryParseDeadband(mr.Filter, out var deadband, out var filterResult))
+                    {
+                        itemResult = filterResult;
+                    }
+                    else
+                    {
+                        it.Deadband = deadband;
+                        lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
+                        itemResult = UaStatus.Good;
+                    }
+                    w.UInt32(itemResult.Code);
+                    w.UInt32(itemId);
+                    w.Double(it.SamplingInterval);
+                    w.UInt32(itemResult.IsGood ? revised : 0);
+                    UaExtensionObject.Null.WriteTo(w); // filterResult null
+                }
+                w.Int32(-1);
+            }
+        }
+        Send(msg.RequestId, w);
+    }
+
+    /// <summary>
+    /// 解析监控属性的 DataChangeFilter 复合 Filter（通道支持的最小集）。
+    /// DataChangeFilter = DataChangeTrigger(UInt32) + DeadbandType(UInt32) + DeadbandValue(Double)。
+    /// DeadbandType：0=None→0；1=Absolute→取 DeadbandValue（绝对变化量阈值）；2=Percent→不支持。
+    /// 无 Filter（空 ExtensionObject）→ 无死区。格式不符 → BadFilterNotAllowed。
+    /// </summary>
+    private static bool TryParseDeadband(UaExtensionObject filter, out double deadband, out UaStatus result)
+    {
+        deadband = 0;
+        result = UaStatus.Good;
+        if (filter.Encoded == null) return true; // 空 = 无 Filter
+        // typeId 数值 724 = DataChangeFilter_Encoding_DefaultBinary
+        if (filter.TypeId.Namespace == 0 && filter.TypeId.Numeric == 724)
+        {
+            try
+            {
+                var fr = new UaReader(filter.Encoded);
+                fr.UInt32(); // Trigger
+                uint typeV = fr.UInt32();
+                double dv = fr.Double();
+                if (typeV == 0) { deadband = 0; return true; }   // None
+                if (typeV == 1) { deadband = dv; return true; }  // Absolute：绝对变化量阈值
+                result = UaStatus.BadFilterNotAllowed;            // Percent 不支持（需 EU 信息）
+                return false;
+            }
+            catch (UaCodecException) { result = UaStatus.BadFilterNotAllowed; return false; }
+        }
+        result = UaStatus.BadFilterNotAllowed;
+        return false;
+    }
+
+    private void HandleModifyMonitoredItems(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        uint sid = r.UInt32();
+        r.UInt32(); // timestampsToReturn
+        int n = r.Int32();
+        var w = new UaWriter(); w.TypeId(766);
+        lock (_sync)
+        {
+            var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
+            UaStructs.WriteResponseHeader(w, h.RequestHandle, sub == null ? UaStatus.BadSubscriptionIdInvalid : UaStatus.Good);
+            w.Int32(n);
+            for (int i = 0; i < n; i++)
+            {
+                uint itemId = r.UInt32();
+                r.UInt32(); // clientHandle
+                double si = r.Double();
+                var filter = UaExtensionObject.ReadFrom(r);
+                r.UInt32(); // queueSize
+                r.Byte(); // discardOldest
+                if (sub != null)
+                {
+                    lock (sub.ItemsLock)
+                    {
+                        var it = sub.Items.Find(x => x.ServerId == itemId);
+                        if (it != null) it.SamplingInterval = ClampInterval(si, it.SamplingInterval);
+                    }
+                }
+                w.UInt32(UaStatus.Good.Code);
+            }
+            w.Int32(-1);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleDeleteMonitoredItems(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        uint sid = r.UInt32();
+        int n = r.Int32();
+        var ids = new uint[n];
+        for (int i = 0; i < n; i++) ids[i] = r.UInt32();
+        var w = new UaWriter(); w.TypeId(784);
+        lock (_sync)
+        {
+            var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
+            UaStructs.WriteResponseHeader(w, h.RequestHandle, sub == null ? UaStatus.BadSubscriptionIdInvalid : UaStatus.Good);
+            if (sub != null)
+                lock (sub.ItemsLock)
+                    foreach (var id in ids) { var it = sub.Items.Find(x => x.ServerId == id); if (it != null) sub.Items.Remove(it); }
+            w.Int32(n);
+            for (int i = 0; i < n; i++) w.UInt32(UaStatus.Good.Code);
+            w.Int32(-1);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    // ======================= 订阅转移 / 删除 / 发布 =======================
+
+    private void HandleTransferSubscriptions(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        int n = r.Int32();
+        var ids = new uint[n];
+        for (int i = 0; i < n; i++) ids[i] = r.UInt32();
+        if (n >= 0 && r.Remaining >= 1) r.Byte();
+        var w = new UaWriter(); w.TypeId(844);
+        lock (_sync)
+        {
+            UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+            w.Int32(n);
+            foreach (var id in ids)
+            {
+                bool ok = _session != null && _session.Subs.ContainsKey(id);
+                w.UInt32((ok ? UaStatus.GoodSubscriptionTransferred : UaStatus.BadSubscriptionIdInvalid).Code);
+                w.Int32(0); // no available sequence numbers
+            }
+            w.Int32(-1);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    private void HandleDeleteSubscriptions(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        int n = r.Int32();
+        var ids = new uint[n];
+        for (int i = 0; i < n; i++) ids[i] = r.UInt32();
+        var w = new UaWriter(); w.TypeId(850);
+        lock (_sync)
+        {
+            UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+            if (_session != null)
+                foreach (var id in ids)
+                    if (_session.Subs.TryGetValue(id, out var s)) { s.Stopped = true; _session.Subs.Remove(id); }
+            w.Int32(n);
+            foreach (var _ in ids) w.UInt32(UaStatus.Good.Code);
+            w.Int32(-1);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    private void HandlePublish(UaReceived msg, UaReader r)
+    {
+        var req = UaStructs.PublishRequest.ReadBody(r);
+        lock (_sync)
+        {
+            // 确保会话存在后排队，由派发流程答复
+            Session();
+            _pendingPublish.Add(new PendingPublish { RequestId = msg.RequestId, Handle = req.Header.RequestHandle });
+        }
+        _wake.Set();
+    }
+
+    /// <summary>Republish：按序号在重传缓冲中查找；找不到则 BadNoCommunication。</summary>
+    private void HandleRepublish(UaReceived msg, UaReader r)
+    {
+        var h = UaStructs.RequestHeader.Read(r);
+        uint sid = r.UInt32();
+        uint seq = r.UInt32();
+        var w = new UaWriter(); w.TypeId(835);
+        lock (_sync)
+        {
+            var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
+            (uint seq2, byte[] buf)? found = null;
+            if (sub != null)
+                foreach (var (seq2, buf) in sub.RepublishBuf)
+                    if (seq2 == seq) { found = (seq2, buf); break; }
+            if (found == null)
+            {
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadNoCommunication);
+                w.UInt32(0); w.DateTime(System.DateTime.MinValue); w.Int32(0);
+            }
+            else
+            {
+                UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
+                w.Bytes(found.Value.buf);
+            }
+            w.Int32(-1);
+            w.Int32(-1);
+        }
+        Send(msg.RequestId, w);
+    }
+
+    // ======================= 采样与推送 =======================
+
+    /// <summary>后台：按订阅间隔扫描监控项，变化则生成批并触发 Publish。</summary>
+    private void SamplerLoop(UaSubscription sub)
+    {
+        while (!sub.Stopped && !_stop)
+        {
+            try { Thread.Sleep((int)sub.PublishingInterval); } catch (ThreadInterruptedException) { break; }
+            if (!sub.Enabled || sub.Stopped) continue;
+            // 拿变化
+            var changes = new List<(uint ClientHandle, uint ServerId, UaDataValue Value)>();
+            var now = System.DateTime.UtcNow;
+            lock (sub.ItemsLock)
+            {
+                foreach (var it in sub.Items)
+                {
+                    if (it.AttrId != UaAttributeIds.Value) continue;
+                    var key = NodeKey.From(it.Node);
+                    if (key.K != NodeKey.KindType.Var) continue;
+                    var tv = _server.Source.ReadTag(key.Dev, key.Meas);
+                    object? raw = tv?.Value;
+                    if (!it.Changed(raw)) continue;
+                    it.LastValue = raw;
+                    it.HasSample = true;
+                    var st = tv is null ? UaStatus.BadCommunicationError :
+                             (tv.Quality & 0xC0) == 0xC0 ? UaStatus.Good : UaStatus.BadCommunicationError;
+                    var dv = new UaDataValue(new UaVariant(raw), st,
+                        tv?.SourceUtc ?? now, now);
+                    changes.Add((it.ClientHandle, it.ServerId, dv));
+                }
+            }
+            if (changes.Count == 0) continue;
+            lock (_sync)
+            {
+                sub.Outbox.Add(new UaNotificationBatch(changes));
+                if (sub.Outbox.Count > 1024) sub.Outbox.RemoveAt(0); // 背压：丢最旧批
+            }
+            _wake.Set();
+        }
+    }
+
+    private void PumpLoop()
+    {
+        while (!_stop)
+        {
+            _wake.Wait(100);
+            _wake.Reset();
+            try { PumpOnce(); }
+            catch (System.Exception ex)
+            {
+                _server.Log("pump-ex: " + ex.GetType().Name + ": " + ex.Message);
+                if (ex is not (System.IO.IOException or System.Net.Sockets.SocketException or System.ObjectDisposedException)) break;
+            }
+        }
+    }
+
+    private void PumpOnce()
+    {
+        while (!_stop)
+        {
+            PendingPublish pp;
+            UaSubscription sub;
+            UaWriter w = new();
+            lock (_sync)
+            {
+                if (_session == null || _pendingPublish.Count == 0) break;
+                var now = System.DateTime.UtcNow;
+                UaSubscription? due = null;
+                foreach (var s in _session.Subs.Values)
+                {
+                    if (!s.Enabled) continue;
+                    if (s.Outbox.Count > 0 || s.KeepAliveDue(now)) { due = s; break; }
+                }
+                if (due == null) break; // 无帧待发 → 保留 Publish 请求等待
+                pp = _pendingPublish[0]; _pendingPublish.RemoveAt(0);
+                sub = due;
+
+                w.TypeId(829);
+                bool hasData = sub.Outbox.Count > 0;
+                uint seq = ++sub.SequenceNumber;
+                UaNotificationBatch? nb = null;
+                bool moreBehind = false;
+                if (hasData)
+                {
+                    // 结果按"批"排队，每 Publish 取一批
+                    nb = sub.Outbox[0];
+                    sub.Outbox.RemoveAt(0);
+                    moreBehind = sub.Outbox.Count > 0;
+                }
+                byte[] notifBody = EncodeNotificationMessage(seq, nb);
+                if (hasData) sub.RememberRepublish(seq, notifBody);
+                sub.LastPublishUtc = now;
+                UaStructs.WriteResponseHeader(w, pp.Handle, UaStatus.Good);
+                w.UInt32(sub.Id);
+                w.Int32(sub.RepublishBuf.Count);
+                foreach (var (s, _) in sub.RepublishBuf) w.UInt32(s);
+                w.Byte(moreBehind ? (byte)1 : (byte)0);
+                w.Bytes(notifBody);
+                w.Int32(-1); // Results 空
+                w.Int32(-1); // DiagnosticInfos 空
+                _ch.Send(UaMsgType.Msg, pp.RequestId, w.ToArray(), _tokenId);
+                if (System.Environment.GetEnvironmentVariable("RTDB_UA_DEBUG") == "1")
+                    _server.Log($"ua-dbg publish-reply sub={sub.Id} seq={seq} data={(hasData ? nb!.Changes.Count : 0)}");
+            }
+        }
+    }
+
+    /// <summary>编码一条 NotificationMessage。batch=null 或无变化=空 Notification（KeepAlive）。</summary>
+    private static byte[] EncodeNotificationMessage(uint seq, UaNotificationBatch? batch)
+    {
+        var nm = new UaWriter();
+        nm.UInt32(seq);
+        nm.DateTime(System.DateTime.UtcNow);
+        if (batch is null || batch.Changes.Count == 0)
+        {
+            nm.Int32(0);
+            return nm.ToArray();
+        }
+        // DataChangeNotification（i=811）
+        nm.Int32(1); // NotificationData[] 长度 1
+        var dcn = new UaWriter();
+        dcn.Int32(batch.Changes.Count);
+        foreach (var (handle, _, v) in batch.Changes)
+        {
+            dcn.UInt32(handle);
+            v.WriteTo(dcn);
+        }
+        dcn.Int32(0); // 空 DiagnosticInfos[]
+        new UaExtensionObject(NodeId.Num(0, 811), dcn.ToArray()).WriteTo(nm);
+        return nm.ToArray();
+    }
+}
