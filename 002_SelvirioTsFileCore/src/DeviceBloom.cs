@@ -94,7 +94,7 @@ public sealed class DeviceBloom
     {
         // Positions depend only on the ID's UTF-8 bytes, so Build and MightContain agree for equal
         // strings.
-        var hash = XxHash3.Hash(Encoding.UTF8.GetBytes(deviceId));
+        var hash = XxHash3.Hash(System.Text.Encoding.UTF8.GetBytes(deviceId));
         var lo = (uint)(hash[0] | hash[1] << 8 | hash[2] << 16 | hash[3] << 24);
         var hi = (uint)(hash[4] | hash[5] << 8 | hash[6] << 16 | hash[7] << 24) | 1u; // 步长取奇数，保证非零
         return (lo, hi);

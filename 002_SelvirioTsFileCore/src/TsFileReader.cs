@@ -123,7 +123,7 @@ public sealed class TsFileReader : IDisposable
             // 150–300 (200 >= 150 and 100 <= 300) but skipped for 201–300.
             if (stat.MaxTimeUs >= fromUs && stat.MinTimeUs <= toUs)
             {
-                var header = PageCodec.ParsePageHeader(page0, verifyPrefix: true);
+                var header = PageCodec.ParsePageHeader(page0, verifyCrc: true);
                 foreach (var p in PageCodec.DecodePageBody(page0, header, chunk.DataType, chunk.Compressor))
                 {
                     // A page that overlaps the range can still hold points outside it, so each
@@ -171,7 +171,7 @@ public sealed class TsFileReader : IDisposable
             }
             // Only pages that might hold a point at or before the time are fully verified and
             // decoded.
-            var header = PageCodec.ParsePageHeader(page0, verifyPrefix: true);
+            var header = PageCodec.ParsePageHeader(page0, verifyCrc: true);
             var pagePoints = PageCodec.DecodePageBody(page0, header, chunk.DataType, chunk.Compressor);
             // 按页内倒序逐点判
             for (var i = pagePoints.Length - 1; i >= 0; i--)

@@ -289,8 +289,8 @@ public sealed class UaClient : IDisposable
     public (UaStatus Status, UaVariant Value)[] ReadBatch(params NodeId[] nodes)
     {
         var req = new UaStructs.ReadRequest { Header = NewHeader() };
-        foreach (var n in nodes)
-            req.NodesToRead.Add(new UaStructs.ReadValueId { Node = n, AttributeId = 13, DataEncoding = new QualifiedName(0, null) });
+        foreach (var node in nodes)
+            req.NodesToRead.Add(new UaStructs.ReadValueId { Node = node, AttributeId = 13, DataEncoding = new QualifiedName(0, null) });
         var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
@@ -372,7 +372,7 @@ public sealed class UaClient : IDisposable
     {
         var req = new UaStructs.WriteRequest { Header = NewHeader() };
         foreach (var (node, value) in writes)
-            req.NodesToWrite.Add(new UaStructs.WriteValue { Node = node, AttributeId = 13, Value = new UaDataValue(new UaVariant(value)) });
+            req.NodesToWrite.Add(new UaStructs.WriteValue { Node = node, AttributeId = 13, Value = new UaDataValue(new UaVariant(value), UaStatus.Good) });
         var w = new UaWriter(); w.TypeId(673); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); _ = UaStructs.ReadResponseHeader(r).ServiceResult;

@@ -906,7 +906,7 @@ internal sealed class UaConnection : IDisposable
         // 通用节点元数据（任意已知节点类型都返）
         if (key.K != NodeKey.KindType.Unknown)
         {
-            if (attr == UaAttributeIds.NodeId) { dv = GoodV(new UaVariant(key.ToNodeId()), now); return UaStatus.Good; }
+            if (attr == UaSv.AttrNodeId) { dv = GoodV(new UaVariant(key.ToNodeId()), now); return UaStatus.Good; }
             if (attr is 6 or 7) // WriteMask / UserWriteMask
             { dv = GoodV(new UaVariant(0u), now); return UaStatus.Good; }
         }
@@ -915,22 +915,22 @@ internal sealed class UaConnection : IDisposable
             case NodeKey.KindType.Var:
             {
                 var tv = _server.Source.ReadTag(key.Dev, key.Meas);
-                if (attr == UaAttributeIds.Value)
+                if (attr == UaSv.AttrValue)
                 {
                     if (tv is null) { dv = new UaDataValue(UaVariant.Null, UaStatus.BadNodeIdUnknown, now, now); return UaStatus.BadNodeIdUnknown; }
                     var st = (tv.Quality & 0xC0) == 0xC0 ? UaStatus.Good : UaStatus.BadCommunicationError;
                     dv = new UaDataValue(new UaVariant(tv.Value), st, tv.SourceUtc, now);
                     return UaStatus.Good;
                 }
-                if (attr == UaAttributeIds.DataType)
+                if (attr == UaSv.AttrDataType)
                 {
                     var m = FindTagMeta(key);
                     if (m == null) return FailAttr(out dv, now);
                     dv = GoodV(new UaVariant(NodeId.Num(0, (uint)BuiltinTypeId(m.DataType))), now);
                     return UaStatus.Good;
                 }
-                if (attr == UaAttributeIds.ValueRank) { dv = GoodV(new UaVariant(-1), now); return UaStatus.Good; }
-                if (attr == UaAttributeIds.AccessLevel || attr == UaAttributeIds.UserAccessLevel)
+                if (attr == UaSv.AttrValueRank) { dv = GoodV(new UaVariant(-1), now); return UaStatus.Good; }
+                if (attr == UaSv.AttrAccessLevel || attr == UaSv.AttrUserAccessLevel)
                 {
                     var m = FindTagMeta(key);
                     if (m == null) return FailAttr(out dv, now);
@@ -938,21 +938,21 @@ internal sealed class UaConnection : IDisposable
                     dv = GoodV(new UaVariant((byte)(m.Writable ? 0x01 | 0x02 : 0x01)), now);
                     return UaStatus.Good;
                 }
-                if (attr == UaAttributeIds.Description) { dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good; }
-                if (attr == UaAttributeIds.BrowseName) { dv = GoodV(new UaVariant(new QualifiedName(1, key.Meas)), now); return UaStatus.Good; }
-                if (attr == UaAttributeIds.DisplayName) { dv = GoodV(new UaVariant(new LocalizedText(null, key.Meas)), now); return UaStatus.Good; }
-                if (attr == UaAttributeIds.NodeClass) { dv = GoodV(new UaVariant(2), now); return UaStatus.Good; } // Variable
+                if (attr == UaSv.AttrDescription) { dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good; }
+                if (attr == UaSv.AttrBrowseName) { dv = GoodV(new UaVariant(new QualifiedName(1, key.Meas)), now); return UaStatus.Good; }
+                if (attr == UaSv.AttrDisplayName) { dv = GoodV(new UaVariant(new LocalizedText(null, key.Meas)), now); return UaStatus.Good; }
+                if (attr == UaSv.AttrNodeClass) { dv = GoodV(new UaVariant(2), now); return UaStatus.Good; } // Variable
                 return FailAttr(out dv, now);
             }
             case NodeKey.KindType.ServerState: // Server/ServerStatus/State = Int32 Running(0)
                 switch (attr)
                 {
-                    case UaAttributeIds.Value: dv = GoodV(new UaVariant(0), now); return UaStatus.Good;
-                    case UaAttributeIds.DataType: dv = GoodV(new UaVariant(NodeId.Num(0, 6)), now); return UaStatus.Good;
-                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(2), now); return UaStatus.Good;
-                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "State")), now); return UaStatus.Good;
-                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "State")), now); return UaStatus.Good;
-                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, "Current state of the server.")), now); return UaStatus.Good;
+                    case UaSv.AttrValue: dv = GoodV(new UaVariant(0), now); return UaStatus.Good;
+                    case UaSv.AttrDataType: dv = GoodV(new UaVariant(NodeId.Num(0, 6)), now); return UaStatus.Good;
+                    case UaSv.AttrNodeClass: dv = GoodV(new UaVariant(2), now); return UaStatus.Good;
+                    case UaSv.AttrBrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "State")), now); return UaStatus.Good;
+                    case UaSv.AttrDisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "State")), now); return UaStatus.Good;
+                    case UaSv.AttrDescription: dv = GoodV(new UaVariant(new LocalizedText(null, "Current state of the server.")), now); return UaStatus.Good;
                     default: return FailAttr(out dv, now);
                 }
             case NodeKey.KindType.Root84:
@@ -968,21 +968,21 @@ internal sealed class UaConnection : IDisposable
                 bool isSys = key.K <= NodeKey.KindType.Objects85;
                 switch (attr)
                 {
-                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(1), now); return UaStatus.Good; // Object
-                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(isSys ? (ushort)0 : (ushort)1, name)), now); return UaStatus.Good;
-                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, name)), now); return UaStatus.Good;
-                    case UaAttributeIds.EventNotifier: dv = GoodV(new UaVariant((byte)0), now); return UaStatus.Good;
-                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
+                    case UaSv.AttrNodeClass: dv = GoodV(new UaVariant(1), now); return UaStatus.Good; // Object
+                    case UaSv.AttrBrowseName: dv = GoodV(new UaVariant(new QualifiedName(isSys ? (ushort)0 : (ushort)1, name)), now); return UaStatus.Good;
+                    case UaSv.AttrDisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, name)), now); return UaStatus.Good;
+                    case UaSv.AttrEventNotifier: dv = GoodV(new UaVariant((byte)0), now); return UaStatus.Good;
+                    case UaSv.AttrDescription: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
                     default: return FailAttr(out dv, now);
                 }
             }
             case NodeKey.KindType.TypeNode:
                 switch (attr)
                 {
-                    case UaAttributeIds.NodeClass: dv = GoodV(new UaVariant(8), now); return UaStatus.Good;
-                    case UaAttributeIds.BrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "BaseDataVariableType")), now); return UaStatus.Good;
-                    case UaAttributeIds.DisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "BaseDataVariableType")), now); return UaStatus.Good;
-                    case UaAttributeIds.Description: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
+                    case UaSv.AttrNodeClass: dv = GoodV(new UaVariant(8), now); return UaStatus.Good;
+                    case UaSv.AttrBrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "BaseDataVariableType")), now); return UaStatus.Good;
+                    case UaSv.AttrDisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "BaseDataVariableType")), now); return UaStatus.Good;
+                    case UaSv.AttrDescription: dv = GoodV(new UaVariant(new LocalizedText(null, string.Empty)), now); return UaStatus.Good;
                     default: return FailAttr(out dv, now);
                 }
         }
@@ -1027,7 +1027,7 @@ internal sealed class UaConnection : IDisposable
             var key = NodeKey.From(nw.Node);
             if (key.K != NodeKey.KindType.Var)
                 { results[i] = UaStatus.BadNodeIdUnknown; continue; } // 只有标签 Variable 可写
-            if (nw.AttributeId != UaAttributeIds.Value)
+            if (nw.AttributeId != UaSv.AttrValue)
                 { results[i] = UaStatus.BadAttributeIdInvalid; continue; }
             var meta = FindTagMeta(key);
             if (meta is null) { results[i] = UaStatus.BadNodeIdUnknown; continue; }
@@ -1177,12 +1177,12 @@ internal sealed class UaConnection : IDisposable
                     };
                     uint itemId = 0, revised = Math.Max(mr.QueueSize, 1);
                     if (key.K == NodeKey.KindType.Unknown) itemResult = UaStatus.BadNodeIdUnknown;
-                    else if (it.AttrId == UaAttributeIds.EventNotifier)
+                    else if (it.AttrId == UaSv.AttrEventNotifier)
                     {
                         lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
                         itemResult = UaStatus.Good;
                     }
-                    else if (it.AttrId != UaAttributeIds.Value)
+                    else if (it.AttrId != UaSv.AttrValue)
                     {
                         itemResult = UaStatus.BadAttributeIdInvalid;
                     }
@@ -1405,7 +1405,7 @@ internal sealed class UaConnection : IDisposable
             {
                 foreach (var it in sub.Items)
                 {
-                    if (it.AttrId != UaAttributeIds.Value) continue;
+                    if (it.AttrId != UaSv.AttrValue) continue;
                     var key = NodeKey.From(it.Node);
                     if (key.K != NodeKey.KindType.Var) continue;
                     var tv = _server.Source.ReadTag(key.Dev, key.Meas);

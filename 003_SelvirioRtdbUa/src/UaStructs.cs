@@ -88,7 +88,7 @@ public static class UaStructs
     /// Returns the timestamp, handle and status. Diagnostics, the string table and the additional
     /// header are consumed only to advance the reader.
     /// </summary>
-    public static (DateTime ts, uint handle, UaStatus result) ReadResponseHeader(UaReader r)
+    public static (DateTime ts, uint handle, UaStatus ServiceResult) ReadResponseHeader(UaReader r)
     {
         var ts = r.DateTime();
         var handle = r.UInt32();

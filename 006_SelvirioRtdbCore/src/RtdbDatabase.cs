@@ -277,7 +277,7 @@ public sealed class RtdbDatabase : IDisposable
         TrashRetentionMinutes = c.TrashRetentionMinutes,
         MergeSeqThreshold = c.MergeSeqThreshold,
         Compressor = string.Equals(c.Compressor, "NONE", StringComparison.OrdinalIgnoreCase)
-            ? TsCompressor.Uncompressed
+            ? TsCompressor.None
             : TsCompressor.Lz4,
         Partition = string.Equals(c.Partition, "day", StringComparison.OrdinalIgnoreCase)
             ? PartitionGranularity.Day
