@@ -18,8 +18,8 @@ namespace Selvirio.Rtdb.Ua;
 public readonly struct NodeId : IEquatable<NodeId>
 {
     /// <summary>
-    /// These form codes are written as the first byte. WriteTo emits TwoByte, Numeric, String, Guid
-    /// and Opaque, but never FourByte, which ReadFrom still accepts.
+    /// These form codes are written as the first byte. WriteTo emits FourByte only under the
+    /// asyncua dialect (UaNodeIdDialect.AsyncuaFourByte); ReadFrom accepts every form.
     /// </summary>
     const byte EncTwo = 0x00, EncFour = 0x01, EncNumeric = 0x02, EncString = 0x03, EncGuid = 0x04, EncOpaque = 0x05;
 
@@ -70,7 +70,7 @@ public readonly struct NodeId : IEquatable<NodeId>
     {
         if (Text is not null) return $"ns={Namespace};s={Text}";
         if (Opaque is not null) return $"ns={Namespace};b={Convert.ToBase64String(Opaque)}";
-        return $"i={Numeric}";
+        return Namespace == 0 ? $"i={Numeric}" : $"ns={Namespace};i={Numeric}";
     }
 
     /// <summary>解析 "ns=N;i=N" / "ns=N;s=..." / "i=N" / "s=..." / "g=..." / 裸数字；其余按 ns=1 字符串。</summary>
@@ -108,7 +108,7 @@ public readonly struct NodeId : IEquatable<NodeId>
         _ when tail.StartsWith("g=", StringComparison.Ordinal) => new NodeId(ns, 0, null, System.Guid.Parse(tail[2..]), null),
         _ => throw new FormatException($"NodeId 地址格式不支持（期望 ns=N;s=|ns=N;i=|s=|i=|g=）：{raw}"),
     };
-    /// <summary>二进制编码：ns=0 且 ≤255 的数值用 TwoByte，其余数值用 Numeric。</summary>
+    /// <summary>二进制编码：ns=0 且 ≤255 的数值用 TwoByte；asyncua 方言下 ≤65535 的数值用 FourByte；其余数值用 Numeric。</summary>
     public void WriteTo(UaWriter w)
     {
         // Forms are chosen in a fixed priority: Text, then Opaque, then a non-empty Guid, then
@@ -118,6 +118,7 @@ public readonly struct NodeId : IEquatable<NodeId>
         if (Guid != System.Guid.Empty) { w.Byte(EncGuid); w.UInt16(Namespace); w.Guid(Guid); return; }
         // Example: Num(0, 85) writes 00 55, and Num(2, 85) writes 02, 02 00, 55 00 00 00.
         if (Namespace == 0 && Numeric <= 0xFF) { w.Byte(EncTwo); w.Byte((byte)Numeric); return; }
+        if (UaNodeIdDialect.AsyncuaFourByte && Numeric <= 0xFFFF) { w.Byte(EncFour); w.Byte(Namespace); w.UInt16((ushort)Numeric); return; }
         w.Byte(EncNumeric); w.UInt16(Namespace); w.UInt32(Numeric);
     }
 

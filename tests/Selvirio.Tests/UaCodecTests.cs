@@ -89,6 +89,28 @@ public sealed class UaCodecTests
     }
 
     [Fact]
+    public void NodeId_ToStringParsesBackToTheSameId()
+    {
+        foreach (var id in new[] { NodeId.Num(1, 1), NodeId.Num(0, 85), NodeId.Num(3, 70000), NodeId.Str(2, "a.b") })
+            Assert.Equal(id, NodeId.Parse(id.ToString()));
+    }
+
+    [Fact]
+    public void NodeId_AsyncuaDialectWritesFourByteForm()
+    {
+        byte[] Bytes(NodeId id) { var w = new UaWriter(); id.WriteTo(w); return w.ToArray(); }
+        UaNodeIdDialect.AsyncuaFourByte = true;
+        try
+        {
+            Assert.Equal(new byte[] { 0x01, 1, 0x2C, 0x01 }, Bytes(NodeId.Num(1, 300)));
+            Assert.Equal(NodeId.Num(1, 300), NodeId.ReadFrom(new UaReader(Bytes(NodeId.Num(1, 300)))));
+            Assert.Equal(new byte[] { 0x00, 85 }, Bytes(NodeId.Num(0, 85)));
+            Assert.Equal(0x02, Bytes(NodeId.Num(1, 70000))[0]);
+        }
+        finally { UaNodeIdDialect.AsyncuaFourByte = false; }
+    }
+
+    [Fact]
     public void Variant_RoundTripsScalarsAndArrays()
     {
         var t = new DateTime(2025, 6, 1, 0, 0, 0, DateTimeKind.Utc);
