@@ -233,22 +233,25 @@ public sealed partial class TsDatabase
     /// <summary>时间 ≥ atOrAfterUs 的首个未删点（跨分区，含 seq 文件，按源升序扫描）。</summary>
     private PointData? FirstAt(string deviceId, string measurementId, long atOrAfterUs)
     {
-        // The window runs from atOrAfterUs to long.MaxValue, and the first undeleted match in
-        // source order is returned.
+        // The window runs from atOrAfterUs to long.MaxValue. Sources may overlap, so each one's
+        // first undeleted match competes for the earliest; sources are sorted by Start, so the scan
+        // ends at the first source that starts at or after the best so far.
         var sources = BuildWindowSources(deviceId, measurementId, atOrAfterUs, long.MaxValue, lazyChunks: false);
-        foreach (var source in sources)
+        PointData? best = null;
+        foreach (var source in sources.TakeWhile(s => best is null || s.Start < best.Value.TimeUs))
         {
             var points = source.Resolve(this);
             for (var i = 0; i < points.Count; i++)
             {
                 if (points[i].TimeUs >= atOrAfterUs && !IsDeleted(deviceId, measurementId, points[i].TimeUs))
                 {
-                    return points[i];
+                    best = best is null || points[i].TimeUs < best.Value.TimeUs ? points[i] : best;
+                    break;
                 }
             }
         }
 
-        return null;
+        return best;
     }
 
 

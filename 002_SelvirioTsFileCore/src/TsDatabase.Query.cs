@@ -204,12 +204,14 @@ public sealed partial class TsDatabase
             ThrowIfDisposed();
             PointData? best = null;
             // Chunks are visited with the newest start first. Chunks starting after the bound are
-            // skipped, and the first chunk that yields a candidate ends the disk scan.
+            // skipped, and so are chunks that cannot beat the best candidate so far: chunks may
+            // overlap, so an earlier-starting chunk can still end later.
             foreach (var (partition, file, chunk) in CollectChunks(deviceId, measurementId)
                          .OrderByDescending(item => item.Chunk.StartTimeUs)
                          .ToList())
             {
-                if (chunk.StartTimeUs > atOrBeforeUs)
+                if (chunk.StartTimeUs > atOrBeforeUs ||
+                    (best is not null && Math.Min(chunk.EndTimeUs, atOrBeforeUs) <= best.Value.TimeUs))
                 {
                     continue;
                 }
@@ -226,7 +228,6 @@ public sealed partial class TsDatabase
                 if (best is null || candidate.Value.TimeUs > best.Value.TimeUs)
                 {
                     best = candidate;
-                    break;
                 }
             }
 

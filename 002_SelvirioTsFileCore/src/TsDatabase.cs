@@ -470,7 +470,10 @@ public sealed partial class TsDatabase : IDisposable
             // events.
             var state = GetOrCreatePartition(entry.Key);
             var restored = new List<string>();
-            var alreadyMerged = new HashSet<string>(StringComparer.Ordinal);
+            // A merge record always follows the flushes it consumed, so its inputs are gathered
+            // before the walk; flush records naming them are then not treated as missing.
+            var alreadyMerged = entry.Value.Where(e => e.Type == EngineLogRecordType.Merge)
+                .SelectMany(e => e.ReplacedSeqFiles!).ToHashSet(StringComparer.Ordinal);
             // Highest LSN confirmed on disk for this partition; it is later passed to
             // WalWriter.Replay as the flush point.
             long throughLsn = 0;
@@ -479,12 +482,11 @@ public sealed partial class TsDatabase : IDisposable
                 var path = Path.Combine(state.DirectoryPath, events.SeqFileName);
                 if (events.Type == EngineLogRecordType.Flush)
                 {
-                    // A flush record counts only if its file exists; its ThroughLsn then raises
-                    // the partition's flush point.
+                    // A flush record counts if its file exists or a merge consumed it; its
+                    // ThroughLsn then raises the partition's flush point.
                     if (File.Exists(path))
                     {
                         restored.Add(events.SeqFileName);
-                        throughLsn = Math.Max(throughLsn, events.ThroughLsn);
                     }
                     else if (!alreadyMerged.Contains(events.SeqFileName))
                     {
@@ -492,12 +494,12 @@ public sealed partial class TsDatabase : IDisposable
                         break;
                     }
                     // else：该 flush 已被后续 merge 消费并删除（语义等价，幂等继续）
+
+                    throughLsn = Math.Max(throughLsn, events.ThroughLsn);
                 }
                 else
                 {
                     // A merge record: its output replaces the listed inputs in the restored list.
-                    // The inputs are remembered so that later flush records naming them are not
-                    // treated as missing.
                     if (!File.Exists(path))
                     {
                         break; // 合并输出缺失 → 停止，旧文件仍在，等下次合并重试
@@ -506,7 +508,6 @@ public sealed partial class TsDatabase : IDisposable
                     foreach (var old in events.ReplacedSeqFiles)
                     {
                         restored.Remove(old);
-                        alreadyMerged.Add(old);
                     }
 
                     restored.Add(events.SeqFileName);

@@ -269,7 +269,7 @@ public sealed class RtdbDatabase : IDisposable
     /// </summary>
     private static TsDatabaseConfig BuildEngineConfig(RtdbConfig c) => new()
     {
-        DataRoot = c.DataRoot,
+        DataRoot = Path.Combine(AppContext.BaseDirectory, c.DataRoot),
         Database = c.Database,
         MemBudgetBytes = c.MemBudgetMb * 1024L * 1024L,
         RetentionDays = c.RetentionDays,

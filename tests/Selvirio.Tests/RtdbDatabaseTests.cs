@@ -221,4 +221,73 @@ public sealed class RtdbDatabaseTests : IDisposable
         Assert.Equal(1, db.GetStats().QueueRejected);
         db.Pipeline.UnblockWorker();
     }
+
+    // ------------------------------------------------------- issue 8: overlapping sources ---
+
+    [Fact]
+    public void Backfill_OverlappingChunks_GiveTrueLastAndNeighbours()
+    {
+        // A backfill after a flush: the second chunk [50,300] starts before the first [100,200]
+        // and ends after it.
+        using var db = Open();
+        Write(db, P(T0 + 100 * Sec, 1.0), P(T0 + 200 * Sec, 2.0));
+        db.Flush();
+        Write(db, P(T0 + 50 * Sec, 0.5), P(T0 + 300 * Sec, 3.0));
+        db.Flush();
+
+        Assert.Equal(new[] { 50L, 100, 200, 300 }, Times(db.Range("P1", "T1", T0, T0 + 400 * Sec)).Select(t => (t - T0) / Sec));
+        Assert.Equal(T0 + 300 * Sec, db.Last("P1", "T1")!.Value.TimeUs);
+        Assert.Equal(T0 + 100 * Sec, db.Range("P1", "T1", T0, T0 + 60 * Sec, withBounds: true).After!.Value.TimeUs);
+    }
+
+    [Fact]
+    public void Reopen_AfterMergeWithStaleWal_DoesNotDuplicatePoints()
+    {
+        var wal = Path.Combine(_root, "rtdb", "2025-06", "active.wal");
+        var aside = Path.Combine(_root, "active.wal.aside");
+        using (var db = Open())
+        {
+            Write(db, P(T0, 1.0), P(T0 + Sec, 2.0));
+            db.Flush();
+            Write(db, P(T0 + 2 * Sec, 3.0), P(T0 + 3 * Sec, 4.0));
+            // Stages a crash between the flush's rename and its WAL delete.
+            File.Copy(wal, aside);
+            Assert.Equal(1, db.MergeAll());
+        }
+        File.Copy(aside, wal);
+
+        using var again = Open();
+        Assert.Equal(4, again.Range("P1", "T1", T0, T0 + 10 * Sec).Points.Count);
+    }
+}
+
+/// <summary>Changes the process's current directory, so it runs alone.</summary>
+[CollectionDefinition(nameof(CurrentDirectoryTests), DisableParallelization = true)]
+[Collection(nameof(CurrentDirectoryTests))]
+public sealed class CurrentDirectoryTests
+{
+    [Fact]
+    public void RelativeDataRoot_ResolvesAgainstBaseDirectory()
+    {
+        var name = "selvirio-rel-" + Guid.NewGuid().ToString("N");
+        var cwd = Directory.GetCurrentDirectory();
+        var elsewhere = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Directory.SetCurrentDirectory(elsewhere);
+            using (RtdbDatabase.Open(new RtdbConfig { DataRoot = name, FlushIntervalS = 0, MaintenanceIntervalS = 0 }))
+            {
+            }
+
+            Assert.True(Directory.Exists(Path.Combine(AppContext.BaseDirectory, name, "rtdb")));
+            Assert.False(Directory.Exists(Path.Combine(elsewhere, name)));
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+            Directory.Delete(elsewhere, recursive: true);
+            var made = Path.Combine(AppContext.BaseDirectory, name);
+            if (Directory.Exists(made)) Directory.Delete(made, recursive: true);
+        }
+    }
 }
