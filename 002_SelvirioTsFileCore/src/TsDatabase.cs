@@ -508,6 +508,8 @@ public sealed partial class TsDatabase : IDisposable
                     foreach (var old in events.ReplacedSeqFiles)
                     {
                         restored.Remove(old);
+                        // 合并输出已就位：补删崩溃时残留的旧文件，免得下方补集把它们再收回
+                        File.Delete(Path.Combine(state.DirectoryPath, old));
                     }
 
                     restored.Add(events.SeqFileName);

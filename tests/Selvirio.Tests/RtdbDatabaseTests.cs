@@ -259,6 +259,26 @@ public sealed class RtdbDatabaseTests : IDisposable
         using var again = Open();
         Assert.Equal(4, again.Range("P1", "T1", T0, T0 + 10 * Sec).Points.Count);
     }
+
+    [Fact]
+    public void Reopen_AfterMergeWithUndeletedInputs_DoesNotDuplicatePoints()
+    {
+        var partition = Path.Combine(_root, "rtdb", "2025-06");
+        using (var db = Open())
+        {
+            Write(db, P(T0, 1.0));
+            db.Flush();
+            Write(db, P(T0 + Sec, 2.0));
+            db.Flush();
+            // Stages a crash between the merge's rename and the deletion of its inputs.
+            foreach (var f in Directory.GetFiles(partition, "seq-*")) File.Copy(f, f + ".aside");
+            Assert.Equal(1, db.MergeAll());
+        }
+        foreach (var f in Directory.GetFiles(partition, "*.aside")) File.Move(f, f[..^".aside".Length]);
+
+        using var again = Open();
+        Assert.Equal(2, again.Range("P1", "T1", T0, T0 + 10 * Sec).Points.Count);
+    }
 }
 
 /// <summary>Changes the process's current directory, so it runs alone.</summary>
