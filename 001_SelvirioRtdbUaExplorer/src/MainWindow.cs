@@ -1125,6 +1125,9 @@ public sealed class MainWindow : Window
         {
             _treeSource = CreateTreeSource();
             _treeGrid.Source = _treeSource;
+            // A fresh column list learns the viewport width only when the viewport changes, so its
+            // star columns would collapse; it is handed the current width here.
+            _treeSource.Columns.ViewportChanged(new Rect(_treeGrid.Scroll?.Viewport ?? default));
         }
         finally
         {
@@ -1176,14 +1179,15 @@ public sealed class MainWindow : Window
                             ExpandRequested = QueueLoad,
                             Parent = tag,
                         };
-                        // Variables and methods (Class 2 and 3) are treated as leaves; every other
-                        // child gets a placeholder and HasChildren so it shows an expander before
-                        // it is browsed.
+                        // Variables and methods (Class 2 and 3) are treated as leaves: no expander
+                        // and no browse. Every other child gets a placeholder and HasChildren so it
+                        // shows an expander before it is browsed.
                         if (child.Class != 2 && child.Class != 3 && !child.Loaded)
                         {
                             child.Children.Add(new NodeTag { Id = child.Id, Name = "…", BrowseName = "…", Class = 6 });
                             child.HasChildren = true;
                         }
+                        else { child.HasChildren = false; child.Loaded = true; }
                         tag.Children.Add(child);
                     }
                     // A browse returning nothing turns the node into a leaf, and its expander
@@ -1230,10 +1234,9 @@ public sealed class MainWindow : Window
             return;
         _selected = tag;
         RefreshActions();
-        // For variables the history pane is refreshed through LoadHistory, which prefers the
-        // current history target when one is set.
+        // For variables the history pane switches to the selected node.
         if (tag.Class == 2 && _client is not null)
-            LoadHistory();
+            LoadHistoryFor(tag.Id, tag.Name);
         // Reuse the rows already read for this node.
         var cache = tag.AttrCache;
         if (cache is not null)
@@ -1874,7 +1877,10 @@ public sealed class MainWindow : Window
         {
             if (field == value) return;
             field = value;
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
+            // Each grid cell's binding re-subscribes to the row when the row is the sender, and the
+            // weak event list then skips the next cell's binding for that event, so a single change
+            // would stay unpainted; with another sender the bindings only re-read the row.
+            PropertyChanged?.Invoke(name, new System.ComponentModel.PropertyChangedEventArgs(name));
         }
     }
 

@@ -278,6 +278,8 @@ public readonly struct LocalizedText
         string? text = (mask & 2) != 0 ? r.String() : null;
         return new LocalizedText(locale, text);
     }
+
+    public override string ToString() => Text ?? string.Empty;
 }
 
 /// <summary>
