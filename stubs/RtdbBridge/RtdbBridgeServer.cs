@@ -29,11 +29,7 @@ public static class RtdbBridgeServer
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var app = builder.Build();
         var key = cfg["Key"] ?? "";
-        // RtdbConfig: a relative data root is taken from AppContext.BaseDirectory.
-        var db = RtdbDatabase.Open(new RtdbConfig
-        {
-            DataRoot = Path.Combine(AppContext.BaseDirectory, cfg["DataRoot"] ?? "data"),
-        });
+        var db = RtdbDatabase.Open(new RtdbConfig { DataRoot = cfg["DataRoot"] ?? "data" });
         app.Lifetime.ApplicationStopped.Register(db.Dispose);
 
         app.Use(async (ctx, next) =>

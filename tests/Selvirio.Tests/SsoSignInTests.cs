@@ -1,0 +1,95 @@
+/*
+ * The web console's SSO sign-in end to end: WebAdmin with WebAuth=SSO sends the browser to the
+ * sign-in provider stand-in (stubs/SsoProvider, in-process on a free loopback port), the user
+ * name is given on its page, and the callback goes through SsoOidc (code exchange, RS256 id_token
+ * check against the JWKS) to a session cookie. A callback whose state the console never issued
+ * is refused. Redirects and cookies are followed by hand, as a browser would.
+ */
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Selvirio.Rtdb.Ua;
+using Selvirio.Rtdb.Ua.Host;
+using Selvirio.Stubs.SsoProvider;
+
+namespace Selvirio.Tests;
+
+public sealed class SsoSignInTests : IAsyncLifetime
+{
+    private readonly string _usersFile = Path.Combine(Path.GetTempPath(), "selvirio-web-users-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+    private WebApplication? _provider;
+    private RtdbHttpSource? _source;
+    private WebAdmin? _web;
+    private string _webBase = "";
+
+    public async Task InitializeAsync()
+    {
+        int idpPort = RtdbBridgeFixture.FreePort(), webPort = RtdbBridgeFixture.FreePort();
+        _provider = SsoProviderServer.Build([$"--SsoProvider:Port={idpPort}", "--SsoProvider:ClientId=ua-web", "--SsoProvider:ClientSecret=s3cret"]);
+        await _provider.StartAsync();
+        _webBase = $"http://127.0.0.1:{webPort}";
+        var opt = new UaHostOptions
+        {
+            WebAuth = "SSO", SsoIssuer = $"http://127.0.0.1:{idpPort}", SsoClientId = "ua-web", SsoClientSecret = "s3cret",
+            SsoRedirectBase = _webBase, WebBind = "127.0.0.1", WebPort = webPort, WebUsersFile = _usersFile,
+        };
+        // No RTDB behind the source: its first directory load fails fast on a closed loopback port.
+        _source = new RtdbHttpSource($"http://127.0.0.1:{RtdbBridgeFixture.FreePort()}", "", 0);
+        var console = new UaConsole(new UaServer(_source, new UaServerOptions()), _source, opt);
+        _web = new WebAdmin(opt, console, new UaLogRing(100), _ => { }, null);
+        Assert.True(_web.TryStart(out var err), err);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _web?.Dispose();
+        _source?.Dispose();
+        _http.Dispose();
+        if (_provider is not null) { await _provider.StopAsync(); await _provider.DisposeAsync(); }
+        File.Delete(_usersFile);
+    }
+
+    /// <summary>/sso/login → provider page → user name posted; returns the callback URL the provider sends back to.</summary>
+    private async Task<Uri> SignInAtProvider(string user)
+    {
+        using var login = await _http.GetAsync(_webBase + "/sso/login");
+        var authorize = login.Headers.Location!;
+        Assert.NotNull(authorize);
+        var page = await _http.GetStringAsync(authorize);
+        Assert.Contains("name=\"username\"", page);
+        var q = System.Web.HttpUtility.ParseQueryString(authorize.Query);
+        using var posted = await _http.PostAsync(authorize.GetLeftPart(UriPartial.Path), new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["client_id"] = q["client_id"]!, ["redirect_uri"] = q["redirect_uri"]!, ["state"] = q["state"]!, ["username"] = user,
+        }));
+        var callback = posted.Headers.Location!;
+        Assert.StartsWith(_webBase + "/sso/callback?", callback.ToString());
+        Assert.Equal(q["state"], System.Web.HttpUtility.ParseQueryString(callback.Query)["state"]);
+        return callback;
+    }
+
+    [Fact]
+    public async Task SsoSignInGivesASessionForTheProvidersUser()
+    {
+        var callback = await SignInAtProvider("alice");
+        using var back = await _http.GetAsync(callback);
+        Assert.Equal("/", back.Headers.Location?.ToString());
+        var cookie = back.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+
+        using var home = new HttpRequestMessage(HttpMethod.Get, _webBase + "/");
+        home.Headers.Add("Cookie", cookie);
+        using var resp = await _http.SendAsync(home);
+        Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+        Assert.Contains("alice", await resp.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task CallbackWithAForgedStateIsRefused()
+    {
+        var callback = await SignInAtProvider("mallory");
+        var code = System.Web.HttpUtility.ParseQueryString(callback.Query)["code"];
+        using var forged = await _http.GetAsync($"{_webBase}/sso/callback?code={code}&state=0123456789ABCDEF");
+        Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
+        Assert.False(forged.Headers.Contains("Set-Cookie"));
+    }
+}
