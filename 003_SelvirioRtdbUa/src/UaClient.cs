@@ -278,7 +278,7 @@ public sealed class UaClient : IDisposable
         var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
-        _ = UaStructs.ReadResponseHeader(r).ServiceResult;
+        ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
         if (n < 1) return (UaStatus.BadInternalError, null!);
         var dv = UaDataValue.ReadFrom(r);
@@ -294,7 +294,7 @@ public sealed class UaClient : IDisposable
         var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
-        _ = UaStructs.ReadResponseHeader(r).ServiceResult;
+        ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
         if (n < 0 || n > nodes.Length)
             throw new UaCodecException("ReadResponse 结果数异常：" + n);
@@ -375,7 +375,7 @@ public sealed class UaClient : IDisposable
             req.NodesToWrite.Add(new UaStructs.WriteValue { Node = node, AttributeId = 13, Value = new UaDataValue(new UaVariant(value), UaStatus.Good) });
         var w = new UaWriter(); w.TypeId(673); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
-        _ = NodeId.ReadFrom(r); _ = UaStructs.ReadResponseHeader(r).ServiceResult;
+        _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
         var codes = new UaStatus[n];
         for (int i = 0; i < n; i++) codes[i] = new UaStatus(r.UInt32());
@@ -620,11 +620,13 @@ public sealed class UaClient : IDisposable
     public UaClientSubscription Subscribe(double publishIntervalMs, params (NodeId Node, uint ClientHandle)[] items)
     {
         var subId = CreateSubscription(publishIntervalMs);
+        RegisterSubscription(subId); // 先登记队列再建监控项：首个通知（初值）不被发布泵丢弃
         var codes = CreateMonitoredItems(subId, items);
         for (int i = 0; i < codes.Length; i++)
         {
             if (codes[i].IsBad)
             {
+                UnregisterSubscription(subId);
                 try { DeleteSubscription(subId); } catch (Exception) { /* 清理订阅失败不覆盖原始错误 */ }
                 throw new UaCodecException($"CreateMonitoredItems[{i}] 返回 {codes[i]}");
             }

@@ -99,8 +99,11 @@ internal sealed class UaConnection : IDisposable
             // 首条必须 Hello（UA-TCP 握手）
             var hello = _ch.Receive();
             if (hello.Type != UaMsgType.Hello) { _ch.SendError(UaStatus.BadServiceUnsupported.Code, "期望 Hello"); return; }
-            UaHello.Parse(hello);
-            _ch.SendAck(65535, 65535, 4194304, 0);
+            // 对端接收缓冲约束本端发出的块；对端发送缓冲约束本端接收的块
+            var (_, peerRecv, peerSend, _, _, _) = UaHello.Parse(hello);
+            _ch.PeerMaxChunk = Math.Min(peerRecv, 65535u);
+            _ch.SendBufferSize = peerSend;
+            _ch.SendAck(_ch.LocalMaxChunk, _ch.PeerMaxChunk, 4194304, 0);
 
             while (!_stop)
             {
@@ -506,7 +509,7 @@ internal sealed class UaConnection : IDisposable
 
     private void RespondUnsupported(uint requestId, uint typeId)
     {
-        var w = new UaWriter(); w.UInt32(typeId + 3); // 构造一个匹配的响应 typeId 近似
+        var w = new UaWriter(); w.TypeId(397 /* ServiceFault */);
         UaStructs.WriteResponseHeader(w, 0, UaStatus.BadServiceUnsupported);
         Send(requestId, w);
     }
@@ -889,8 +892,9 @@ internal sealed class UaConnection : IDisposable
         "byte" => 3,
         "int16" or "short" => 4,
         "uint16" => 5,
-        "long" or "int64" or "int32" or "int" => 6,
+        "int32" or "int" => 6,
         "uint32" => 7,
+        "long" or "int64" => 8,
         "uint64" => 9,
         "float" or "single" => 10,
         "double" => 11,
@@ -1263,17 +1267,19 @@ internal sealed class UaConnection : IDisposable
                 r.UInt32(); // clientHandle
                 double si = r.Double();
                 var filter = UaExtensionObject.ReadFrom(r);
-                r.UInt32(); // queueSize
+                uint queueSize = r.UInt32();
                 r.Byte(); // discardOldest
+                double revised = 0;
                 if (sub != null)
                 {
                     lock (sub.ItemsLock)
                     {
                         var it = sub.Items.Find(x => x.ServerId == itemId);
-                        if (it != null) it.SamplingInterval = ClampInterval(si, it.SamplingInterval);
+                        if (it != null) revised = it.SamplingInterval = ClampInterval(si, it.SamplingInterval);
                     }
                 }
                 w.UInt32(UaStatus.Good.Code);
+                w.Double(revised); w.UInt32(Math.Max(queueSize, 1)); UaExtensionObject.Null.WriteTo(w); // revisedSamplingInterval / revisedQueueSize / filterResult
             }
             w.Int32(-1);
         }

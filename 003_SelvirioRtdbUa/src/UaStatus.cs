@@ -76,7 +76,7 @@ public readonly struct UaStatus : IEquatable<UaStatus>
 
     public static readonly UaStatus BadNodeIdInvalid = new(0x80330000);
     public static readonly UaStatus BadNodeIdUnknown = new(0x80340000);
-    public static readonly UaStatus BadCertificateTimeInvalid = new(0x80120000);
+    public static readonly UaStatus BadCertificateTimeInvalid = new(0x80140000);
     public static readonly UaStatus BadSecurityChecksFailed = new(0x80130000);
     public static readonly UaStatus BadHistoryOperationUnsupported = new(0x80720000);
     public static readonly UaStatus BadHistoryOperationInvalid = new(0x80710000);
