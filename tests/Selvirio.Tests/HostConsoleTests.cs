@@ -23,6 +23,10 @@ internal sealed class HostRig : IDisposable
     public UaControlChannel? Channel;
     public WebAdmin? Web;
 
+    // The host serves its socket and listeners from pool threads (one blocked in Accept per
+    // channel); with several rigs at once in parallel tests the default pool starves them.
+    static HostRig() => ThreadPool.SetMinThreads(64, 64);
+
     public HostRig()
     {
         Opt = new UaHostOptions
