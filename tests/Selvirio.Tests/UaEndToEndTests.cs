@@ -2,8 +2,9 @@
  * The OPC UA jobs end to end, through the objects as the host joins them: UaServer over the host's
  * RtdbHttpSource in Simulate mode (its sim.* tags; the RTDB address is a closed loopback port) on
  * 127.0.0.1 and a free port, with the project's UaClient. One short test a job: endpoints and
- * session, browse, read, write, subscribe, history, user name sign-in, and a Basic256Sha256
- * channel with certificates and a trust directory the test makes.
+ * session, browse, read, write, subscribe, history read, history update (RTDB history, through the
+ * RTDB bridge stand-in), user name sign-in, and a Basic256Sha256 channel with certificates and a
+ * trust directory the test makes.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -65,7 +66,7 @@ public sealed class UaHostFixture : IDisposable
     }
 }
 
-public sealed class UaEndToEndTests(UaHostFixture host) : IClassFixture<UaHostFixture>
+public sealed class UaEndToEndTests(UaHostFixture host, RtdbBridgeFixture bridge) : IClassFixture<UaHostFixture>, IClassFixture<RtdbBridgeFixture>
 {
     private static readonly NodeId SimDouble = NodeId.Str(1, "sim.double");
     private static readonly NodeId SimInt32 = NodeId.Str(1, "sim.int32");
@@ -160,6 +161,28 @@ public sealed class UaEndToEndTests(UaHostFixture host) : IClassFixture<UaHostFi
         Assert.NotNull(cp);
         var paged = c.ReadHistoryRawAll(SimDouble, from, all[^1].SourceTimestamp, pageValues: 2);
         Assert.Equal(all.Select(d => d.SourceTimestamp), paged.Select(d => d.SourceTimestamp));
+    }
+
+    [Fact]
+    public void HistoryUpdate_InsertsPointsThatHistoryReadReturns()
+    {
+        // History of RTDB tags lives behind the bridge: the source in Simulate mode with the bridge reachable, as the host runs it.
+        using var source = new RtdbHttpSource(bridge.BaseAddress, RtdbBridgeFixture.Key, refreshSeconds: 0, simulate: true);
+        var (server, url) = UaHostFixture.Start(source, new UaServerOptions());
+        using (server)
+        using (var c = UaHostFixture.Session(url))
+        {
+            var node = NodeId.Str(1, "plant.uahist");
+            var t0 = new DateTime(DateTime.UtcNow.AddMinutes(-1).Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+            var (st, ops) = c.WriteHistoryRaw(node, [new UaTagValue(1.5, 192, t0), new UaTagValue(2.5, 192, t0.AddSeconds(1))]);
+            Assert.Equal(UaStatus.Good, st);
+            Assert.Equal(new[] { UaStatus.Good, UaStatus.Good }, ops);
+            var back = c.ReadHistoryRawAll(node, t0.AddSeconds(-1), t0.AddSeconds(2));
+            Assert.Equal(new object[] { 1.5, 2.5 }, back.Select(d => d.Value.Value));
+            Assert.Equal(new DateTime?[] { t0, t0.AddSeconds(1) }, back.Select(d => d.SourceTimestamp));
+            // A value the series' type refuses comes back as the operation's status.
+            Assert.Equal(UaStatus.BadHistoryOperationInvalid, c.WriteHistoryRaw(node, [new UaTagValue("x", 192, t0.AddSeconds(5))]).Status);
+        }
     }
 
     [Fact]
