@@ -175,9 +175,9 @@ public static class UaHostProgram
             // From here on appendLog sends lines to the dashboard instead of stdout, and the
             // buffered startupLogs become its first screen.
             dash = UaDashboard.Start(ui.InfoPanelLines, ui.StatsPanelLines, startupLogs);
-            UaChannelDebug.Sink = appendLog; // 服务端诊断日志 → 看板
         }
         else { Console.WriteLine(ui.InfoBlock()); }
+        UaChannelDebug.Sink = appendLog; // 服务端诊断日志 → 看板 / 日志环（控制通道、Web 可见）
 
         // Setting e.Cancel stops the runtime from ending the process on Ctrl+C, so control reaches
         // the disposal sequence below through exit.
@@ -192,13 +192,12 @@ public static class UaHostProgram
         }
         catch (PlatformNotSupportedException) { /* 平台不支持：忽略 */ }
 
-        // In service-worker mode there is no input loop, and Main simply blocks until exit is set.
-        if (svcHost) { exit.Wait(); }
-        else
-        {
-            ui.RunLoop(dash); // 主输入循环
-            if (!ui.ShouldExit) { exit.Wait(); } // 未经控制台退出时等待 Ctrl+C / SIGTERM
-        }
+        // In service-worker mode there is no input loop. Otherwise the input loop runs on a
+        // background thread, so an exit from the control channel or the web console (ShouldExit)
+        // and Ctrl+C / SIGTERM (exit) end Main without waiting for the next typed line.
+        if (!svcHost) { new Thread(() => ui.RunLoop(dash)) { IsBackground = true }.Start(); } // 主输入循环
+        while (!ui.ShouldExit && !exit.Wait(200)) { }
+        ui.AbortInput();
 
         // Disposal runs in reverse order of start-up: dashboard, signal registration, web console,
         // control channel and server, then finally the source the server was built on.

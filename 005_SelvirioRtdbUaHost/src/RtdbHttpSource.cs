@@ -323,7 +323,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
     /// </summary>
     private volatile UaTagRef[] _tags = Array.Empty<UaTagRef>();
     private readonly HttpClient _http;
-    private readonly string _base;
+    private volatile string _base;
     private readonly Action<string> _log;
     /// <summary>
     /// Directory refresh timer; null when periodic refresh is off (seconds ≤ 0).
@@ -346,13 +346,12 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
     public RtdbHttpSource(string baseAddress, string key, int refreshSeconds = 60,
         Action<string>? log = null, bool simulate = false)
     {
-        // Trailing slashes are stripped and exactly one is re-added for BaseAddress. Relative
-        // paths such as v1/tags then resolve under the base path instead of replacing its last
-        // segment.
+        // Trailing slashes are stripped and each request adds exactly one before its path, so
+        // paths such as v1/tags stay under the base path instead of replacing its last segment.
         _base = baseAddress.TrimEnd('/');
         _log = log ?? (_ => { });
         _simulate = simulate;
-        _http = new HttpClient { BaseAddress = new Uri(_base + "/"), Timeout = TimeSpan.FromSeconds(10) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         // An empty or null key sends no key header.
         if (!string.IsNullOrEmpty(key)) _http.DefaultRequestHeaders.TryAddWithoutValidation("X-Selvirio-Key", key);
         _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -380,7 +379,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
     }
 
     /// <summary>当前生效的 RTDB HTTP 基址（绝对 URL）。</summary>
-    public string RtdbAddress => _http.BaseAddress?.ToString() ?? _base;
+    public string RtdbAddress => _base + "/";
 
     /// <summary>立即强制刷新位号目录；返回刷新后的 RTDB 位号数。</summary>
     public int RefreshNow() { RefreshTags(); return _tags.Length; }
@@ -388,9 +387,9 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
     /// <summary>运行期改写 RTDB 连接参数：baseAddress 非空时更换远端基址，key 非 null 时更换鉴权键（空串 = 清除鉴权），随后重刷位号目录。</summary>
     public void SetRtdb(string baseAddress, string key)
     {
-        // A blank base address keeps the current one. A new one gets the same single trailing
-        // slash as in the constructor.
-        if (!string.IsNullOrWhiteSpace(baseAddress)) _http.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
+        // A blank base address keeps the current one. HttpClient refuses a new BaseAddress once it
+        // has sent a request, so every request is built on _base instead.
+        if (!string.IsNullOrWhiteSpace(baseAddress)) _base = baseAddress.TrimEnd('/');
         // null leaves the key header untouched, an empty string removes it, and anything else
         // replaces it.
         if (key is not null)
@@ -442,7 +441,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         }
         try
         {
-            using var resp = _http.GetAsync($"tags/{Uri.EscapeDataString(device + "." + measurement)}")
+            using var resp = _http.GetAsync($"{_base}/tags/{Uri.EscapeDataString(device + "." + measurement)}")
                                   .GetAwaiter().GetResult();
             // 404 means an unknown tag and yields null; other non-success codes throw into the
             // catch below.
@@ -551,7 +550,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         var reqBody = JsonSerializer.Serialize(new { value = Convert.ToString(value, CultureInfo.InvariantCulture) });
         try
         {
-            using var resp = _http.PostAsync($"tags/{Uri.EscapeDataString(device + "." + measurement)}",
+            using var resp = _http.PostAsync($"{_base}/tags/{Uri.EscapeDataString(device + "." + measurement)}",
                 new StringContent(reqBody, System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
             // On refusal, the message carries the status code and the response body text.
             if (resp.IsSuccessStatusCode) return true;
@@ -597,7 +596,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         RangeDto? dto;
         try
         {
-            using var resp = _http.GetAsync(path).GetAwaiter().GetResult();
+            using var resp = _http.GetAsync(_base + "/" + path).GetAwaiter().GetResult();
             // Non-success codes and communication errors both yield an empty result, which is
             // logged but not surfaced as a status.
             if (!resp.IsSuccessStatusCode)
@@ -643,7 +642,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         var body = JsonSerializer.Serialize(new { sync = true, points = pts }, Json);
         try
         {
-            using var resp = _http.PostAsync("v1/write", new StringContent(body, System.Text.Encoding.UTF8,
+            using var resp = _http.PostAsync(_base + "/v1/write", new StringContent(body, System.Text.Encoding.UTF8,
                 "application/json")).GetAwaiter().GetResult();
             if (resp.IsSuccessStatusCode) return null;
             if (resp.StatusCode == HttpStatusCode.NotFound) return UaStatus.BadNodeIdUnknown;
@@ -675,7 +674,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
     {
         try
         {
-            using var resp = _http.GetAsync("v1/tags").GetAwaiter().GetResult();
+            using var resp = _http.GetAsync(_base + "/v1/tags").GetAwaiter().GetResult();
             resp.EnsureSuccessStatusCode();
             var dto = resp.Content.ReadFromJsonAsync<TagsDto>(Json).GetAwaiter().GetResult();
             var tags = new List<UaTagRef>();

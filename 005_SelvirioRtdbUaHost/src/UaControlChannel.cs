@@ -123,10 +123,11 @@ public sealed class UaControlChannel : IDisposable
                 return _console.StatsPanelLines();
             case "LOG":
             {
-                // By default up to 300 lines are returned, starting from the oldest held line. For
-                // example, LOG 50 1200 returns at most 50 lines with a sequence above 1200, and a
-                // count of 9999 is clamped to 2000. Values that don't parse keep the defaults.
-                long afterSeq = 0;
+                // By default up to 300 lines are returned: without a cursor the newest ones (the
+                // tail), with one the oldest lines after it. For example, LOG 50 1200 returns at
+                // most 50 lines with a sequence above 1200, and a count of 9999 is clamped to 2000.
+                // Values that don't parse keep the defaults.
+                long afterSeq = -1;
                 int n = 300;
                 if (parts.Length > 1)
                 {
@@ -134,7 +135,8 @@ public sealed class UaControlChannel : IDisposable
                     if (rest.Length >= 1 && int.TryParse(rest[0], out var nn)) n = Math.Clamp(nn, 1, 2000);
                     if (rest.Length >= 2 && long.TryParse(rest[1], out var cur)) afterSeq = cur;
                 }
-                var lines = _ring.After(afterSeq, n, out var newCursor);
+                long newCursor = _ring.Cursor;
+                var lines = afterSeq >= 0 ? _ring.After(afterSeq, n, out newCursor) : _ring.Tail(n);
                 // Sent last, after the log lines, for the client to pass back as its cursor on the
                 // next LOG request.
                 lines.Add("@CURSOR " + newCursor.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -161,11 +163,12 @@ public sealed class UaControlChannel : IDisposable
     public void Dispose()
     {
         // Order matters: set the flag, dispose the listener to break Accept, wait briefly for the
-        // loop, then delete the socket file so a later TryStart finds no stale path.
+        // loop, then delete the socket file so a later TryStart finds no stale path. A channel
+        // that never listened leaves the file alone: it may be another host's live socket.
         _stopping = true;
         try { _listener?.Dispose(); } catch { }
         try { _acceptTask?.Wait(500); } catch { }
-        try { if (File.Exists(_path)) File.Delete(_path); } catch { }
+        try { if (_listener != null && File.Exists(_path)) File.Delete(_path); } catch { }
     }
 }
 

@@ -240,10 +240,10 @@ public sealed class UaDashboard : IDisposable
 
     private static string Colorize(string line)
     {
-        // Checks run in order, so a row containing both [WARNING] and [ERROR] is yellow. The
+        // Checks run in order, so a row containing both [WARN] (or [WARNING]) and [ERROR] is yellow. The
         // colour covers the whole row, borders included. The input row always contains "＞ ", so it
         // is bold unless an earlier rule matched.
-        if (line.Contains("[WARNING]", StringComparison.Ordinal)
+        if (line.Contains("[WARN", StringComparison.Ordinal)
             || line.Contains("ua-security", StringComparison.Ordinal)
             || line.Contains("ua-x509", StringComparison.Ordinal)
             || line.Contains("ua-identity", StringComparison.Ordinal))
