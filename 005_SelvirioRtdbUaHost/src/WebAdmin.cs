@@ -40,6 +40,8 @@ public sealed class WebAdmin : IDisposable
     private readonly object _authGate = new();   // PamAuthenticator 在字段里保存每次调用的状态：串行调用
     private readonly object _execGate = new();   // 配置修改与命令串行执行
     private HttpListener? _listener;
+    private HttpListener? _retired;   // 命令里换端口时的旧监听：该命令的响应发出后再关
+    [ThreadStatic] private static bool t_inCommand;
     private int _port;
 
     public WebAdmin(UaHostOptions opt, UaConsole console, UaLogRing ring, Action<string> log, IOsAuthenticator? osAuth)
@@ -98,7 +100,9 @@ public sealed class WebAdmin : IDisposable
             _listener = fresh;
             _port = port;
             _opt.WebPort = port;
-            old?.Close();
+            // Web 命令（Execute 内即切换）期间不关旧监听，否则切断该命令自己的响应
+            if (t_inCommand) _retired = old;
+            else old?.Close();
             _log("[INFO] Web 管理台已切换到 " + EndpointUrl);
         }
         catch (Exception ex) { _log("[WARN] Web 管理台切换到端口 " + port + " 失败，仍用 " + _port + "：" + ex.Message); }
@@ -218,7 +222,9 @@ public sealed class WebAdmin : IDisposable
                         else
                         {
                             _log("<console@web:" + who + "> " + form["line"]);
-                            text = _console.Execute(form["line"]);
+                            t_inCommand = true;
+                            try { text = _console.Execute(form["line"]); }
+                            finally { t_inCommand = false; }
                         }
                     }
                     Send(resp, ok ? 200 : 400, text);
@@ -233,6 +239,7 @@ public sealed class WebAdmin : IDisposable
         finally
         {
             try { resp.Close(); } catch { }
+            Interlocked.Exchange(ref _retired, null)?.Close();
             // 响应发出后再切换端口：WebPort 改动不切断提出它的请求
             if (deferredRestart) _console.ConsumeDeferredRestart();
         }

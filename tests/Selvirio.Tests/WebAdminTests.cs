@@ -139,5 +139,11 @@ public sealed class WebAdminTests : IDisposable
         Assert.Contains("<td>sim.double</td>", Text(Get("")));
         Assert.EndsWith(":" + newPort + "/", web.EndpointUrl);
         Assert.ThrowsAny<Exception>(() => _http.GetAsync("http://127.0.0.1:" + oldPort + "/").Result);
+
+        // 命令行里换端口：Execute 内即切换，命令的响应仍完整送达
+        int cmdPort = HostRig.FreePort();
+        Assert.StartsWith("WebPort = " + cmdPort + "（正在切换", Text(Post("cmd", ("line", "config set WebPort " + cmdPort))));
+        Assert.Equal(cmdPort, _rig.Opt.WebPort);
+        Assert.Equal(HttpStatusCode.OK, Get("").StatusCode);
     }
 }
