@@ -6,8 +6,6 @@
  * RTDB bridge stand-in), user name sign-in, and a Basic256Sha256 channel with certificates and a
  * trust directory the test makes.
  */
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Selvirio.Rtdb.Ua;
@@ -27,17 +25,8 @@ public sealed class UaHostFixture : IDisposable
         (Server, Url) = Start(Source, new UaServerOptions());
     }
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Simulate mode with no RTDB behind it: a loopback port nothing listens on.</summary>
-    public static RtdbHttpSource NewSource() => new($"http://127.0.0.1:{FreePort()}", "", refreshSeconds: 0, simulate: true);
+    public static RtdbHttpSource NewSource() => new($"http://127.0.0.1:{RtdbBridgeFixture.FreePort()}", "", refreshSeconds: 0, simulate: true);
 
     /// <summary>Starts a server on 127.0.0.1 and a free port; returns it with its client URL.</summary>
     public static (UaServer Server, string Url) Start(RtdbHttpSource source, UaServerOptions options)
