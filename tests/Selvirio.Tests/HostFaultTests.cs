@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using Selvirio.Rtdb.Ua;
@@ -11,14 +10,7 @@ namespace Selvirio.Tests;
 /// <summary>宿主与控制台：运行中改桥地址、exit / SIGTERM 停主机、LOG 尾部、控制通道 socket、trace 入日志环。</summary>
 public class HostFaultTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
+    private static int FreePort() => HostRig.FreePort();
 
     [Fact]
     public void ConfigSetRtdbBaseAddress_AfterRequests_SwitchesTheBridge()
@@ -38,17 +30,14 @@ public class HostFaultTests
                 ctx.Response.Close();
             }
         });
-        // The constructor's first directory load has already sent a request (to a dead address).
-        using var source = new RtdbHttpSource($"http://127.0.0.1:{FreePort()}", "", 0, null, simulate: true);
-        var opt = new UaHostOptions { Port = FreePort(), Bind = "127.0.0.1" };
-        using var server = new UaServer(source, new UaServerOptions { Port = opt.Port, Bind = "127.0.0.1" });
-        var console = new UaConsole(server, source, opt);
+        // The source's first directory load has already sent a request (to a dead address).
+        using var rig = new HostRig();
 
-        var reply = console.Execute($"config set RtdbBaseAddress http://127.0.0.1:{port}");
+        var reply = rig.Console.Execute($"config set RtdbBaseAddress http://127.0.0.1:{port}");
 
         Assert.Contains("RtdbBaseAddress = ", reply);
-        Assert.Equal($"http://127.0.0.1:{port}/", source.RtdbAddress);
-        Assert.Contains(source.ListTags(), t => t.Device == "dev" && t.Measurement == "flow");
+        Assert.Equal($"http://127.0.0.1:{port}/", rig.Source.RtdbAddress);
+        Assert.Contains(rig.Source.ListTags(), t => t.Device == "dev" && t.Measurement == "flow");
     }
 
     [Fact]
@@ -56,12 +45,9 @@ public class HostFaultTests
     {
         var ring = new UaLogRing(100);
         for (int i = 1; i <= 10; i++) ring.Append("line " + i);
-        var path = Path.Combine(Path.GetTempPath(), "selvirio-test-" + Guid.NewGuid().ToString("N")[..8] + ".sock");
-        var opt = new UaHostOptions { Port = FreePort(), Bind = "127.0.0.1" };
-        using var source = new RtdbHttpSource($"http://127.0.0.1:{FreePort()}", "", 0, null, simulate: true);
-        using var server = new UaServer(source, new UaServerOptions { Port = opt.Port, Bind = "127.0.0.1" });
-        var console = new UaConsole(server, source, opt);
-        using var live = new UaControlChannel(path, console, ring, _ => { });
+        using var rig = new HostRig();
+        var path = rig.Opt.ControlSocketPath;
+        using var live = new UaControlChannel(path, rig.Console, ring, _ => { });
         Assert.True(live.TryStart(out _));
 
         var tail = live.Handle("LOG 3").ToList();
@@ -71,7 +57,7 @@ public class HostFaultTests
         // A second host finds the socket held (its probe allows 300 ms: warm the channel up first),
         // does not start its channel, and shuts down.
         Assert.NotNull(UaControlChannelClient.TryConnect(path, 5000));
-        var second = new UaControlChannel(path, console, ring, _ => { });
+        var second = new UaControlChannel(path, rig.Console, ring, _ => { });
         Assert.False(second.TryStart(out _));
         second.Dispose();
         Assert.True(File.Exists(path));

@@ -6,7 +6,6 @@
  */
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Selvirio.Rtdb.Ua;
 using Selvirio.Rtdb.Ua.Host;
@@ -26,14 +25,7 @@ public sealed class RtdbBridgeFixture : IAsyncLifetime
     /// <summary>Seed points are 30 s, 20 s and 10 s before start, in µs since the epoch.</summary>
     public long[] SeedUs { get; } = new long[3];
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
+    public static int FreePort() => HostRig.FreePort();
 
     public async Task InitializeAsync()
     {
