@@ -269,7 +269,9 @@ public sealed class RtdbDatabase : IDisposable
     /// </summary>
     private static TsDatabaseConfig BuildEngineConfig(RtdbConfig c) => new()
     {
-        DataRoot = Path.Combine(AppContext.BaseDirectory, c.DataRoot),
+        // A relative DataRoot is taken from AppContext.BaseDirectory; a blank one is passed on
+        // blank, so the engine's Validate still refuses it.
+        DataRoot = string.IsNullOrWhiteSpace(c.DataRoot) ? c.DataRoot : Path.Combine(AppContext.BaseDirectory, c.DataRoot),
         Database = c.Database,
         MemBudgetBytes = c.MemBudgetMb * 1024L * 1024L,
         RetentionDays = c.RetentionDays,
