@@ -9,6 +9,7 @@
  *   GET  jwks       → the public key of the RSA pair made at start, under the same kid
  * Codes live in memory for two minutes and are spent by the first token request.
  */
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -19,7 +20,7 @@ namespace Selvirio.Stubs.SsoProvider;
 
 public static class SsoProviderServer
 {
-    private sealed record Grant(string ClientId, string User, DateTime ExpiresUtc);
+    private sealed record Grant(string User, DateTime ExpiresUtc);
 
     public static WebApplication Build(string[] args)
     {
@@ -69,7 +70,7 @@ public static class SsoProviderServer
             if (f["client_id"] != clientId || redirect.Length == 0 || user.Length == 0)
                 return Results.BadRequest("unknown client_id, no redirect_uri or no user name");
             var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            grants[code] = new Grant(clientId, user, DateTime.UtcNow.AddMinutes(2));
+            grants[code] = new Grant(user, DateTime.UtcNow.AddMinutes(2));
             var sep = redirect.Contains('?') ? '&' : '?';
             return Results.Redirect($"{redirect}{sep}code={code}&state={Uri.EscapeDataString(f["state"].ToString())}");
         });
@@ -80,23 +81,20 @@ public static class SsoProviderServer
             if (f["client_id"] != clientId || f["client_secret"] != clientSecret)
                 return Results.Json(new { error = "invalid_client" }, statusCode: StatusCodes.Status401Unauthorized);
             if (f["grant_type"] != "authorization_code" || !grants.TryRemove(f["code"].ToString(), out var g)
-                || g.ClientId != clientId || g.ExpiresUtc < DateTime.UtcNow)
+                || g.ExpiresUtc < DateTime.UtcNow)
                 return Results.Json(new { error = "invalid_grant" }, statusCode: StatusCodes.Status400BadRequest);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var header = new { alg = "RS256", typ = "JWT", kid };
             var claims = new { iss = issuer, sub = g.User, aud = clientId, iat = now, exp = now + 300, preferred_username = g.User };
-            var input = B64Url(JsonSerializer.SerializeToUtf8Bytes(header)) + "." + B64Url(JsonSerializer.SerializeToUtf8Bytes(claims));
+            var input = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(header)) + "." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims));
             var sig = rsa.SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            return Results.Json(new { token_type = "Bearer", expires_in = 300, id_token = input + "." + B64Url(sig) });
+            return Results.Json(new { token_type = "Bearer", expires_in = 300, id_token = input + "." + Base64Url.EncodeToString(sig) });
         });
 
         app.MapGet("/jwks", () => Results.Json(new
         {
-            keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid, n = B64Url(pub.Modulus!), e = B64Url(pub.Exponent!) } },
+            keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid, n = Base64Url.EncodeToString(pub.Modulus!), e = Base64Url.EncodeToString(pub.Exponent!) } },
         }));
         return app;
     }
-
-    private static string B64Url(byte[] data) =>
-        Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
