@@ -240,9 +240,9 @@ public sealed class UaDashboard : IDisposable
 
     private static string Colorize(string line)
     {
-        // Checks run in order, so a row containing both [WARN] (or [WARNING]) and [ERROR] is yellow. The
-        // colour covers the whole row, borders included. The input row always contains "＞ ", so it
-        // is bold unless an earlier rule matched.
+        // Checks run in order, so a row containing both [WARN] (or [WARNING]) and [ERROR] is
+        // yellow. The colour covers the whole row, borders included. The input row always contains
+        // "＞ ", so it is bold unless an earlier rule matched.
         if (line.Contains("[WARN", StringComparison.Ordinal)
             || line.Contains("ua-security", StringComparison.Ordinal)
             || line.Contains("ua-x509", StringComparison.Ordinal)

@@ -10,12 +10,10 @@ namespace Selvirio.Tests;
 /// <summary>宿主与控制台：运行中改桥地址、exit / SIGTERM 停主机、LOG 尾部、控制通道 socket、trace 入日志环。</summary>
 public class HostFaultTests
 {
-    private static int FreePort() => HostRig.FreePort();
-
     [Fact]
     public void ConfigSetRtdbBaseAddress_AfterRequests_SwitchesTheBridge()
     {
-        int port = FreePort();
+        int port = HostRig.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
@@ -69,7 +67,7 @@ public class HostFaultTests
 
     private static (Process Host, string Socket, int Port) StartPipedHost()
     {
-        int port = FreePort();
+        int port = HostRig.FreePort();
         var socket = Path.Combine(Path.GetTempPath(), "selvirio-test-" + Guid.NewGuid().ToString("N")[..8] + ".sock");
         // The host runs from its own output folder (bin/<configuration>/net10.0), beside its packages.
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
@@ -80,7 +78,7 @@ public class HostFaultTests
         };
         psi.Environment["UaHost__Port"] = port.ToString();
         psi.Environment["UaHost__Bind"] = "127.0.0.1";
-        psi.Environment["UaHost__RtdbBaseAddress"] = $"http://127.0.0.1:{FreePort()}";
+        psi.Environment["UaHost__RtdbBaseAddress"] = $"http://127.0.0.1:{HostRig.FreePort()}";
         psi.Environment["UaHost__ControlSocket"] = socket;
         psi.Environment["UaHost__WebEnabled"] = "false";
         var host = Process.Start(psi)!;

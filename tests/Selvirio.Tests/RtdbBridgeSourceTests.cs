@@ -25,11 +25,9 @@ public sealed class RtdbBridgeFixture : IAsyncLifetime
     /// <summary>Seed points are 30 s, 20 s and 10 s before start, in µs since the epoch.</summary>
     public long[] SeedUs { get; } = new long[3];
 
-    public static int FreePort() => HostRig.FreePort();
-
     public async Task InitializeAsync()
     {
-        int port = FreePort();
+        int port = HostRig.FreePort();
         _app = RtdbBridgeServer.Build([$"--RtdbBridge:Port={port}", $"--RtdbBridge:DataRoot={_root}", $"--RtdbBridge:Key={Key}"]);
         await _app.StartAsync();
         BaseAddress = $"http://127.0.0.1:{port}";

@@ -7,46 +7,37 @@
  */
 using System.Net;
 using Microsoft.AspNetCore.Builder;
-using Selvirio.Rtdb.Ua;
-using Selvirio.Rtdb.Ua.Host;
 using Selvirio.Stubs.SsoProvider;
 
 namespace Selvirio.Tests;
 
 public sealed class SsoSignInTests : IAsyncLifetime
 {
-    private readonly string _usersFile = Path.Combine(Path.GetTempPath(), "selvirio-web-users-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly HostRig _rig = new();
     private readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
     private WebApplication? _provider;
-    private RtdbHttpSource? _source;
-    private WebAdmin? _web;
     private string _webBase = "";
 
     public async Task InitializeAsync()
     {
-        int idpPort = RtdbBridgeFixture.FreePort(), webPort = RtdbBridgeFixture.FreePort();
+        int idpPort = HostRig.FreePort();
         _provider = SsoProviderServer.Build([$"--SsoProvider:Port={idpPort}", "--SsoProvider:ClientId=ua-web", "--SsoProvider:ClientSecret=s3cret"]);
         await _provider.StartAsync();
-        _webBase = $"http://127.0.0.1:{webPort}";
-        var opt = new UaHostOptions
-        {
-            WebAuth = "SSO", SsoIssuer = $"http://127.0.0.1:{idpPort}", SsoClientId = "ua-web", SsoClientSecret = "s3cret",
-            SsoRedirectBase = _webBase, WebBind = "127.0.0.1", WebPort = webPort, WebUsersFile = _usersFile,
-        };
-        // No RTDB behind the source: its first directory load fails fast on a closed loopback port.
-        _source = new RtdbHttpSource($"http://127.0.0.1:{RtdbBridgeFixture.FreePort()}", "", 0);
-        var console = new UaConsole(new UaServer(_source, new UaServerOptions()), _source, opt);
-        _web = new WebAdmin(opt, console, new UaLogRing(100), _ => { }, null);
-        Assert.True(_web.TryStart(out var err), err);
+        var opt = _rig.Opt;
+        _webBase = $"http://127.0.0.1:{opt.WebPortEffective}";
+        opt.WebAuth = "SSO";
+        opt.SsoIssuer = $"http://127.0.0.1:{idpPort}";
+        opt.SsoClientId = "ua-web";
+        opt.SsoClientSecret = "s3cret";
+        opt.SsoRedirectBase = _webBase;
+        _rig.StartWeb();
     }
 
     public async Task DisposeAsync()
     {
-        _web?.Dispose();
-        _source?.Dispose();
+        _rig.Dispose();
         _http.Dispose();
         if (_provider is not null) { await _provider.StopAsync(); await _provider.DisposeAsync(); }
-        File.Delete(_usersFile);
     }
 
     /// <summary>/sso/login → provider page → user name posted; returns the callback URL the provider sends back to.</summary>

@@ -26,7 +26,7 @@ public sealed class UaHostFixture : IDisposable
     }
 
     /// <summary>Simulate mode with no RTDB behind it: a loopback port nothing listens on.</summary>
-    public static RtdbHttpSource NewSource() => new($"http://127.0.0.1:{RtdbBridgeFixture.FreePort()}", "", refreshSeconds: 0, simulate: true);
+    public static RtdbHttpSource NewSource() => new($"http://127.0.0.1:{HostRig.FreePort()}", "", refreshSeconds: 0, simulate: true);
 
     /// <summary>Starts a server on 127.0.0.1 and a free port; returns it with its client URL.</summary>
     public static (UaServer Server, string Url) Start(RtdbHttpSource source, UaServerOptions options)
