@@ -437,7 +437,8 @@ public sealed class UaConsole
 
         var (device, measurement) = Split(itemId);
         // 微秒时间戳：近 1 小时窗口
-        long nowUs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1000L;
+        // Kept to the microsecond: a point written earlier in this same millisecond is in the window.
+        long nowUs = (DateTime.UtcNow - DateTime.UnixEpoch).Ticks / 10;
         var points = _source.ReadRaw(device, measurement, nowUs - 3_600_000_000L, nowUs, 0);
         if (points.Count == 0) return itemId + "：近 1 小时无历史点（或引擎不可达）。";
 
