@@ -1163,6 +1163,7 @@ internal sealed class UaConnection : IDisposable
             if (sub == null)
             {
                 UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadSubscriptionIdInvalid);
+                w.Int32(0); w.Int32(-1); // results / diagnosticInfos
             }
             else
             {

@@ -130,8 +130,8 @@ public static class Program
             {
                 var after = SplitCursor(client.Query(
                     $"LOG 300 {cursor.ToString(CultureInfo.InvariantCulture)}", 3000));
-                // 游标倒退 = 服务器已重启（新进程从 1 计数）：从头取新服务器的日志
-                if (after.cursor < cursor) after = SplitCursor(client.Query("LOG 300 0", 3000));
+                // 游标倒退或断线后恢复 = 服务器可能已重启（新进程从 1 计数）：从头取新服务器的日志
+                if (after.cursor < cursor || !alive) after = SplitCursor(client.Query("LOG 300 0", 3000));
                 cursor = after.cursor;
                 foreach (var logLine in after.lines)
                 {

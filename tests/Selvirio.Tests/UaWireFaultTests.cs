@@ -1,9 +1,10 @@
 /*
  * Faults once seen on the wire between the project's UaServer (over the host's simulated
  * RtdbHttpSource) and UaClient: service results the client dropped, malformed service faults and
- * ModifyMonitoredItems results, an Int64 tag typed Int32, a second subscription's initial value,
- * a Hello's buffer sizes ignored, and the status code of an expired client certificate. Requests
- * the client has no method for go through its own request path or a bare UaChannel.
+ * ModifyMonitoredItems results, a CreateMonitoredItems answer without its arrays, an Int64 tag
+ * typed Int32, a second subscription's initial value, a Hello's buffer sizes ignored, and the
+ * status code of an expired client certificate. Requests the client has no method for go through
+ * its own request path or a bare UaChannel.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -67,6 +68,23 @@ public sealed class UaWireFaultTests(UaHostFixture host) : IClassFixture<UaHostF
         Assert.Equal(UaStatus.Good, new UaStatus(r.UInt32()));
         Assert.Equal((250.0, 5u), (r.Double(), r.UInt32()));
         Assert.Null(UaExtensionObject.ReadFrom(r).Encoded);
+        Assert.Equal(-1, r.Int32());
+        Assert.True(r.Eof);
+    }
+
+    [Fact]
+    public void CreateMonitoredItems_OnUnknownSubscription_CarriesBothArrays()
+    {
+        using var c = UaHostFixture.Session(host.Url);
+        var (type, r) = Call(c, UaSv.CreateMonitoredItemsReq, w =>
+        {
+            w.UInt32(4242); w.UInt32(0); w.Int32(1);
+            new UaStructs.ReadValueId { Node = SimDouble, AttributeId = 13, DataEncoding = new QualifiedName(0, null) }.Write(w);
+            w.UInt32(2); w.UInt32(1); w.Double(100); UaExtensionObject.Null.WriteTo(w); w.UInt32(1); w.Byte(1);
+        });
+        Assert.Equal(NodeId.Num(0, UaSv.CreateMonitoredItemsResp), type);
+        Assert.Equal(UaStatus.BadSubscriptionIdInvalid, UaStructs.ReadResponseHeader(r).ServiceResult);
+        Assert.Equal(0, r.Int32());
         Assert.Equal(-1, r.Int32());
         Assert.True(r.Eof);
     }
