@@ -678,9 +678,11 @@ public sealed class MainWindow : Window
         SetStatus(Lang.T("连接中…", "Connecting…"));
         var url = CurrentUrl();
         var options = CurrentOptions();
-        var client = new UaClient(url, options);
+        UaClient? client = null;
         try
         {
+            // A malformed URL throws from the constructor, which takes the same failure path.
+            client = new UaClient(url, options);
             // Connect, session creation and activation block, so they run on the thread pool; the
             // await resumes on the UI thread before any field is touched.
             await Task.Run(() =>
@@ -694,7 +696,7 @@ public sealed class MainWindow : Window
         {
             // A failed client is disposed and never stored; the flags are reset so the user can
             // try again.
-            try { client.Dispose(); } catch { }
+            try { client?.Dispose(); } catch { }
             SetStatus(Lang.T("连接失败", "Connect failed"));
             Log("WARNING", Lang.Zh ? $"连接失败 {url}：{ex.Message}" : $"Connect failed: {url} - {ex.Message}");
             _connBtn.IsEnabled = true;
@@ -827,11 +829,16 @@ public sealed class MainWindow : Window
         _reconnecting = false;
 
         // During an auto-reconnect the client and subscription were already disposed in
-        // HandleLinkLost, so only the status and buttons need updating.
+        // HandleLinkLost, so only the subscription list (dropped as below), the status and the
+        // buttons need updating.
         if (_client is null)
         {
             if (wasReconnecting)
             {
+                _subItems.Clear();
+                _subRows.Clear();
+                _subSelected = null;
+                _nextHandle = 1;
                 SetStatus(Lang.T("未连接", "Disconnected"));
                 Log("INFO", Lang.T("已断开（自动重连已取消）", "Disconnected (auto-reconnect cancelled)"));
                 RefreshActions();
@@ -1262,7 +1269,8 @@ public sealed class MainWindow : Window
         if (client is null)
             return;
 
-        // (name, attrId, dataTypeHint) — DataType shown by name, not raw string.
+        // (name, attrId, dataTypeHint) — DataType shown by name, not raw string. 81/82 are no
+        // attribute ids: those rows show the source and server timestamps of the Value read.
         var init = new (string Name, uint Attr, string? DataType)[]
         {
             ("NodeClass", 2u, "Int32"),
@@ -1307,7 +1315,13 @@ public sealed class MainWindow : Window
             {
                 try
                 {
-                    var (status, value) = client.Read(tag.Id, attr);
+                    var dv = client.ReadDataValue(tag.Id, attr is 81u or 82u ? 13u : attr);
+                    var (status, value) = (dv.Status, attr switch
+                    {
+                        81u => new UaVariant(dv.SourceTimestamp),
+                        82u => new UaVariant(dv.ServerTimestamp),
+                        _ => dv.Value,
+                    });
                     Dispatcher.UIThread.Post(() =>
                     {
                         // Results are applied only while this node is still selected.

@@ -273,6 +273,13 @@ public sealed class UaClient : IDisposable
     /// <summary>F.3.B Read（单节点，默认 Value 属性）。直接回 StatusCode。</summary>
     public (UaStatus Status, UaVariant Value) Read(NodeId node, uint attr = 13)
     {
+        var dv = ReadDataValue(node, attr);
+        return (dv.Status, dv.Value);
+    }
+
+    /// <summary>单节点 Read，回整个 DataValue（含源时间戳、服务器时间戳）。</summary>
+    public UaDataValue ReadDataValue(NodeId node, uint attr = 13)
+    {
         var req = new UaStructs.ReadRequest { Header = NewHeader() };
         req.NodesToRead.Add(new UaStructs.ReadValueId { Node = node, AttributeId = attr, DataEncoding = new QualifiedName(0, null) });
         var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
@@ -280,9 +287,8 @@ public sealed class UaClient : IDisposable
         _ = NodeId.ReadFrom(r);
         ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
-        if (n < 1) return (UaStatus.BadInternalError, null!);
-        var dv = UaDataValue.ReadFrom(r);
-        return (dv.Status, dv.Value);
+        if (n < 1) return new UaDataValue(null!, UaStatus.BadInternalError);
+        return UaDataValue.ReadFrom(r);
     }
 
     /// <summary>多节点 Read（Value 属性）。各项状态（如 BadNodeIdUnknown）原样返回。</summary>
