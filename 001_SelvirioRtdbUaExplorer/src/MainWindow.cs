@@ -827,18 +827,19 @@ public sealed class MainWindow : Window
         var wasReconnecting = _reconnecting;
         _reconnectGen++;         // stops any in-flight retry loop / late retry success
         _reconnecting = false;
+        // Unlike auto-reconnect, a manual disconnect (one that cancels the retries too) drops the
+        // subscription list, so the next connect starts with no monitored items.
+        _subItems.Clear();
+        _subRows.Clear();
+        _subSelected = null;
+        _nextHandle = 1;
 
         // During an auto-reconnect the client and subscription were already disposed in
-        // HandleLinkLost, so only the subscription list (dropped as below), the status and the
-        // buttons need updating.
+        // HandleLinkLost, so only the status and buttons need updating.
         if (_client is null)
         {
             if (wasReconnecting)
             {
-                _subItems.Clear();
-                _subRows.Clear();
-                _subSelected = null;
-                _nextHandle = 1;
                 SetStatus(Lang.T("未连接", "Disconnected"));
                 Log("INFO", Lang.T("已断开（自动重连已取消）", "Disconnected (auto-reconnect cancelled)"));
                 RefreshActions();
@@ -850,12 +851,6 @@ public sealed class MainWindow : Window
         StopKeepAlive();
         try { _sub?.Dispose(); } catch { }
         _sub = null;
-        // Unlike auto-reconnect, a manual disconnect drops the subscription list, so the next
-        // connect starts with no monitored items.
-        _subItems.Clear();
-        _subRows.Clear();
-        _subSelected = null;
-        _nextHandle = 1;
         try { _client.Dispose(); } catch { }
         _client = null;
         _treeRoots.Clear();
