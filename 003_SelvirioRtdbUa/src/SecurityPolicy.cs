@@ -73,8 +73,8 @@ public static class UaSecurity
     public const int IvLength = 16;
     public const int SequenceHeaderSize = 8;
 
-    /// <summary>默认派生的 EncryptingKey 长度（字节）。</summary>
-    public const int EncryptionKeyLength = 16;
+    /// <summary>默认派生的 EncryptingKey 长度（字节，Basic256Sha256 规定 AES-256）。</summary>
+    public const int EncryptionKeyLength = 32;
 
     /// <summary>与 asyncua 对端互通时派生的 EncryptingKey 长度（字节，AES-256）。</summary>
     public const int AsyncuaEncryptionKeyLength = 32;
@@ -168,7 +168,7 @@ public static class UaSecurity
     }
 
     /// <summary>解密对称加密消息体：AES-CBC 解密 → 校验 HMAC-SHA256 → 剥离 SequenceHeader 与 Padding。</summary>
-    public static (uint seq, uint request, byte[] payload) DecryptBody(UaSymmetricKeys keys, byte[] prefix, byte[] wire)
+    public static (uint request, uint seq, byte[] payload) DecryptBody(UaSymmetricKeys keys, byte[] prefix, byte[] wire)
     {
         // A valid block is a whole number of 16-byte AES blocks and holds at least the header,
         // count byte and signature, which together means at least 48 bytes.
@@ -289,7 +289,7 @@ public static class UaSecurity
     }
 
     /// <summary>非对称解密 + 验签，返回请求号、序列号与剥离 SequenceHeader 和 Padding 后的消息体。</summary>
-    public static (uint seq, uint request, byte[] payload) DecryptAsymmetricBody(X509Certificate2 ownCertificateWithKey,
+    public static (uint request, uint seq, byte[] payload) DecryptAsymmetricBody(X509Certificate2 ownCertificateWithKey,
         X509Certificate2 senderCertificate, byte[] prefix, byte[] wire)
     {
         var plain = RsaOaepDecrypt(ownCertificateWithKey, wire);

@@ -38,6 +38,7 @@ public sealed class UaClient : IDisposable
     private volatile bool _channelFaulted;
     private string _channelFaultReason = string.Empty;
     private uint _publishRid;
+    private RespWaiter? _publishWaiter;
     private readonly object _publishSync = new();
     private readonly ConcurrentDictionary<uint, BlockingCollection<PublishResult?>> _subQueues = new();
     private Thread? _publishPump;
@@ -67,8 +68,8 @@ public sealed class UaClient : IDisposable
     public NodeId SessionId { get; private set; }
     public NodeId AuthToken { get; private set; }
 
-    /// <summary>建立 TCP + HEL/ACK + OPN 安全信道。<see cref="UaClientOptions.IsSecure"/> 时走 None 信道并为
-    /// 后续 MSG 配置 Sign / Sign&amp;Encrypt TokenSecurity。</summary>
+    /// <summary>建立 TCP + HEL/ACK + OPN 安全信道。<see cref="UaClientOptions.IsSecure"/> 时先经另一条 None 信道
+    /// GetEndpoints 取服务器证书，再以 Basic256Sha256 OPN 建本信道并为后续 MSG 配置 Sign&amp;Encrypt TokenSecurity。</summary>
     public void Connect()
     {
         _tcp = new TcpClient();
@@ -83,7 +84,10 @@ public sealed class UaClient : IDisposable
         RandomNumberGenerator.Fill(clientNonce);
         if (secure)
         {
-            var endpoint = GetServerEndpoints().FirstOrDefault(e =>
+            // GetEndpoints 须在已开的信道里发：本连接尚未 OPN，故另开一条 None 信道发现
+            List<UaStructs.UaEndpointDescription> endpoints;
+            using (var discovery = new UaClient($"opc.tcp://{_host}:{_port}{_path}")) { discovery.Connect(); endpoints = discovery.GetServerEndpoints(); }
+            var endpoint = endpoints.FirstOrDefault(e =>
                 e.PolicyUri == "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" && e.SecurityMode == 3);
             if (endpoint is null) throw new UaCodecException("服务器未暴露 Basic256Sha256/SignAndEncrypt 端点");
             _serverCertDer = endpoint.ServerCertificate;
@@ -347,7 +351,7 @@ public sealed class UaClient : IDisposable
             cp = cpNext;
             if (st.IsBad) throw new UaCodecException($"HistoryRead 失败：0x{st.Code:X8}");
             all.AddRange(vals);
-        } while (pageValues > 0 && cp is { Length: > 0 });
+        } while (cp is { Length: > 0 });
         return all;
     }
 
@@ -460,10 +464,13 @@ public sealed class UaClient : IDisposable
     internal BlockingCollection<PublishResult?> RegisterSubscription(uint subId)
     {
         var q = _subQueues.GetOrAdd(subId, _ => new BlockingCollection<PublishResult?>());
-        if (_publishPump is null)
+        lock (_publishSync)
         {
-            _publishPump = new Thread(PublishPumpLoop) { IsBackground = true, Name = "ua-client-publish" };
-            _publishPump.Start();
+            if (_publishPump is null)
+            {
+                _publishPump = new Thread(PublishPumpLoop) { IsBackground = true, Name = "ua-client-publish" };
+                _publishPump.Start();
+            }
         }
         return q;
     }
@@ -487,6 +494,8 @@ public sealed class UaClient : IDisposable
         catch (Exception) { }
         finally
         {
+            // 泵结束（如 Publish 返回 Bad）后复位，之后登记的订阅重新起泵
+            lock (_publishSync) _publishPump = null;
             foreach (var q in _subQueues.Values) q.Add(null);
         }
     }
@@ -498,9 +507,11 @@ public sealed class UaClient : IDisposable
         RespWaiter waiter;
         lock (_publishSync)
         {
-            if (_publishRid != 0 && _waiters.TryGetValue(_publishRid, out waiter!))
+            // 在飞的 Publish 按自存的 waiter 续等：超时后才到的响应已被 ReceiveLoop 从 _waiters 取走
+            if (_publishRid != 0 && _publishWaiter is not null)
             {
                 rid = _publishRid;
+                waiter = _publishWaiter;
             }
             else
             {
@@ -508,6 +519,7 @@ public sealed class UaClient : IDisposable
                 rid = NextRid();
                 _waiters[rid] = waiter;
                 _publishRid = rid;
+                _publishWaiter = waiter;
                 var w = new UaWriter();
                 w.TypeId(826);
                 NewHeader().Write(w);
@@ -525,6 +537,7 @@ public sealed class UaClient : IDisposable
         lock (_publishSync)
         {
             _publishRid = 0;
+            _publishWaiter = null;
         }
         var resp = waiter.Message ?? throw NewChannelClosed();
         return ParsePublish(resp);

@@ -46,6 +46,8 @@ public sealed class UaClientSubscription : IDisposable
         {
             try
             {
+                // 回调在构造之后才设：设好前不取结果，初值等通知留在队列里，不被无回调地丢掉
+                if (OnNotification is null) { Thread.Sleep(20); continue; }
                 // The 400 ms timeout lets the loop recheck _stop when nothing arrives.
                 if (!_queue.TryTake(out var pr, 400)) continue;
                 if (pr is null) throw new UaCodecException("通道关闭：订阅队列已关闭");

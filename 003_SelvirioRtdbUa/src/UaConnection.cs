@@ -172,7 +172,7 @@ internal sealed class UaConnection : IDisposable
             case 841: HandleTransferSubscriptions(msg, r); break;
             case 847: HandleDeleteSubscriptions(msg, r); break;
             case 929 /* SendKeepAliveRequest */: HandleSendKeepAlive(msg, r); break;
-            default: RespondUnsupported(msg.RequestId, tid.Numeric); break;
+            default: RespondUnsupported(msg.RequestId, UaStructs.RequestHeader.Read(r).RequestHandle); break;
         }
     }
 
@@ -325,7 +325,7 @@ internal sealed class UaConnection : IDisposable
         lock (_sync)
         {
             s = Session();
-            if (req.ClientNonce.Length != 0) s.Nonce = req.ClientNonce;
+            s.Nonce = NewNonce(); // 每次 CreateSession 换新的服务器 nonce，不取客户端给的值
         }
         var cert = _ch.SecurePolicyActive ? _server.ServerCertificate : null; // None 通道不带证书文本
         byte[]? serverSig = null;
@@ -353,7 +353,7 @@ internal sealed class UaConnection : IDisposable
         var w = new UaWriter();
         if (status.IsGood)
         {
-            lock (_sync) _activated = true;
+            lock (_sync) { _activated = true; s.Nonce = NewNonce(); } // 激活成功即轮换 nonce，旧签名不能重放
             _server.Log($"[INFO] 客户端会话激活 remote={_ch.RemoteEndpoint} session={s.Id}");
             w.TypeId(470);
             UaStructs.WriteActivateSessionResponse(w, req.Header.RequestHandle, s.Nonce);
@@ -393,28 +393,23 @@ internal sealed class UaConnection : IDisposable
                 { _server.Log($"[WARNING] ua-x509: 拒绝未受信用户证书 thumb={ThumbHex(req.TokenCertificate)}（{cert.Subject}）"); return UaStatus.BadUserAccessDenied; }
                 // UserTokenSignature 验签 = RSA-SHA256，先按 ServerNonce 验，
                 // 失败再按 ServerCertificate.RawData + ServerNonce 验
-                if (req.UserTokenSig.Length > 0)
+                // 无签名或无算法即无私钥持有证明：None 通道同样拒绝
+                if (req.UserTokenSig.Length == 0 || string.IsNullOrEmpty(req.UserTokenAlg))
+                { _server.Log($"[WARNING] ua-x509: 缺 userTokenSignature，拒绝 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
+                else
                 {
-                    if (string.IsNullOrEmpty(req.UserTokenAlg))
+                    if (!string.Equals(req.UserTokenAlg, "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", StringComparison.Ordinal) || sessionNonce == null)
+                    { _server.Log($"[WARNING] ua-x509: userTokenSignature 算法/nonce 不符 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
+                    bool ok = UaSecurity.RsaSha256Verify(cert, sessionNonce, req.UserTokenSig);
+                    if (!ok && _server.ServerCertificate != null)
                     {
-                        // None 安全策略兼容（客户端常对 None 通道不加签）
-                        _server.Log($"[INFO] ua-x509: 未加签挑战（None 通道 asyncua 制式），跳过验签 subject={cert.Subject}");
+                        var certRaw = _server.ServerCertificate.RawData;
+                        var ext = new byte[certRaw.Length + sessionNonce.Length];
+                        Buffer.BlockCopy(certRaw, 0, ext, 0, certRaw.Length);
+                        Buffer.BlockCopy(sessionNonce, 0, ext, certRaw.Length, sessionNonce.Length);
+                        ok = UaSecurity.RsaSha256Verify(cert, ext, req.UserTokenSig);
                     }
-                    else
-                    {
-                        if (!string.Equals(req.UserTokenAlg, "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", StringComparison.Ordinal) || sessionNonce == null)
-                        { _server.Log($"[WARNING] ua-x509: userTokenSignature 算法/nonce 不符 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
-                        bool ok = UaSecurity.RsaSha256Verify(cert, sessionNonce, req.UserTokenSig);
-                        if (!ok && _server.ServerCertificate != null)
-                        {
-                            var certRaw = _server.ServerCertificate.RawData;
-                            var ext = new byte[certRaw.Length + sessionNonce.Length];
-                            Buffer.BlockCopy(certRaw, 0, ext, 0, certRaw.Length);
-                            Buffer.BlockCopy(sessionNonce, 0, ext, certRaw.Length, sessionNonce.Length);
-                            ok = UaSecurity.RsaSha256Verify(cert, ext, req.UserTokenSig);
-                        }
-                        if (!ok) { _server.Log($"[WARNING] ua-x509: userTokenSignature 验签失败 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
-                    }
+                    if (!ok) { _server.Log($"[WARNING] ua-x509: userTokenSignature 验签失败 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
                 }
                 _server.Log($"[INFO] ua-x509: 身份接受 subject={cert.Subject}");
             }
@@ -507,10 +502,10 @@ internal sealed class UaConnection : IDisposable
         Send(msg.RequestId, w);
     }
 
-    private void RespondUnsupported(uint requestId, uint typeId)
+    private void RespondUnsupported(uint requestId, uint requestHandle)
     {
         var w = new UaWriter(); w.TypeId(397 /* ServiceFault */);
-        UaStructs.WriteResponseHeader(w, 0, UaStatus.BadServiceUnsupported);
+        UaStructs.WriteResponseHeader(w, requestHandle, UaStatus.BadServiceUnsupported);
         Send(requestId, w);
     }
 
@@ -754,7 +749,7 @@ internal sealed class UaConnection : IDisposable
     {
         return key.K switch
         {
-            NodeKey.KindType.Objects85 => new() { Ref(OrganizesType, false, NodeId.Num(0, 84), 0, "Objects", "Objects", 1, NodeId.Null) },
+            NodeKey.KindType.Objects85 => new() { Ref(OrganizesType, false, NodeId.Num(0, 84), 0, "Root", "Root", 1, NodeId.Null) },
             NodeKey.KindType.Rtdb => new() { Ref(OrganizesType, false, NodeId.Num(0, 85), 0, "Objects", "Objects", 1, NodeId.Null) },
             NodeKey.KindType.Dev => new() { Ref(OrganizesType, false, NodeId.Str(1, "rtdb"), 1, "rtdb", "RTDB", 1, NodeId.Null) },
             NodeKey.KindType.Var => new() { Ref(HasComponentType, false, NodeId.Str(1, "dev/" + key.Dev), 1, key.Dev, key.Dev, 1, NodeId.Null) },
@@ -770,7 +765,8 @@ internal sealed class UaConnection : IDisposable
         {
             0 or 31 => true,
             32 => candidate == HasTypeDefType,
-            33 or 34 or 35 => candidate == OrganizesType || candidate == HasComponentType,
+            33 => candidate == OrganizesType || candidate == HasComponentType,
+            34 => candidate == HasComponentType, // HasChild 之下只有 HasComponent；Organizes(35) 按字面量比较
             _ => want == candidate,
         };
     }
@@ -1475,7 +1471,7 @@ internal sealed class UaConnection : IDisposable
 
                 w.TypeId(829);
                 bool hasData = sub.Outbox.Count > 0;
-                uint seq = ++sub.SequenceNumber;
+                uint seq = hasData ? ++sub.SequenceNumber : sub.SequenceNumber + 1; // KeepAlive 只报下一个序号，不占用
                 UaNotificationBatch? nb = null;
                 bool moreBehind = false;
                 if (hasData)

@@ -58,10 +58,10 @@ public sealed class UaServer : IDisposable
         }
     }
 
-    /// <summary>对称加密密钥长度：Security 含 "asyncua" 时为 32，其余为 16。
+    /// <summary>对称加密密钥长度：Basic256Sha256 规定 AES-256，即 32（Security 含 "asyncua" 时同为 32）。
     /// <see cref="EncryptionKeyLength"/> 由此得出。</summary>
     public static int EncryptionKeyLengthFor(string security)
-        => security.Contains("asyncua", StringComparison.OrdinalIgnoreCase) ? 32 : 16;
+        => security.Contains("asyncua", StringComparison.OrdinalIgnoreCase) ? UaSecurity.AsyncuaEncryptionKeyLength : UaSecurity.EncryptionKeyLength;
 
     public bool SecureEnabled { get; }
     public X509Certificate2? ServerCertificate { get; }

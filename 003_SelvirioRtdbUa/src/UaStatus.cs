@@ -59,8 +59,8 @@ public readonly struct UaStatus : IEquatable<UaStatus>
     public static readonly UaStatus BadServiceUnsupported = new(0x800B0000);
     public static readonly UaStatus BadCertificateInvalid = new(0x80120000);
     public static readonly UaStatus BadUserAccessDenied = new(0x801F0000);
-    public static readonly UaStatus BadSecurityModeRejected = new(0x80160000);
-    public static readonly UaStatus BadSecurityPolicyRejected = new(0x80170000);
+    public static readonly UaStatus BadSecurityModeRejected = new(0x80540000);
+    public static readonly UaStatus BadSecurityPolicyRejected = new(0x80550000);
     public static readonly UaStatus BadNonceInsufficient = new(0x801A0000);
 
     public static readonly UaStatus BadSecurityTokenInvalid = new(0x80190000);

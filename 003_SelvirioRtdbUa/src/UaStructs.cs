@@ -47,7 +47,7 @@ public static class UaStructs
             h.Timestamp = r.DateTime();
             h.RequestHandle = r.UInt32();
             h.ReturnDiagnostics = r.UInt32();
-            h.ServiceLevel = r.UInt32();
+            r.String(); // AuditEntryId（String，不是 UInt32）
             h.TimeoutHint = r.UInt32();
             // The additional header is read even though it is unused; without this, the service
             // fields that follow would be taken from its bytes.
@@ -96,7 +96,8 @@ public static class UaStructs
         // Diagnostic info has a variable length, so it is walked by its mask bits rather than
         // skipped by a size.
         SkipDiagnosticInfo(r);
-        r.Int32(); // stringTable
+        var strings = r.Int32(); // stringTable
+        for (var i = 0; i < strings; i++) r.String();
         UaExtensionObject.ReadFrom(r);
         return (ts, handle, result);
     }
@@ -215,7 +216,7 @@ public static class UaStructs
         }
 
         // A transport profile URI and a security level of 0 close the description.
-        w.String("http://opcfoundation.org/UA-Channel/Default");
+        w.String(UaSv.TransportBinary);
         w.Byte(0); // SecurityLevel
     }
 

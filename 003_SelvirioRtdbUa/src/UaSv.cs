@@ -60,7 +60,7 @@ public static class UaSv
     public const string TypeNs = "http://opcfoundation.org/UA/";
     public const string PolicyNoneUri = "http://opcfoundation.org/UA/SecurityPolicy#None";
     public const string RsaSha256Alg = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
-    public const string TransportBinary = "http://opcfoundation.org/UA-Channel/Default";
+    public const string TransportBinary = "http://opcfoundation.org/UA-Profile/Transport/uatcp-uasc-uabinary";
 
     // Attribute IDs
     public const uint AttrNodeId = 1, AttrNodeClass = 2, AttrBrowseName = 3, AttrDisplayName = 4;

@@ -58,7 +58,7 @@ public readonly struct NodeId : IEquatable<NodeId>
     /// </summary>
     public bool Equals(NodeId other) => Namespace == other.Namespace && Numeric == other.Numeric
         && Text == other.Text && Guid == other.Guid
-        && (Opaque is null ? other.Opaque is null : Opaque.AsEnumerable().SequenceEqual(other.Opaque!));
+        && (Opaque is null ? other.Opaque is null : other.Opaque is not null && Opaque.AsEnumerable().SequenceEqual(other.Opaque));
     public override bool Equals(object? obj) => obj is NodeId n && Equals(n);
     /// <summary>
     /// Opaque is left out of the hash, and equal ids still hash equal because Equals checks it
@@ -85,9 +85,9 @@ public readonly struct NodeId : IEquatable<NodeId>
         {
             var semi = t.IndexOf(';');
             if (semi < 0) throw new FormatException($"NodeId 地址缺少 ';'：{text}");
-            // The text between "ns=" and the first ';' must parse as a ushort, or ushort.Parse
-            // throws.
-            var ns = ushort.Parse(t[3..semi]);
+            // The text between "ns=" and the first ';' must parse as a byte (Namespace is one
+            // byte), or byte.Parse throws rather than wrapping 256 and above.
+            var ns = byte.Parse(t[3..semi]);
             return ParseTail(ns, t[(semi + 1)..], text);
         }
         if (t.StartsWith("s=", StringComparison.Ordinal)) return Str(0, t[2..]);
@@ -125,9 +125,9 @@ public readonly struct NodeId : IEquatable<NodeId>
     public static NodeId ReadFrom(UaReader r)
     {
         var mask = r.Byte();
-        // Only the low six bits select the form; ExpandedNodeId.ReadFrom reads the top two bits
-        // (server index and namespace URI) itself.
-        switch (mask & 0x3F)
+        // Only the low five bits select the form; ExpandedNodeId.ReadFrom reads the top three bits
+        // (namespace index, server index and namespace URI) itself.
+        switch (mask & 0x1F)
         {
             case EncTwo:
                 return new NodeId(0, r.Byte(), null, System.Guid.Empty, null);
@@ -179,9 +179,12 @@ public readonly struct ExpandedNodeId
             : Node;
         var nb = new UaWriter();
         node.WriteTo(nb);
-        w.Bytes(nb.ToArray());
+        var bytes = nb.ToArray();
         // The server index is appended only when nonzero and the URI only when non-null, in that
-        // order after the NodeId bytes.
+        // order after the NodeId bytes; each sets its flag bit in the encoding byte for ReadFrom.
+        if (ServerIndex != 0) bytes[0] |= 0x40;
+        if (NsUri is not null) bytes[0] |= 0x80;
+        w.Bytes(bytes);
         if (ServerIndex != 0) w.UInt32(ServerIndex);
         if (NsUri is not null) w.String(NsUri);
     }

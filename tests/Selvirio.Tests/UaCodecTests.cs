@@ -77,6 +77,38 @@ public sealed class UaCodecTests
         Assert.Throws<FormatException>(() => NodeId.Parse("ns=2;x=1"));
         Assert.Throws<FormatException>(() => NodeId.Parse("ns=2"));
         Assert.Throws<UaCodecException>(() => NodeId.ReadFrom(new UaReader(new byte[] { 0x07, 0, 0 })));
+        // An opaque id is simply unequal to one of another form.
+        var opaque = NodeId.ReadFrom(new UaReader(new byte[] { 0x05, 0, 0, 2, 0, 0, 0, 7, 8 }));
+        Assert.False(opaque == NodeId.Null);
+        Assert.False(NodeId.Null.Equals(opaque));
+    }
+
+    [Fact]
+    public void ExpandedNodeId_OptionalFieldsRoundTripUnderTheirFlags()
+    {
+        var w = new UaWriter();
+        new ExpandedNodeId(NodeId.Str(2, "a"), 2, false, 3, "urn:other").WriteTo(w);
+        w.UInt32(0xABCD);
+        var r = new UaReader(w.ToArray());
+        var back = ExpandedNodeId.ReadFrom(r);
+        Assert.Equal((NodeId.Str(2, "a"), 3u, "urn:other"), (back.Node, back.ServerIndex, back.NsUri));
+        Assert.Equal(0xABCDu, r.UInt32());
+        // The 0x20 flag: a namespace index follows the NodeId.
+        var idx = ExpandedNodeId.ReadFrom(new UaReader(new byte[] { 0x20, 85, 3, 0 }));
+        Assert.Equal((NodeId.Num(0, 85), (ushort)3, true), (idx.Node, idx.NsIndex, idx.NsValid));
+    }
+
+    [Fact]
+    public void RequestHeader_ReadsAuditEntryIdAsAString()
+    {
+        var r = ReaderOf(w =>
+        {
+            NodeId.Null.WriteTo(w); w.DateTime(DateTime.UtcNow); w.UInt32(7); w.UInt32(0);
+            w.String("audit-1"); w.UInt32(5000); UaExtensionObject.Null.WriteTo(w); w.UInt32(0xABCD);
+        });
+        var h = UaStructs.RequestHeader.Read(r);
+        Assert.Equal((7u, 5000u), (h.RequestHandle, h.TimeoutHint));
+        Assert.Equal(0xABCDu, r.UInt32());
     }
 
     [Fact]

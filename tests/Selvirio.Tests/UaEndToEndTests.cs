@@ -228,9 +228,10 @@ public sealed class UaEndToEndTests(UaHostFixture host, RtdbBridgeFixture bridge
             });
             using (server)
             {
+                // The client derives the policy's 32-byte AES keys as any standard peer does.
                 UaClientOptions Options(string cert) => new()
                 {
-                    Security = "Basic256Sha256", CertPath = Path.Combine(dir, cert + ".pfx"), CertPassword = "", ServerTrustDir = clientTrust,
+                    Security = "Basic256Sha256-asyncua", CertPath = Path.Combine(dir, cert + ".pfx"), CertPassword = "", ServerTrustDir = clientTrust,
                 };
                 using (var c = UaHostFixture.Session(url, Options("client")))
                 {

@@ -40,10 +40,26 @@ public sealed class UaSecurityTests
             Assert.Equal(UaSecurity.EncryptedBodySize(len), wire.Length);
             Assert.Equal(0, wire.Length % 16);
             Assert.False(len > 16 && wire.AsSpan().IndexOf(payload.AsSpan(0, 16)) >= 0);
-            var (request, seq, back) = UaSecurity.DecryptBody(server.ClientToServer, Prefix(), wire);
-            Assert.Equal((9u, 41u), (request, seq));
-            Assert.Equal(payload, back);
+            var back = UaSecurity.DecryptBody(server.ClientToServer, Prefix(), wire);
+            Assert.Equal((9u, 41u), (back.request, back.seq));
+            Assert.Equal(payload, back.payload);
         }
+    }
+
+    [Fact]
+    public void AsymmetricBody_ComesBackWithItsSequenceAndRequest()
+    {
+        var dir = Directory.CreateTempSubdirectory("selvirio-ua-asym-").FullName;
+        try
+        {
+            using var server = UaEndToEndTests.MakeCert(dir, "server");
+            using var client = UaEndToEndTests.MakeCert(dir, "client");
+            var wire = UaSecurity.EncryptAsymmetricBody(server, client, Prefix(), 41, 9, "opn"u8);
+            var back = UaSecurity.DecryptAsymmetricBody(server, client, Prefix(), wire);
+            Assert.Equal((9u, 41u), (back.request, back.seq));
+            Assert.Equal("opn"u8.ToArray(), back.payload);
+        }
+        finally { Directory.Delete(dir, recursive: true); }
     }
 
     [Fact]

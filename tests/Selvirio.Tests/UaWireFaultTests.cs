@@ -2,8 +2,9 @@
  * Faults once seen on the wire between the project's UaServer (over the host's simulated
  * RtdbHttpSource) and UaClient: service results the client dropped, malformed service faults and
  * ModifyMonitoredItems results, a CreateMonitoredItems answer without its arrays, an Int64 tag
- * typed Int32, a second subscription's initial value, a Hello's buffer sizes ignored, and the
- * status code of an expired client certificate. Requests the client has no method for go through
+ * typed Int32, a second subscription's initial value, a Hello's buffer sizes ignored, the status
+ * codes of refused secure channels, the transport profile, a client-chosen session nonce, an
+ * unsigned X509 token, and publish responses the client lost. Requests the client has no method for go through
  * its own request path or a bare UaChannel.
  */
 using System.Net;
@@ -18,12 +19,14 @@ public sealed class UaWireFaultTests(UaHostFixture host) : IClassFixture<UaHostF
 {
     private static readonly NodeId SimDouble = NodeId.Str(1, "sim.double");
 
-    /// <summary>Sends one service request through the client's own request path; the reader stands after the response type id.</summary>
+    /// <summary>Sends one service request (header handle 77) through the client's own request path; the reader stands after the response type id.</summary>
     private static (NodeId Type, UaReader Reader) Call(UaClient c, uint typeId, Action<UaWriter> body)
+        => Raw(c, typeId, w => { new UaStructs.RequestHeader { AuthenticationToken = c.AuthToken, RequestHandle = 77 }.Write(w); body(w); });
+
+    private static (NodeId Type, UaReader Reader) Raw(UaClient c, uint typeId, Action<UaWriter> body)
     {
         var w = new UaWriter();
         w.TypeId(typeId);
-        new UaStructs.RequestHeader { AuthenticationToken = c.AuthToken }.Write(w);
         body(w);
         var m = (UaReceived)typeof(UaClient).GetMethod("Request", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, [w])!;
         var r = new UaReader(m.Body);
@@ -47,8 +50,76 @@ public sealed class UaWireFaultTests(UaHostFixture host) : IClassFixture<UaHostF
         using var c = UaHostFixture.Session(host.Url);
         var (type, r) = Call(c, 712 /* CallRequest */, w => w.Int32(0));
         Assert.Equal(NodeId.Num(0, UaSv.ServiceFaultEnc), type);
-        Assert.Equal(UaStatus.BadServiceUnsupported, UaStructs.ReadResponseHeader(r).ServiceResult);
+        var (_, handle, result) = UaStructs.ReadResponseHeader(r);
+        Assert.Equal((77u, UaStatus.BadServiceUnsupported), (handle, result));
         Assert.True(r.Eof);
+    }
+
+    [Fact]
+    public void GetEndpoints_NamesTheStandardBinaryTransportProfile()
+    {
+        using var c = UaHostFixture.Session(host.Url);
+        var (_, r) = Call(c, UaSv.GetEndpointsReq, w => { w.String(host.Url); w.Int32(0); w.Int32(0); });
+        Assert.Contains("http://opcfoundation.org/UA-Profile/Transport/uatcp-uasc-uabinary", System.Text.Encoding.UTF8.GetString(r.Take(r.Remaining)));
+    }
+
+    [Fact]
+    public void Session_ServerNonceIsItsOwn_AndAnUnsignedX509TokenIsRefused()
+    {
+        var dir = Directory.CreateTempSubdirectory("selvirio-ua-x509-").FullName;
+        try
+        {
+            using var user = UaEndToEndTests.MakeCert(dir, "user");
+            var (server, url) = UaHostFixture.Start(host.Source, new UaServerOptions { X509Auth = true });
+            using (server)
+            using (var c = new UaClient(url, new UaClientOptions { UserCertPath = Path.Combine(dir, "user.pfx") }))
+            {
+                c.Connect();
+                c.CreateSession();
+                object Nonce(string name) => typeof(UaClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(c)!;
+                Assert.NotEqual(Nonce("_sessionClientNonce"), Nonce("_sessionServerNonce"));
+
+                var (type, r) = Raw(c, UaSv.ActivateSessionReq, w => new UaStructs.ActivateSessionRequest
+                {
+                    Header = new() { AuthenticationToken = c.AuthToken }, UserTokenDer = user.RawData,
+                }.WriteBody(w));
+                Assert.Equal(NodeId.Num(0, UaSv.ServiceFaultEnc), type);
+                Assert.Equal(UaStatus.BadUserAccessDenied, UaStructs.ReadResponseHeader(r).ServiceResult);
+                // Signed over the server's nonce, the same certificate signs in.
+                c.Activate();
+                Assert.Equal(UaStatus.Good, c.Read(SimDouble).Status);
+            }
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
+
+    [Fact]
+    public void NextPublish_KeepsTheResponseThatCameAfterItsWaitTimedOut()
+    {
+        using var c = UaHostFixture.Session(host.Url);
+        var sub = c.CreateSubscription(300);
+        c.CreateMonitoredItems(sub, (SimDouble, 5u));
+        Assert.Null(c.NextPublish(1));
+        Thread.Sleep(1000);
+        var first = c.NextPublish(5000);
+        Assert.Equal(1u, first?.SequenceNumber);
+        Assert.Contains(first!.Notifications, n => n.ClientHandle == 5u);
+    }
+
+    [Fact]
+    public void PublishPump_StartsAgainAfterAPublishFault()
+    {
+        using var c = UaHostFixture.Session(host.Url);
+        c.CloseSession();
+        // With no session the pump's Publish is answered by a fault, which ends the pump.
+        using (var orphan = new UaClientSubscription(c, 999) { OnNotification = (_, _) => { } })
+            Assert.True(SpinWait.SpinUntil(() => orphan.Faulted, 5000));
+        c.CreateSession();
+        c.Activate();
+        var got = new System.Collections.Concurrent.ConcurrentQueue<uint>();
+        using var sub = c.Subscribe(50, (SimDouble, 2u));
+        sub.OnNotification = (h, _) => got.Enqueue(h);
+        Assert.True(SpinWait.SpinUntil(() => got.Contains(2u), 5000));
     }
 
     [Fact]
@@ -115,6 +186,8 @@ public sealed class UaWireFaultTests(UaHostFixture host) : IClassFixture<UaHostF
             first.OnNotification = (h, _) => got.Enqueue(h);
             Assert.True(SpinWait.SpinUntil(() => got.Contains(1u), 5000));
             using var second = c.Subscribe(50, (NodeId.Str(1, "e2e.still"), 2u));
+            // The callback is set after the initial value has arrived; it still gets it.
+            Thread.Sleep(300);
             second.OnNotification = (h, _) => got.Enqueue(h);
             Assert.True(SpinWait.SpinUntil(() => got.Contains(2u), 3000));
         }
@@ -169,28 +242,35 @@ public sealed class UaWireFaultTests(UaHostFixture host) : IClassFixture<UaHostF
     }
 
     [Fact]
-    public void ExpiredClientCertificate_IsRefusedWithBadCertificateTimeInvalid()
+    public void OpenSecureChannel_RefusalsCarryTheirStandardStatusCodes()
     {
         var dir = Directory.CreateTempSubdirectory("selvirio-ua-exp-").FullName;
         try
         {
             using var serverCert = UaEndToEndTests.MakeCert(dir, "server");
+            using var valid = UaEndToEndTests.MakeCert(dir, "valid");
             using var expired = UaEndToEndTests.MakeCert(dir, "expired", expired: true);
             var (server, url) = UaHostFixture.Start(host.Source, new UaServerOptions { Security = "Basic256Sha256", CertPath = Path.Combine(dir, "server.pfx") });
             using (server)
+            foreach (var (cert, policy, mode, code) in new[]
+            {
+                (valid, "http://opcfoundation.org/UA/SecurityPolicy#Basic128Rsa15", 3u, 0x80550000u), // BadSecurityPolicyRejected
+                (valid, UaSecurity.Basic256Sha256Uri, 2u, 0x80540000u),                                 // BadSecurityModeRejected
+                (expired, UaSecurity.Basic256Sha256Uri, 3u, 0x80140000u),                               // BadCertificateTimeInvalid
+            })
             {
                 using var tcp = new TcpClient();
                 tcp.Connect(IPAddress.Loopback, server.ListenPort);
                 tcp.ReceiveTimeout = 5000;
-                using var ch = new UaChannel(tcp) { OwnCertificate = expired, PeerCertificate = serverCert, SecurePolicyActive = true };
+                using var ch = new UaChannel(tcp) { OwnCertificate = cert, PeerCertificate = serverCert, SecurePolicyActive = true };
                 ch.SendHello(url);
                 Assert.Equal(UaMsgType.Ack, ch.Receive().Type);
                 var w = new UaWriter();
                 w.TypeId(UaSv.OpenSecureChannelReq);
-                new UaStructs.OpenSecureChannelRequest { RequestType = 0, SecurityMode = 3, ClientNonce = RandomNumberGenerator.GetBytes(32), RequestedLifetime = 60_000 }.WriteBody(w);
-                ch.Send(UaMsgType.Open, 1, w.ToArray(), 0, UaSecurity.Basic256Sha256Uri);
+                new UaStructs.OpenSecureChannelRequest { RequestType = 0, SecurityMode = mode, ClientNonce = RandomNumberGenerator.GetBytes(32), RequestedLifetime = 60_000 }.WriteBody(w);
+                ch.Send(UaMsgType.Open, 1, w.ToArray(), 0, policy);
                 var err = ch.Receive();
-                Assert.Equal((UaMsgType.Error, 0x80140000u), (err.Type, err.ErrorCode));
+                Assert.Equal((UaMsgType.Error, code), (err.Type, err.ErrorCode));
             }
         }
         finally { Directory.Delete(dir, recursive: true); }
