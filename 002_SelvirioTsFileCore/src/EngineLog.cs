@@ -3,8 +3,8 @@
  * deleted time ranges and merges. Each event becomes a payload starting with its type byte, is
  * wrapped in a frame of length and CRC-32, and is forced to disk before its append method returns.
  * Open first replays every intact frame into EngineLogRecord values and only then opens the file
- * for appending. Replay stops at the first short, oversized, corrupt or unknown frame and keeps
- * what came before.
+ * for appending. Replay stops at the first short, oversized, corrupt or unknown frame, keeps what
+ * came before and cuts the file there, so new frames follow the last intact one.
  */
 using System.IO.Hashing;
 
@@ -144,8 +144,10 @@ public sealed class EngineLog : IDisposable
             return records;
         }
 
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
         var lenBuf = new byte[8];
+        // End of the last intact frame; a torn or damaged tail after it is cut off below.
+        long intactEnd = 0;
         // Reads the 8-byte header; a clean end of file or a header cut short ends the loop.
         while (ReadFully(stream, lenBuf, 0, 8))
         {
@@ -161,7 +163,7 @@ public sealed class EngineLog : IDisposable
 
             var payload = new byte[length];
             // A truncated payload or CRC mismatch ends replay; records already read are kept and
-            // later bytes ignored.
+            // later bytes cut off.
             if (!ReadFully(stream, payload, 0, length) || Crc32.HashToUInt32(payload) != crc)
             {
                 break;
@@ -222,8 +224,11 @@ public sealed class EngineLog : IDisposable
                 // An unknown type byte ends replay rather than skipping the frame.
                 break;
             }
+
+            intactEnd = stream.Position;
         }
 
+        stream.SetLength(intactEnd);
         return records;
     }
 

@@ -108,7 +108,7 @@ public sealed partial class TsDatabase
         Directory.CreateDirectory(trashDir);
         // The millisecond stamp lets the same partition id be trashed more than once without a
         // name clash, provided the moves happen in different milliseconds.
-        var stamp = utcNow.ToString("yyyyMMddHHmmssfff");
+        var stamp = utcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture);
         var target = Path.Combine(trashDir, $"{partitionId}-{stamp}");
         Directory.Move(state.DirectoryPath, target);
         // Written after the move so the marker lives inside the trashed directory; the purge step

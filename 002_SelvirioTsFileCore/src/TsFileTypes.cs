@@ -6,6 +6,8 @@
  * to one of six data types, which the WAL uses to encode values. TsDatabaseConfig holds the
  * defaults, and its Validate checks only the root and the database name.
  */
+using System.Globalization;
+
 namespace Selvirio.TsFile.Core;
 
 /// <summary>分区标识：由微秒时间戳按月（yyyy-MM）或按天（yyyyMMdd）生成。</summary>
@@ -23,8 +25,8 @@ public static class PartitionId
         var micros = FloorDivMicroseconds(timeUs);
         var instant = UnixEpoch + micros;
         return granularity == PartitionGranularity.Month
-            ? instant.ToString("yyyy-MM")
-            : instant.ToString("yyyyMMdd");
+            ? instant.ToString("yyyy-MM", CultureInfo.InvariantCulture)
+            : instant.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
     }
 
     /// <summary>

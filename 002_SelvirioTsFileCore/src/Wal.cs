@@ -2,7 +2,8 @@
  * Appends device points to a log file as framed records and reads them back after a restart. Each
  * point gets the next LSN, its payload length and a CRC32 of the payload. Append writes a whole
  * batch and then forces it to disk. Replay reads frames in order, stops at the first one that is
- * short, oversized or fails its CRC, and returns only records above a checkpoint LSN.
+ * short, oversized or fails its CRC, cuts the file there so later appends follow the last intact
+ * record, and returns only records above a checkpoint LSN.
  * EncodePayload and DecodePayload must keep the same field order. Open takes the starting LSN from
  * the caller rather than reading it from the file.
  */
@@ -83,7 +84,7 @@ public sealed class WalWriter : IDisposable
     /// <summary>删除 WAL 文件；应在关闭写句柄后调用，避免 Windows 拒绝删除。</summary>
     public void DeleteAfterClose() => File.Delete(Path);
 
-    /// <summary>回放 checkpoint 之后的记录；撕裂尾部安静终止。</summary>
+    /// <summary>回放 checkpoint 之后的记录；撕裂尾部安静终止并截掉。</summary>
     public static List<WalRecord> Replay(string path, long throughLsn)
     {
         var list = new List<WalRecord>();
@@ -92,7 +93,9 @@ public sealed class WalWriter : IDisposable
             return list;
         }
 
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+        // End of the last intact record; a torn tail after it is cut off below.
+        long intactEnd = 0;
         // 8 + 4 + 4 = 16 header bytes.
         const int headerLength = sizeof(long) + sizeof(int) + sizeof(uint);
         var header = new byte[headerLength];
@@ -128,8 +131,11 @@ public sealed class WalWriter : IDisposable
             {
                 list.Add(new WalRecord(lsn, DecodePayload(payload)));
             }
+
+            intactEnd = stream.Position;
         }
 
+        stream.SetLength(intactEnd);
         return list;
     }
 

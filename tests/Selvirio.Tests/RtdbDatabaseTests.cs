@@ -173,6 +173,46 @@ public sealed class RtdbDatabaseTests : IDisposable
         Assert.Equal(T0 + Sec, s.Engine.MaxTimeUs);
     }
 
+    [Fact]
+    public void Reopen_AfterTornLogTails_KeepsLaterRecords()
+    {
+        // Staged on a TsDatabase as in Reopen_AfterCrash_ReplaysWal: a crash cut the next frame of
+        // the engine log and of the WAL short after its first bytes, then the reopened engine
+        // takes more records and crashes again.
+        var config = new TsDatabaseConfig { DataRoot = _root, Database = "rtdb" };
+        var engine = TsDatabase.Open(config);
+        engine.Append(new[] { P(T0, 1.0), P(T0 + Sec, 2.0) });
+        engine.SimulateCrash();
+        File.AppendAllBytes(Path.Combine(_root, "rtdb", "mlog.log"), new byte[] { 9, 0, 0, 0 });
+        File.AppendAllBytes(Path.Combine(_root, "rtdb", "2025-06", "active.wal"), new byte[] { 9, 0, 0, 0 });
+        engine = TsDatabase.Open(config);
+        engine.Append(new[] { P(T0 + 2 * Sec, 5, "T2") });
+        engine.DeleteRange("P1", "T1", T0 + Sec, T0 + Sec);
+        engine.SimulateCrash();
+
+        using var db = Open();
+        Assert.Equal(5, db.Tags.Get("P1", "T2")?.Value);
+        Assert.Equal(new[] { T0 }, Times(db.Range("P1", "T1", T0, T0 + 5 * Sec)));
+    }
+
+    [Fact]
+    public void Write_UnderNonGregorianCulture_UsesGregorianPartitionName()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            using var db = Open();
+            Write(db, P(T0, 1.0));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.True(Directory.Exists(Path.Combine(_root, "rtdb", "2025-06")));
+    }
+
     // ---------------------------------------------------------------- write rules ---
 
     [Fact]
