@@ -60,6 +60,8 @@ public sealed partial class TsDatabase
 
         private double _sum;
 
+        private long _numericCount;
+
         private bool _hasNumeric;
 
         private bool _hasFirst;
@@ -74,13 +76,14 @@ public sealed partial class TsDatabase
             if (numeric)
             {
                 // A null value is typed as Text before conversion. Every point is counted, but NaN
-                // results are left out of min, max and sum.
+                // results are left out of min, max, sum and the avg divisor.
                 var value = PageStat.ToNumeric(point.Value is null ? TsDataType.Text : TsValueTypes.TypeOf(point.Value), point.Value);
                 if (!double.IsNaN(value))
                 {
                     _min = Math.Min(_min, value);
                     _max = Math.Max(_max, value);
                     _sum += value;
+                    _numericCount++;
                     _hasNumeric = true;
                 }
             }
@@ -139,8 +142,8 @@ public sealed partial class TsDatabase
 
             if (want.Contains("avg") && _hasNumeric && _count > 0)
             {
-                // Sum divided by the point count; for example, sum 30 over 4 points gives 7.5.
-                bucket.Avg = _sum / _count;
+                // Sum over the non-NaN point count; for example, sum 30 over 4 points gives 7.5.
+                bucket.Avg = _sum / _numericCount;
             }
 
             if (want.Contains("first"))

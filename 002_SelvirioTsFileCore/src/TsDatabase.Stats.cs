@@ -29,7 +29,7 @@ public sealed partial class TsDatabase
         var volumeUsed = VolumeUsedBytesCore();
         // Null when no budget is set or no prediction exists yet; it becomes zero once usage
         // already exceeds the budget.
-        long? remainingSec = _config.VolumeBudgetBytes <= 0 || predicted <= 0
+        long? remainingDays = _config.VolumeBudgetBytes <= 0 || predicted <= 0
             ? null
             : Math.Max(0L, (_config.VolumeBudgetBytes - volumeUsed) / predicted);
         return new DatabaseStats(
@@ -48,7 +48,7 @@ public sealed partial class TsDatabase
             volumeUsed,
             TrashBytesCore(),
             _config.RetentionDays,
-            remainingSec);
+            remainingDays);
     }
 
     /// <summary>最旧数据时间戳 min(seq 文件 StartTimeUs, MemTable 最早点)（ch06 §19.6）；空库 null。</summary>

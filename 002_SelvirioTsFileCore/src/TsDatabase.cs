@@ -335,17 +335,20 @@ public sealed partial class TsDatabase : IDisposable
     public bool IsDeleted(string deviceId, string measurementId, long timeUs)
     {
         // Linear scan with inclusive bounds. Overlapping marks do no harm because any hit returns
-        // true. This read does not take the lock.
-        foreach (var mark in _deleteRanges)
+        // true. The lock keeps DeleteRange from adding to the list during the scan.
+        lock (_writeLock)
         {
-            if (mark.Device == deviceId && mark.Measurement == measurementId &&
-                timeUs >= mark.FromUs && timeUs <= mark.ToUs)
+            foreach (var mark in _deleteRanges)
             {
-                return true;
+                if (mark.Device == deviceId && mark.Measurement == measurementId &&
+                    timeUs >= mark.FromUs && timeUs <= mark.ToUs)
+                {
+                    return true;
+                }
             }
-        }
 
-        return false;
+            return false;
+        }
     }
 
     /// <summary>某序列是否有墓碑。</summary>

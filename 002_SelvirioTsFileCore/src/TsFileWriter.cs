@@ -90,12 +90,13 @@ public sealed class TsFileWriter
         var bloomBytes = bloomWriter.ToArray();
         Write(bloomBytes);
 
-        var indexStartOffset = _output.Position + 16 + 8;
+        var fileTotalLen = _output.Position + 16 + 8;
         // Footer is two Int64 values plus the same 8-byte ASCII tag as the header; the first value
-        // is the combined length of the index and the bloom filter.
+        // is the combined length of the index and the bloom filter, the second the file's total
+        // length, which TsFileReader checks against the stream length.
         var footer = new TsBinaryWriter();
         footer.WriteInt64(indexBytes.Length + bloomBytes.Length);
-        footer.WriteInt64(indexStartOffset);
+        footer.WriteInt64(fileTotalLen);
         footer.WriteBytes(System.Text.Encoding.ASCII.GetBytes("PHTSFMT1"));
         Write(footer.ToArray());
 
