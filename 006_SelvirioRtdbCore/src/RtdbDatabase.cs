@@ -33,6 +33,7 @@ public sealed class RtdbDatabase : IDisposable
     /// Smoothed ingest rate in points per second, reported by GetStats.
     /// </summary>
     private double _ingestEma;
+    private readonly object _rateLock = new();
     private bool _disposed;
 
     private RtdbDatabase(RtdbConfig config, TsDatabase? engine)
@@ -305,18 +306,23 @@ public sealed class RtdbDatabase : IDisposable
 
     private void UpdateIngestRate(int points)
     {
-        var now = Environment.TickCount64;
-        if (_emaLastTickMs < 0)
+        // Request threads write concurrently; the lock keeps each read-modify-write of the rate
+        // fields whole.
+        lock (_rateLock)
         {
+            var now = Environment.TickCount64;
+            if (_emaLastTickMs < 0)
+            {
+                _emaLastTickMs = now;
+                return;
+            }
+            // Elapsed time is clamped to at least 1 ms. For example, 500 points arriving 250 ms after
+            // the previous batch give an instant rate of 2000 points/s; with an EMA of 1000 the new
+            // value is 1000×0.8 + 2000×0.2 = 1200. A non-positive EMA is replaced by the instant rate.
+            var dtSeconds = Math.Max(1, now - _emaLastTickMs) / 1000.0;
+            var instant = points / dtSeconds;
+            _ingestEma = _ingestEma <= 0 ? instant : _ingestEma * 0.8 + instant * 0.2;
             _emaLastTickMs = now;
-            return;
         }
-        // Elapsed time is clamped to at least 1 ms. For example, 500 points arriving 250 ms after
-        // the previous batch give an instant rate of 2000 points/s; with an EMA of 1000 the new
-        // value is 1000×0.8 + 2000×0.2 = 1200. A non-positive EMA is replaced by the instant rate.
-        var dtSeconds = Math.Max(1, now - _emaLastTickMs) / 1000.0;
-        var instant = points / dtSeconds;
-        _ingestEma = _ingestEma <= 0 ? instant : _ingestEma * 0.8 + instant * 0.2;
-        _emaLastTickMs = now;
     }
 }

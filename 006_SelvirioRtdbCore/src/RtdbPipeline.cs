@@ -3,7 +3,7 @@
  * worker. TryPublish enqueues without blocking and counts rejections when the channel is full. The
  * worker appends each batch, updates the counters, and reports null or the exception to the job's
  * completion if it has one. Dispose stops publishing, completes the channel, waits up to
- * DrainTimeoutMs for queued jobs, then cancels any job held at the gate.
+ * DrainTimeoutMs for queued jobs, then cancels any job held at the gate and waits for the worker.
  */
 using Selvirio.TsFile.Core;
 using System.Threading.Channels;
@@ -125,6 +125,9 @@ public sealed class RtdbPipeline : IDisposable
             // worker 异常已计入 WriteErrors；Dispose 不传播。
         }
         _shutdownCts.Cancel();
+        // Jobs still queued now fail with the cancellation at once; the worker ends before the gate
+        // and token source go, and no Append runs after Dispose returns. WaitAny does not throw.
+        Task.WaitAny(_worker);
         _shutdownCts.Dispose();
         _gate.Dispose();
     }
