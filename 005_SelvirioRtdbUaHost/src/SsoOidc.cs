@@ -5,8 +5,8 @@
  * first call DiscoverAsync, which fetches the provider configuration once and caches it in
  * _discovery. Validation decodes the token's base64url parts, fetches the JWKS on every call to
  * find an RSA key by kid, verifies the RS256 signature, and checks exp, iss and aud before
- * returning a user name. Discovery and validation failures are logged through the optional
- * callback and become null.
+ * returning a user name. Discovery, token exchange and validation failures are logged through the
+ * optional callback and become null.
  */
 namespace Selvirio.Rtdb.Ua.Host;
 
@@ -28,7 +28,8 @@ public sealed class SsoOidc
 {
     /// <summary>
     /// One client is shared by all instances and requests. A request running past 10 seconds ends
-    /// in an exception, which DiscoverAsync and ValidateIdTokenAsync catch and turn into null.
+    /// in an exception, which DiscoverAsync, ExchangeCodeAsync and ValidateIdTokenAsync catch and
+    /// turn into null.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
@@ -85,17 +86,22 @@ public sealed class SsoOidc
             ["grant_type"] = "authorization_code", ["code"] = code,
             ["redirect_uri"] = _redirectUri, ["client_id"] = _clientId, ["client_secret"] = _clientSecret,
         });
-        using var resp = await Http.PostAsync(tu.GetString(), body).ConfigureAwait(false);
-        if (!resp.IsSuccessStatusCode) { _log?.Invoke($"[WARN] Web SSO：token 端点返回 {(int)resp.StatusCode}"); return null; }
-        var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-        using var tok = System.Text.Json.JsonDocument.Parse(json);
-        var root = tok.RootElement;
-        // A token response without id_token yields null without a log line.
-        if (!root.TryGetProperty("id_token", out var idt)) return null;
-        var idToken = idt.GetString() ?? "";
-        // Falls back to issuer plus /.well-known/jwks.json only when discovery has no jwks_uri.
-        var jwks = disc.Value.TryGetProperty("jwks_uri", out var ju) ? ju.GetString() : _issuer + "/.well-known/jwks.json";
-        return await ValidateIdTokenAsync(idToken, jwks!).ConfigureAwait(false);
+        try
+        {
+            using var resp = await Http.PostAsync(tu.GetString(), body).ConfigureAwait(false);
+            if (!resp.IsSuccessStatusCode) { _log?.Invoke($"[WARN] Web SSO：token 端点返回 {(int)resp.StatusCode}"); return null; }
+            var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+            using var tok = System.Text.Json.JsonDocument.Parse(json);
+            var root = tok.RootElement;
+            // A token response without id_token yields null without a log line.
+            if (!root.TryGetProperty("id_token", out var idt)) return null;
+            var idToken = idt.GetString() ?? "";
+            // Falls back to issuer plus /.well-known/jwks.json only when discovery has no jwks_uri.
+            var jwks = disc.Value.TryGetProperty("jwks_uri", out var ju) ? ju.GetString() : IssuerUrl() + "/.well-known/jwks.json";
+            return await ValidateIdTokenAsync(idToken, jwks!).ConfigureAwait(false);
+        }
+        // 超时、连不上或非 JSON 回复：同 discovery 失败，记日志返回 null
+        catch (Exception ex) { _log?.Invoke("[WARN] Web SSO：token 换取失败 " + ex.Message); return null; }
     }
 
     // 标准 discovery：issuer 未带协议则补 http://，未指向 .well-known/ 则拼
@@ -150,14 +156,14 @@ public sealed class SsoOidc
             { _log?.Invoke("[WARN] Web SSO：id_token 验签失败。"); return null; }
 
             // claims：exp / iss / aud
-            var claims = System.Text.Json.JsonDocument.Parse(B64UrlDecode(parts[1]));
+            using var claims = System.Text.Json.JsonDocument.Parse(B64UrlDecode(parts[1]));
             var c = claims.RootElement;
             if (!c.TryGetProperty("exp", out var e) || !e.TryGetInt64(out var exp))
             { _log?.Invoke("[WARN] Web SSO：id_token 缺少 exp。"); return null; }
             // Allows 60 seconds of clock skew: with exp 1000, the token passes at now 1060 and
             // fails at now 1061.
             if (exp < DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60) { _log?.Invoke("[WARN] Web SSO：id_token 已过期。"); return null; }
-            if (!c.TryGetProperty("iss", out var iss) || !string.Equals(NormalizeIssuer(iss.GetString() ?? ""), NormalizeIssuer(_issuer), StringComparison.OrdinalIgnoreCase))
+            if (!c.TryGetProperty("iss", out var iss) || !string.Equals(NormalizeIssuer(iss.GetString() ?? ""), NormalizeIssuer(IssuerUrl()), StringComparison.OrdinalIgnoreCase))
             { _log?.Invoke("[WARN] Web SSO：id_token iss 不匹配。"); return null; }
             if (!c.TryGetProperty("aud", out var aud))
             { _log?.Invoke("[WARN] Web SSO：id_token 缺少 aud。"); return null; }
@@ -204,6 +210,17 @@ public sealed class SsoOidc
     }
 
     private static string NormalizeIssuer(string iss) => iss.TrimEnd('/');
+
+    /// <summary>
+    /// The configured issuer as DiscoverAsync reads it: http:// added when it has no scheme, and a
+    /// .well-known/ path cut off, which leaves the value a token's iss carries.
+    /// </summary>
+    private string IssuerUrl()
+    {
+        var full = _issuer.StartsWith("http", StringComparison.Ordinal) ? _issuer : "http://" + _issuer;
+        int wk = full.IndexOf("/.well-known/", StringComparison.Ordinal);
+        return wk >= 0 ? full[..wk] : full;
+    }
 
     public static string B64UrlDecode(string s)
     {

@@ -2,8 +2,9 @@
  * The web console's SSO sign-in end to end: WebAdmin with WebAuth=SSO sends the browser to the
  * sign-in provider stand-in (stubs/SsoProvider, in-process on a free loopback port), the user
  * name is given on its page, and the callback goes through SsoOidc (code exchange, RS256 id_token
- * check against the JWKS) to a session cookie. A callback whose state the console never issued
- * is refused. Redirects and cookies are followed by hand, as a browser would.
+ * check against the JWKS) to a session cookie, also with an issuer given without its scheme. A
+ * callback whose state the console never issued, or one whose code cannot be exchanged because the
+ * provider is gone, is refused. Redirects and cookies are followed by hand, as a browser would.
  */
 using System.Net;
 using Microsoft.AspNetCore.Builder;
@@ -75,12 +76,27 @@ public sealed class SsoSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CallbackWithAForgedStateIsRefused()
+    public async Task SsoSignInWorksWithAnIssuerGivenWithoutScheme()
+    {
+        _rig.Web!.Dispose();
+        _rig.Opt.SsoIssuer = _rig.Opt.SsoIssuer["http://".Length..];
+        _rig.StartWeb();
+        using var back = await _http.GetAsync(await SignInAtProvider("carol"));
+        Assert.Equal("/", back.Headers.Location?.ToString());
+    }
+
+    [Fact]
+    public async Task CallbackWithAForgedStateOrWithTheProviderGoneIsRefused()
     {
         var callback = await SignInAtProvider("mallory");
         var code = System.Web.HttpUtility.ParseQueryString(callback.Query)["code"];
         using var forged = await _http.GetAsync($"{_webBase}/sso/callback?code={code}&state=0123456789ABCDEF");
         Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
         Assert.False(forged.Headers.Contains("Set-Cookie"));
+
+        // The token endpoint cannot be reached: the sign-in is refused as any failed exchange.
+        await _provider!.StopAsync();
+        using var unreached = await _http.GetAsync(callback);
+        Assert.Equal(HttpStatusCode.Unauthorized, unreached.StatusCode);
     }
 }
