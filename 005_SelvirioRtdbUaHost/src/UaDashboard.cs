@@ -128,7 +128,8 @@ public sealed class UaDashboard : IDisposable
         if (_disposed) return;
         _disposed = true;
         _renderTimer.Dispose();
-        try { Console.Write("\u001b[0m\u001b[2J\u001b[H\u001b[?25h"); } catch { }
+        // Taken under the render lock, so a frame already being drawn is finished before the reset.
+        lock (_sync) try { Console.Write("\u001b[0m\u001b[2J\u001b[H\u001b[?25h"); } catch { }
     }
 
     private void HandleEditingKey(ConsoleKeyInfo key)
@@ -195,6 +196,7 @@ public sealed class UaDashboard : IDisposable
         {
             lock (_sync)
             {
+                if (_disposed) return;   // Dispose 已在本帧等锁期间复位屏幕
                 var width = Console.WindowWidth;
                 var height = Console.WindowHeight;
                 var sb = new System.Text.StringBuilder();
@@ -207,17 +209,21 @@ public sealed class UaDashboard : IDisposable
                 }
                 // Providers run inside the lock on whichever thread renders, so they are called
                 // one at a time and a slow provider delays both the timer and typing.
+                // The input thread replaces _input and _caret without this lock, so each is read
+                // once and the frame is built from those copies.
+                var input = _input;
+                var caret = _caret;
                 var rows = UaConsoleFrame.Build(width, height, _infoProvider(), _statsProvider(),
-                    new List<string>(_logLines), _input, Hint);
+                    new List<string>(_logLines), input, Hint);
 
                 // 输入行：光标超出可见宽度时横向滚动
                 var inputLimit = Math.Max(8, width - 6);
                 // For example, width 80 gives inputLimit 74; with the caret at 100 in ASCII input
                 // of length 100, the window starts at 26 and the caret offset is 74.
-                var start = _caret > inputLimit ? _caret - inputLimit : 0;
-                var visLen = Math.Min(inputLimit, Math.Max(0, _input.Length - start));
-                var visible = visLen > 0 ? UaConsoleFrame.Truncate(_input.Substring(start, visLen), inputLimit) : string.Empty;
-                var inputTextColDisplayed = Math.Min(_caret - start, UaConsoleFrame.DisplayWidth(visible));
+                var start = caret > inputLimit ? caret - inputLimit : 0;
+                var visLen = Math.Min(inputLimit, Math.Max(0, input.Length - start));
+                var visible = visLen > 0 ? UaConsoleFrame.Truncate(input.Substring(start, visLen), inputLimit) : string.Empty;
+                var inputTextColDisplayed = Math.Min(caret - start, UaConsoleFrame.DisplayWidth(visible));
 
                 for (var i = 0; i < rows.Length; i++)
                 {
