@@ -57,10 +57,11 @@ public static class UaWindowsServiceController
     {
         Console.WriteLine($"卸载 Windows 服务 {ServiceName}…");
         RunSc("stop " + ServiceName, false);
-        // Polls at most 10 times, one second apart, while QueryState returns 1 or 2.
+        // Polls at most 10 times, one second apart, while QueryState returns 2 or 3 (start or stop
+        // pending).
         for (var i = 0; i < 10; i++)
         {
-            if (QueryState() != 2 && QueryState() != 1) break;
+            if (QueryState() != 2 && QueryState() != 3) break;
             Thread.Sleep(1000);
         }
         var code = RunSc("delete " + ServiceName, true);
@@ -71,13 +72,13 @@ public static class UaWindowsServiceController
 
     private static int QueryState()
     {
-        // Returns the leading number of the first output line that starts with a digit, or 1060
-        // when the query fails or no such line exists.
+        // Returns the number after the colon of the first output line that starts with STATE
+        // ("STATE : 4  RUNNING"), or 1060 when the query fails or no such line exists.
         if (RunScCapture("query " + ServiceName, out var output) != 0) return 1060;
         foreach (var raw in output.Split('\n'))
         {
             var line = raw.Trim();
-            if (line.Length > 0 && char.IsDigit(line[0]) && int.TryParse(line.Split(' ')[0], out var state))
+            if (line.StartsWith("STATE", StringComparison.Ordinal) && int.TryParse(line[(line.IndexOf(':') + 1)..].Trim().Split(' ')[0], out var state))
                 return state;
         }
         return 1060;
