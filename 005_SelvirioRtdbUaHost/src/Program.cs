@@ -95,17 +95,22 @@ public static class UaHostProgram
             string stamped = "<" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) + "> " + msg;
             logRing.Append(stamped);
             // dash is read once into a local, so the null check and the AppendLog call use the
-            // same instance even if Main sets dash meanwhile.
-            UaDashboard? d = dash;
-            if (d != null) { d.AppendLog(stamped); }
-            else
+            // same instance even if Main sets dash meanwhile. The startupLogs lock, which Main
+            // also holds while the dashboard reads that list, keeps a line from being added
+            // during that read or after it but before dash is set.
+            lock (startupLogs)
             {
-                // Before the dashboard starts, each line is both kept in startupLogs, which the
-                // dashboard later shows as its first screen, and printed, so non-interactive runs
-                // still see it.
-                startupLogs.Add(stamped);
-                Console.WriteLine(stamped);
-                console?.RerenderInput(); // 启动期的日志也需回显输入行
+                UaDashboard? d = dash;
+                if (d != null) { d.AppendLog(stamped); }
+                else
+                {
+                    // Before the dashboard starts, each line is both kept in startupLogs, which
+                    // the dashboard later shows as its first screen, and printed, so
+                    // non-interactive runs still see it.
+                    startupLogs.Add(stamped);
+                    Console.WriteLine(stamped);
+                    console?.RerenderInput(); // 启动期的日志也需回显输入行
+                }
             }
         };
 
@@ -174,7 +179,7 @@ public static class UaHostProgram
         {
             // From here on appendLog sends lines to the dashboard instead of stdout, and the
             // buffered startupLogs become its first screen.
-            dash = UaDashboard.Start(ui.InfoPanelLines, ui.StatsPanelLines, startupLogs);
+            lock (startupLogs) dash = UaDashboard.Start(ui.InfoPanelLines, ui.StatsPanelLines, startupLogs);
         }
         else { Console.WriteLine(ui.InfoBlock()); }
         UaChannelDebug.Sink = appendLog; // 服务端诊断日志 → 看板 / 日志环（控制通道、Web 可见）

@@ -726,7 +726,9 @@ public sealed class UaConsole
                     return ("", true);
                 }
 
-                switch (key.Key)
+                // Edits run under the same lock as RerenderInput, so a background redraw never
+                // reads buf while this loop changes it.
+                lock (this) switch (key.Key)
                 {
                     case ConsoleKey.Enter:
                         return (buf.ToString(), false);
@@ -804,7 +806,7 @@ public sealed class UaConsole
 
                 // Other control keys, whose KeyChar is below space, are dropped; Tab is one of
                 // them.
-                if (key.KeyChar >= ' ')
+                if (key.KeyChar >= ' ') lock (this)
                 {
                     buf.Insert(caret, key.KeyChar);
                     caret++;
@@ -822,9 +824,9 @@ public sealed class UaConsole
 
     private static void Render(StringBuilder buf, int caret)
     {
-        // The trailing space covers the character left over after Backspace or Delete shortens the
-        // line.
-        Console.Write("\r" + Prompt + buf?.ToString() + " ");
+        // The trailing erase (ANSI: to the end of the row) covers what is left over after
+        // Backspace, Delete, Escape or a shorter history entry shortens the line.
+        Console.Write("\r" + Prompt + buf?.ToString() + (AnsiCursor ? "\u001B[K" : " "));
         SetCaret(buf!, caret);
     }
 

@@ -16,8 +16,8 @@ namespace Selvirio.Rtdb.Ua.Host;
 /// </summary>
 public sealed class UaConsoleFrame
 {
-    /// <summary>输入行文字的起始列。</summary>
-    public const int InputTextColumn = 3;
+    /// <summary>输入行文字的起始列（左框 1 列 + 全角「＞」2 列 + 空格 1 列）。</summary>
+    public const int InputTextColumn = 4;
 
     /// <summary>
     /// 完整重绘一帧：行数 = height（每行恰为 width 显示列）。
@@ -161,7 +161,7 @@ public sealed class UaConsoleFrame
     private static string Decorate(string title, int width)
     {
         var s = "─ " + (title ?? string.Empty) + " ";
-        return DisplayWidth(s) >= width ? Truncate(s, width) : s + new string('─', width - DisplayWidth(s));
+        return DisplayWidth(s) >= width ? Pad(s, width) : s + new string('─', width - DisplayWidth(s));
     }
 
     private static string At(IList<string>? lines, int index) =>
