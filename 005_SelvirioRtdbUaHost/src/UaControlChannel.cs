@@ -63,8 +63,8 @@ public sealed class UaControlChannel : IDisposable
 
             var ep = new UnixDomainSocketEndPoint(_path);
             var s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-            s.Bind(ep);
-            s.Listen(4);
+            try { s.Bind(ep); s.Listen(4); }
+            catch { s.Dispose(); throw; }   // 绑定失败：释放句柄，错误照常交给下方 catch
             _listener = s;
             _acceptTask = Task.Run(AcceptLoop);
             return true;

@@ -44,21 +44,22 @@ public sealed class UaLogRing
     /// <summary>当前游标（= 已写入的最大序号）。</summary>
     public long Cursor { get { lock (_sync) return _seq; } }
 
-    /// <summary>序号大于 <paramref name="afterSeq"/> 的行（最多 n 行，按时间正序），并在 newCursor 返回最新游标。</summary>
+    /// <summary>序号大于 <paramref name="afterSeq"/> 的行（最多 n 行，按时间正序），并在 newCursor 返回所返回末行的游标。</summary>
     public List<string> After(long afterSeq, int n, out long newCursor)
     {
         lock (_sync)
         {
             var list = new List<string>();
+            newCursor = Cursor;
             foreach (var (seq, line) in _lines)
             {
                 if (seq <= afterSeq) continue;
-                // With more than n newer lines only the oldest n are returned, yet newCursor is
-                // still the latest sequence, so the next poll starts after all of them.
-                if (list.Count >= n) break;
+                // With more than n newer lines only the oldest n are returned, and newCursor is
+                // the sequence of the last of them (sequences are consecutive), so the next poll
+                // starts with the rest.
+                if (list.Count >= n) { newCursor = seq - 1; break; }
                 list.Add(line);
             }
-            newCursor = Cursor;
             return list;
         }
     }

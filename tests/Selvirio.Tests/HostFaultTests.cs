@@ -50,7 +50,7 @@ public class HostFaultTests
 
         var tail = live.Handle("LOG 3").ToList();
         Assert.Equal(new[] { "line 8", "line 9", "line 10", "@CURSOR 10" }, tail);
-        Assert.Equal(new[] { "line 2", "@CURSOR 10" }, live.Handle("LOG 1 1"));
+        Assert.Equal(new[] { "line 2", "@CURSOR 2" }, live.Handle("LOG 1 1"));
 
         // A second host finds the socket held (its probe allows 300 ms: warm the channel up first),
         // does not start its channel, and shuts down.
