@@ -208,9 +208,12 @@ public static class Program
         }
 
         // stop is set first so a tick starting during teardown returns early; the timer is
-        // disposed before the dashboard it writes to.
+        // disposed, and a tick already running waited for, before the dashboard it writes to.
         stop = true;
-        poll.Dispose();
+        using (var ticked = new ManualResetEvent(false))
+        {
+            if (poll.Dispose(ticked)) ticked.WaitOne();
+        }
         dash.Dispose();
         Console.WriteLine("控制台已退出；服务器仍在运行（停止=systemctl stop selvirio-ua-host）。");
         return 0;
