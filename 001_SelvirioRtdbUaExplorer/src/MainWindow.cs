@@ -1319,8 +1319,10 @@ public sealed class MainWindow : Window
                     });
                     Dispatcher.UIThread.Post(() =>
                     {
-                        // Results are applied only while this node is still selected.
-                        if (!ReferenceEquals(_selected, tag))
+                        // Results are applied while the row is still in this node's cache, even
+                        // if another node is selected meanwhile, because a later visit shows the
+                        // cached rows without a re-read.
+                        if (tag.AttrCache?.Contains(row) != true)
                             return;
                         if (!status.IsGood)
                         {
