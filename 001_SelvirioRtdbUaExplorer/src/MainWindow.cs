@@ -320,12 +320,12 @@ public sealed class MainWindow : Window
             if (_client is not null || _reconnecting)
                 Disconnect();
             else
-                await ConnectAsync();
+                await RestoreConnectAsync();
         };
         // Enter in the URL or password box connects; ConnectAsync itself ignores the request if a
         // client exists or a connect is already running.
-        _urlBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = ConnectAsync(); };
-        _pass.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = ConnectAsync(); };
+        _urlBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = RestoreConnectAsync(); };
+        _pass.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = RestoreConnectAsync(); };
         _optToggle.IsCheckedChanged += (_, _) => _optPanel.IsVisible = _optToggle.IsChecked == true;
 
         // Grid sources are attached only after the layout exists, and the first log line and
@@ -737,7 +737,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// If the connect fails, the restored rows stay in the list showing their placeholders.
+    /// If the connect fails, the restored rows stay in the list showing their placeholders until
+    /// a connect by the Connect button or Enter, which also comes through here, subscribes them.
     /// </summary>
     private async Task RestoreConnectAsync()
     {
@@ -1683,6 +1684,10 @@ public sealed class MainWindow : Window
             FileTypeChoices = new[] { new FilePickerFileType("CSV") { Patterns = new[] { "*.csv" } } }
         };
         var file = await StorageProvider.SaveFilePickerAsync(opts);
+        // A cancelled dialog writes nothing; only a platform without a save dialog falls back to
+        // the suggested name in the user's profile folder.
+        if (file is null && StorageProvider.CanSave)
+            return;
         var fpath = file?.Path?.LocalPath
             ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), opts.SuggestedFileName!);
         var sb = new System.Text.StringBuilder();
