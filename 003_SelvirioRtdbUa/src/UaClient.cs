@@ -37,7 +37,6 @@ public sealed class UaClient : IDisposable
     private readonly object _sendSync = new();
     private volatile bool _channelFaulted;
     private string _channelFaultReason = string.Empty;
-    private uint _publishRid;
     private RespWaiter? _publishWaiter;
     private readonly object _publishSync = new();
     private readonly ConcurrentDictionary<uint, BlockingCollection<PublishResult?>> _subQueues = new();
@@ -503,22 +502,19 @@ public sealed class UaClient : IDisposable
     /// <summary>收一次 Publish 响应（等价于在飞 PublishRequest 结果；KeepAlive 时 Notifications 空）。</summary>
     public PublishResult? NextPublish(int timeoutMs)
     {
-        uint rid;
         RespWaiter waiter;
         lock (_publishSync)
         {
             // 在飞的 Publish 按自存的 waiter 续等：超时后才到的响应已被 ReceiveLoop 从 _waiters 取走
-            if (_publishRid != 0 && _publishWaiter is not null)
+            if (_publishWaiter is not null)
             {
-                rid = _publishRid;
                 waiter = _publishWaiter;
             }
             else
             {
                 waiter = new RespWaiter();
-                rid = NextRid();
+                var rid = NextRid();
                 _waiters[rid] = waiter;
-                _publishRid = rid;
                 _publishWaiter = waiter;
                 var w = new UaWriter();
                 w.TypeId(826);
@@ -536,7 +532,6 @@ public sealed class UaClient : IDisposable
 
         lock (_publishSync)
         {
-            _publishRid = 0;
             _publishWaiter = null;
         }
         var resp = waiter.Message ?? throw NewChannelClosed();

@@ -61,7 +61,8 @@ public static class UaWindowsServiceController
         // pending).
         for (var i = 0; i < 10; i++)
         {
-            if (QueryState() != 2 && QueryState() != 3) break;
+            var state = QueryState();
+            if (state != 2 && state != 3) break;
             Thread.Sleep(1000);
         }
         var code = RunSc("delete " + ServiceName, true);
