@@ -71,7 +71,7 @@ public class HostFaultTests
         var socket = Path.Combine(Path.GetTempPath(), "selvirio-test-" + Guid.NewGuid().ToString("N")[..8] + ".sock");
         // The host runs from its own output folder (bin/<configuration>/net10.0), beside its packages.
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var dll = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "005_SelvirioRtdbUaHost", "bin", bin.Parent.Name, bin.Name, "Selvirio.Rtdb.Ua.Host.dll");
+        var dll = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "Selvirio.Rtdb.Ua.Host", "bin", bin.Parent.Name, bin.Name, "Selvirio.Rtdb.Ua.Host.dll");
         var psi = new ProcessStartInfo("dotnet", dll)
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
