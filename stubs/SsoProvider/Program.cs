@@ -1,6 +1,6 @@
 /*
  * Stands in for the OIDC sign-in provider that the host's web console reaches through SsoOidc
- * (005) when UaHost.WebAuth is SSO; no real provider can be had here. Settings come from the
+ * (Selvirio.Rtdb.Ua.Host) when UaHost.WebAuth is SSO; no real provider can be had here. Settings come from the
  * command line or the environment (SsoProvider__Port, SsoProvider__ClientId,
  * SsoProvider__ClientSecret); the issuer is http://127.0.0.1:<port>.
  */

@@ -1,5 +1,5 @@
 /*
- * Stands in for an OIDC provider's authorization code flow, only as far as SsoOidc (005) calls it:
+ * Stands in for an OIDC provider's authorization code flow, only as far as SsoOidc (Selvirio.Rtdb.Ua.Host) calls it:
  *   GET  .well-known/openid-configuration → issuer, authorization_endpoint, token_endpoint, jwks_uri,
  *                                           id_token_signing_alg_values_supported
  *   GET  authorize  → a page asking for a user name (carries client_id, redirect_uri, state)

@@ -1,6 +1,6 @@
 /*
  * The host's control channel through UaControlChannelClient over its unix socket (temp path), as
- * the console 004 reaches it: PING, INFO, STATS, LOG with its cursor, and CMD.
+ * the console (Selvirio.Rtdb.Ua.ConsoleApp) reaches it: PING, INFO, STATS, LOG with its cursor, and CMD.
  */
 using Selvirio.Rtdb.Ua.Host;
 

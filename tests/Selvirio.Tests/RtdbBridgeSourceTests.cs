@@ -1,5 +1,5 @@
 /*
- * The host's RtdbHttpSource (005) against the RTDB bridge stand-in (stubs/RtdbBridge) running
+ * The host's RtdbHttpSource (Selvirio.Rtdb.Ua.Host) against the RTDB bridge stand-in (stubs/RtdbBridge) running
  * in-process on a free loopback port over a temp RtdbDatabase: the tag list, a read, a write then
  * read back, a history range, a history update, and a request refused for a wrong key. The
  * fixture seeds three series over HTTP the way a user puts tags in; each test owns its series.
