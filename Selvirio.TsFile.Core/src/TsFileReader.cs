@@ -249,17 +249,17 @@ public sealed class TsFileReader : IDisposable
                 var measurement = index.ReadVarString();
                 var type = (TsDataType)index.ReadByte();
                 var compressor = (TsCompressor)index.ReadByte();
-                var offset = index.ReadInt64();
-                var length = index.ReadInt64();
                 var start = index.ReadInt64();
                 var end = index.ReadInt64();
+                var offset = index.ReadInt64();
+                var length = index.ReadInt64();
                 var points = index.ReadInt32();
                 var pages = index.ReadInt32();
                 // 索引块 stat 条目 = chunk 级聚合
                 var aggregate = PageStat.ReadFrom(ref index);
                 chunks.Add(new ChunkInfo(
                     deviceId, measurement, type, compressor,
-                    offset, length, start, end, points, pages, aggregate));
+                    start, end, offset, length, points, pages, aggregate));
             }
             _devices.Add(new DeviceEntry(deviceId, chunks));
             _chunksByDevice[deviceId] = chunks;
