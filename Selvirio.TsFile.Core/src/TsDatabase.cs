@@ -763,7 +763,7 @@ public sealed partial class TsDatabase : IDisposable
         using (var file = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096,
                    FileOptions.WriteThrough))
         {
-            var writer = new TsFileWriter(file, _config.Compressor, 131072, 1048576);
+            var writer = new TsFileWriter(file, _config.Compressor, TsFileConstants.PageSizeBytes, TsFileConstants.ChunkSizeBytes);
             writer.Write(batch);
             file.Flush(flushToDisk: true);
         }

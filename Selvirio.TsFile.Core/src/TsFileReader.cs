@@ -202,7 +202,7 @@ public sealed class TsFileReader : IDisposable
         var head = new TsBinaryReader(ReadExactly(12));
         RequireMagic(System.Text.Encoding.ASCII.GetString(head.ReadRawBytes(8).ToArray()), "head");
         FormatVersion = head.ReadUInt16();
-        if (FormatVersion != 1)
+        if (FormatVersion != TsFileConstants.FormatVersion)
         {
             throw TsFileException.BadVersion(FormatVersion);
         }
@@ -274,7 +274,7 @@ public sealed class TsFileReader : IDisposable
     /// </summary>
     private static void RequireMagic(string magic, string where)
     {
-        if (magic != "PHTSFMT1")
+        if (magic != TsFileConstants.Magic)
         {
             throw TsFileException.BadMagic(where + ":" + magic);
         }
@@ -292,11 +292,11 @@ public sealed class TsFileReader : IDisposable
             // Called only for its bounds checks on the 64-byte header at pos; the returned length
             // is not used.
             PageLength(body, pos);
-            var reader = new TsBinaryReader(body.AsMemory(pos, 64));
+            var reader = new TsBinaryReader(body.AsMemory(pos, PageCodec.PageHeaderSize));
             stats[page] = PageStat.ReadFrom(ref reader);
             reader.ReadInt32(); // points
             var bodyLen = reader.ReadInt32();
-            pos += 64 + bodyLen;
+            pos += PageCodec.PageHeaderSize + bodyLen;
         }
         return stats;
     }
@@ -324,16 +324,16 @@ public sealed class TsFileReader : IDisposable
     /// </summary>
     private static int PageLength(byte[] body, int pos)
     {
-        if (pos < 0 || pos > body.Length - 64)
+        if (pos < 0 || pos > body.Length - PageCodec.PageHeaderSize)
         {
             throw TsFileException.Corrupt("页越界（chunk bodyLen 与页头不符）");
         }
         var bodyLen = BitConverter.ToInt32(body, pos + 52 + 4);
-        if (bodyLen < 0 || bodyLen > body.Length - pos - 64)
+        if (bodyLen < 0 || bodyLen > body.Length - pos - PageCodec.PageHeaderSize)
         {
             throw TsFileException.Corrupt("页越界（chunk bodyLen 与页头不符）");
         }
-        return 64 + bodyLen;
+        return PageCodec.PageHeaderSize + bodyLen;
     }
 
     private ChunkHead ReadChunkHead(ChunkInfo info)
@@ -354,7 +354,7 @@ public sealed class TsFileReader : IDisposable
         var compressor = (TsCompressor)reader.ReadByte();
         var flags = reader.ReadByte();
         // Only encoding value 1 is accepted, and a set flag bit 0 is rejected as unsupported.
-        if (encoding != 1)
+        if (encoding != TsFileConstants.EncodingV0)
         {
             throw TsFileException.Corrupt("未知 encoding 字节 " + encoding);
         }
@@ -384,7 +384,7 @@ public sealed class TsFileReader : IDisposable
         }
         // Every page has at least a 64-byte header, so more pages than body.Length / 64 cannot
         // fit.
-        if (info.PageCount < 0 || info.PageCount > body.Length / 64)
+        if (info.PageCount < 0 || info.PageCount > body.Length / PageCodec.PageHeaderSize)
         {
             throw TsFileException.Corrupt("pageCount 越界");
         }

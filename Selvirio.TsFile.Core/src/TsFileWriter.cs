@@ -38,7 +38,7 @@ public sealed class TsFileWriter
     /// because a new page is started only when the current one already holds a point.
     /// </summary>
     public TsFileWriter(Stream output, TsCompressor compressor = TsCompressor.Lz4,
-        int pageSizeBytes = 128 * 1024, int chunkSizeBytes = 1024 * 1024)
+        int pageSizeBytes = TsFileConstants.PageSizeBytes, int chunkSizeBytes = TsFileConstants.ChunkSizeBytes)
     {
         _output = output ?? throw new ArgumentNullException(nameof(output));
         _compressor = compressor;
@@ -97,7 +97,7 @@ public sealed class TsFileWriter
         var footer = new TsBinaryWriter();
         footer.WriteInt64(indexBytes.Length + bloomBytes.Length);
         footer.WriteInt64(fileTotalLen);
-        footer.WriteBytes(System.Text.Encoding.ASCII.GetBytes("PHTSFMT1"));
+        footer.WriteBytes(System.Text.Encoding.ASCII.GetBytes(TsFileConstants.Magic));
         Write(footer.ToArray());
 
         _output.Flush();
@@ -116,8 +116,8 @@ public sealed class TsFileWriter
     private byte[] MagicHeader()
     {
         var writer = new TsBinaryWriter();
-        writer.WriteBytes(System.Text.Encoding.ASCII.GetBytes("PHTSFMT1"));
-        writer.WriteUInt16(1);
+        writer.WriteBytes(System.Text.Encoding.ASCII.GetBytes(TsFileConstants.Magic));
+        writer.WriteUInt16(TsFileConstants.FormatVersion);
         writer.WriteUInt16(0); // Reserved
         return writer.ToArray();
     }
@@ -133,9 +133,9 @@ public sealed class TsFileWriter
         chunkHeader.WriteVarString(plan.Series.MeasurementId);
         chunkHeader.WriteByte((byte)plan.Series.DataType);
         // The encoding byte is always 1 and the flags byte always 0 in this writer.
-        chunkHeader.WriteByte(1); // Encoding = Plain
+        chunkHeader.WriteByte(TsFileConstants.EncodingV0); // Encoding = Plain
         chunkHeader.WriteByte((byte)plan.Compressor);
-        chunkHeader.WriteByte(0); // Flags
+        chunkHeader.WriteByte(TsFileConstants.ChunkFlagsNone); // Flags
         chunkHeader.WriteInt32(plan.TotalPoints);
         chunkHeader.WriteInt64(plan.StartTimeUs);
         chunkHeader.WriteInt64(plan.EndTimeUs);
