@@ -14,7 +14,7 @@ namespace Selvirio.TsFile.Core;
 /// 多分区引擎（第 6 章）：
 /// - 写入按 DeviceID+时间戳 路由到 <see cref="PartitionId"/> 分区目录；每分区独立 WAL、MemTable、seq 文件；
 /// - <b>顺序写保证</b>（ch06 §5.3）：batch 内与每序列已写入最大时间比较；点所在分区早于"活跃分区"（最近写入点所在分区）→
-///   <see cref="TsErrorCode.OutOfPartition"/>；
+///   <see cref="TsFileException.OutOfPartition"/>；
 /// - <b>删除墓碑</b>（ch06 §7）：<see cref="DeleteRange"/> 先写 engine.log，再登记区间表，读出口过滤；
 /// - 读出口：Range 跨分区归并（§7.2）。
 /// </summary>

@@ -116,7 +116,7 @@ public sealed class TsFileReader : IDisposable
         {
             var pageTotal = PageLength(body, pos);
             var page0 = body.AsMemory(pos, pageTotal);
-            // Parses only the header, without prefix verification, to get the page's time stats
+            // Parses only the header, without CRC verification, to get the page's time stats
             // cheaply.
             var stat = PageCodec.ParsePageHeader(page0, false).Stat;
             // Overlap test for closed ranges: a page spanning 100–200 is decoded for a query of
@@ -294,7 +294,7 @@ public sealed class TsFileReader : IDisposable
             PageLength(body, pos);
             var reader = new TsBinaryReader(body.AsMemory(pos, PageCodec.PageHeaderSize));
             stats[page] = PageStat.ReadFrom(ref reader);
-            reader.ReadInt32(); // points
+            reader.ReadInt32(); // rawLength
             var bodyLen = reader.ReadInt32();
             pos += PageCodec.PageHeaderSize + bodyLen;
         }
