@@ -133,7 +133,7 @@ public sealed partial class TsDatabase
     /// <summary>收集某序列在全部分区 seq 文件中的 chunk。</summary>
     private List<(string Partition, string File, ChunkInfo Chunk)> CollectChunks(string deviceId, string measurementId)
     {
-        var span = new List<(string Partition, string File, ChunkInfo Chunk)>();
+        var chunks = new List<(string Partition, string File, ChunkInfo Chunk)>();
         // Order follows dictionary order and the file lists; callers sort as they need.
         foreach (var partitionId in _partitions.Keys)
         {
@@ -143,13 +143,13 @@ public sealed partial class TsDatabase
                 {
                     if (chunk.MeasurementId == measurementId)
                     {
-                        span.Add((partitionId, file, chunk));
+                        chunks.Add((partitionId, file, chunk));
                     }
                 }
             }
         }
 
-        return span;
+        return chunks;
     }
 
     /// <summary>按分区/文件名取缓存的 seq 读取器，缺失时打开并缓存。</summary>

@@ -41,18 +41,18 @@ public sealed partial class TsDatabase
 
             // Reversal happens after the limit, so desc returns the newest limit points, newest
             // first.
-            var normal = desc ? inWindow.AsEnumerable().Reverse().ToList() : inWindow;
+            var ordered = desc ? inWindow.AsEnumerable().Reverse().ToList() : inWindow;
 
             if (!withBounds)
             {
-                return new RangeResult { Points = normal };
+                return new RangeResult { Points = ordered };
             }
 
             // Neighbours come from outside the window, at or before fromUs-1 and at or after
             // toUs+1, and skip deleted points.
             var before = LastAt(deviceId, measurementId, fromUs - 1);
             var after = FirstAt(deviceId, measurementId, toUs + 1);
-            return new RangeResult { Before = before, Points = normal, After = after };
+            return new RangeResult { Before = before, Points = ordered, After = after };
         }
     }
 
@@ -93,13 +93,13 @@ public sealed partial class TsDatabase
             var want = new HashSet<string>(funcs, StringComparer.Ordinal);
             // Chunk statistics feed only count, min and max, so the shortcut is allowed only when
             // nothing else is requested.
-            var stagerEligible = want.Count > 0 && want.All(f => f is "count" or "min" or "max");
+            var chunkStatsEligible = want.Count > 0 && want.All(f => f is "count" or "min" or "max");
             // An unregistered series throws instead of producing empty buckets.
-            var numericType = Series.Find(deviceId, measurementId) ?? throw TsFileException.UnknownSeries(
+            var seriesType = Series.Find(deviceId, measurementId) ?? throw TsFileException.UnknownSeries(
                 $"序列 {SeriesRegistry.Display(deviceId, measurementId)} 未注册");
-            var numeric = IsNumeric(numericType);
+            var numeric = IsNumeric(seriesType);
             var hasDeletes = HasDeletesFor(deviceId, measurementId);
-            stagerEligible &= !hasDeletes; // 墓碑是否命中必须按行判定，不能用 chunk 统计替代
+            chunkStatsEligible &= !hasDeletes; // 墓碑是否命中必须按行判定，不能用 chunk 统计替代
 
             // 各桶累积器
             var accs = new BucketAccumulator[bucketCount];
@@ -108,13 +108,13 @@ public sealed partial class TsDatabase
                 accs[i] = new BucketAccumulator();
             }
 
-            var sources = BuildWindowSources(deviceId, measurementId, fromUs, toUs, stagerEligible);
+            var sources = BuildWindowSources(deviceId, measurementId, fromUs, toUs, chunkStatsEligible);
             foreach (var source in sources)
             {
                 // A chunk that lies inside the window and whose start and end fall in the same
                 // bucket contributes its stats without decoding. For example, with from 0 and
                 // interval 10, a chunk spanning 12..18 maps to bucket 1 at both ends.
-                if (stagerEligible && source.Chunk is not null && source.End <= toUs && source.Start >= fromUs)
+                if (chunkStatsEligible && source.Chunk is not null && source.End <= toUs && source.Start >= fromUs)
                 {
                     var bucket = BucketIndexOf(source.Start, fromUs, intervalUs);
                     if (bucket >= 0 && bucket < bucketCount && BucketIndexOf(source.End, fromUs, intervalUs) == bucket)

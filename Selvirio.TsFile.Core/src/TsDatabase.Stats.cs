@@ -20,12 +20,12 @@ public sealed partial class TsDatabase
     private DatabaseStats BuildStatsCore()
     {
         // WAL bytes per point; for example, 2,000,000 WAL bytes over 100,000 points give 20.
-        var wpa = _pointsWritten > 0 ? (double)_walBytesWritten / _pointsWritten : 0d;
+        var walBytesPerPoint = _pointsWritten > 0 ? (double)_walBytesWritten / _pointsWritten : 0d;
         double ratio = _walBytesWritten > 0
             ? Math.Clamp((double)_seqBytesWritten / _walBytesWritten, 0.02, 4.0)
             : 1.0; // seq/WAL 实测压缩比，限定在 [0.02, 4]；尚无 WAL 字节时取 1
         // For example, 50 points/s × 86400 × 20 × 0.5 gives 43,200,000 bytes.
-        var predicted = (long)Math.Round(_pointsPerSecEma * 86400 * wpa * ratio);
+        var predicted = (long)Math.Round(_pointsPerSecEma * 86400 * walBytesPerPoint * ratio);
         var volumeUsed = VolumeUsedBytesCore();
         // Null when no budget is set or no prediction exists yet; it becomes zero once usage
         // already exceeds the budget.
@@ -43,7 +43,7 @@ public sealed partial class TsDatabase
             MaxTimeUs,
             OldestTimeUsCore(),
             _pointsPerSecEma,
-            wpa,
+            walBytesPerPoint,
             predicted,
             volumeUsed,
             TrashBytesCore(),

@@ -480,25 +480,25 @@ public sealed partial class TsDatabase : IDisposable
             // Highest LSN confirmed on disk for this partition; it is later passed to
             // WalWriter.Replay as the flush point.
             long throughLsn = 0;
-            foreach (var events in entry.Value)
+            foreach (var record in entry.Value)
             {
-                var path = Path.Combine(state.DirectoryPath, events.SeqFileName);
-                if (events.Type == EngineLogRecordType.Flush)
+                var path = Path.Combine(state.DirectoryPath, record.SeqFileName);
+                if (record.Type == EngineLogRecordType.Flush)
                 {
                     // A flush record counts if its file exists or a merge consumed it; its
                     // ThroughLsn then raises the partition's flush point.
                     if (File.Exists(path))
                     {
-                        restored.Add(events.SeqFileName);
+                        restored.Add(record.SeqFileName);
                     }
-                    else if (!alreadyMerged.Contains(events.SeqFileName))
+                    else if (!alreadyMerged.Contains(record.SeqFileName))
                     {
                         // seq 缺失且未被后续 merge 覆盖 → 停止恢复，保证一致状态（ch06 §3）
                         break;
                     }
                     // else：该 flush 已被后续 merge 消费并删除（语义等价，幂等继续）
 
-                    throughLsn = Math.Max(throughLsn, events.ThroughLsn);
+                    throughLsn = Math.Max(throughLsn, record.ThroughLsn);
                 }
                 else
                 {
@@ -508,14 +508,14 @@ public sealed partial class TsDatabase : IDisposable
                         break; // 合并输出缺失 → 停止，旧文件仍在，等下次合并重试
                     }
 
-                    foreach (var old in events.ReplacedSeqFiles)
+                    foreach (var old in record.ReplacedSeqFiles)
                     {
                         restored.Remove(old);
                         // 合并输出已就位：补删崩溃时残留的旧文件，免得下方补集把它们再收回
                         File.Delete(Path.Combine(state.DirectoryPath, old));
                     }
 
-                    restored.Add(events.SeqFileName);
+                    restored.Add(record.SeqFileName);
                 }
             }
 
