@@ -125,11 +125,11 @@ public sealed class EngineLog : IDisposable
     /// </summary>
     private void AppendFrame(byte[] payload)
     {
-        var header = new TsBinaryWriter();
-        header.WriteInt32(payload.Length);
-        header.WriteInt32((int)Crc32.HashToUInt32(payload));
-        header.WriteBytes(payload);
-        byte[] frame = header.ToArray();
+        var writer = new TsBinaryWriter();
+        writer.WriteInt32(payload.Length);
+        writer.WriteInt32((int)Crc32.HashToUInt32(payload));
+        writer.WriteBytes(payload);
+        byte[] frame = writer.ToArray();
         _stream.Write(frame, 0, frame.Length);
         // A crash during the write leaves a short or CRC-failing tail, which Replay stops at.
         _stream.Flush(flushToDisk: true);
@@ -145,15 +145,15 @@ public sealed class EngineLog : IDisposable
         }
 
         using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-        var lenBuf = new byte[8];
+        var headerBuffer = new byte[8];
         // End of the last intact frame; a torn or damaged tail after it is cut off below.
         long intactEnd = 0;
         // Reads the 8-byte header; a clean end of file or a header cut short ends the loop.
-        while (ReadFully(stream, lenBuf, 0, 8))
+        while (ReadFully(stream, headerBuffer, 0, 8))
         {
-            var frame = new TsBinaryReader(lenBuf);
-            int length = frame.ReadInt32();
-            uint crc = (uint)frame.ReadInt32();
+            var headerReader = new TsBinaryReader(headerBuffer);
+            int length = headerReader.ReadInt32();
+            uint crc = (uint)headerReader.ReadInt32();
             // Lengths outside 1 to 16 MiB (16,777,216 bytes) count as damage; every real payload
             // holds at least its type byte.
             if (length < 1 || length > 16 * 1024 * 1024)

@@ -115,16 +115,16 @@ public sealed class TsFileReader : IDisposable
         for (var page = 0; page < info.PageCount; page++)
         {
             var pageTotal = PageLength(body, pos);
-            var page0 = body.AsMemory(pos, pageTotal);
+            var pageMemory = body.AsMemory(pos, pageTotal);
             // Parses only the header, without CRC verification, to get the page's time stats
             // cheaply.
-            var stat = PageCodec.ParsePageHeader(page0, false).Stat;
+            var stat = PageCodec.ParsePageHeader(pageMemory, false).Stat;
             // Overlap test for closed ranges: a page spanning 100–200 is decoded for a query of
             // 150–300 (200 >= 150 and 100 <= 300) but skipped for 201–300.
             if (stat.MaxTimeUs >= fromUs && stat.MinTimeUs <= toUs)
             {
-                var header = PageCodec.ParsePageHeader(page0, verifyCrc: true);
-                foreach (var p in PageCodec.DecodePageBody(page0, header, chunk.DataType, chunk.Compressor))
+                var header = PageCodec.ParsePageHeader(pageMemory, verifyCrc: true);
+                foreach (var p in PageCodec.DecodePageBody(pageMemory, header, chunk.DataType, chunk.Compressor))
                 {
                     // A page that overlaps the range can still hold points outside it, so each
                     // point is filtered again.
@@ -163,16 +163,16 @@ public sealed class TsFileReader : IDisposable
             // The last page runs to the end of the body; every other page ends where the next one
             // starts.
             var len = (page + 1 < info.PageCount ? starts[page + 1] : body.Length) - starts[page];
-            var page0 = body.AsMemory(starts[page], len);
+            var pageMemory = body.AsMemory(starts[page], len);
             // 先读 64B stat 头：页整页时间都晚于 T 则连 CRC/位图/页体都不碰
-            if (PageCodec.ParsePageHeader(page0, false).Stat.MinTimeUs > atOrBeforeUs)
+            if (PageCodec.ParsePageHeader(pageMemory, false).Stat.MinTimeUs > atOrBeforeUs)
             {
                 continue;
             }
             // Only pages that might hold a point at or before the time are fully verified and
             // decoded.
-            var header = PageCodec.ParsePageHeader(page0, verifyCrc: true);
-            var pagePoints = PageCodec.DecodePageBody(page0, header, chunk.DataType, chunk.Compressor);
+            var header = PageCodec.ParsePageHeader(pageMemory, verifyCrc: true);
+            var pagePoints = PageCodec.DecodePageBody(pageMemory, header, chunk.DataType, chunk.Compressor);
             // 按页内倒序逐点判
             for (var i = pagePoints.Length - 1; i >= 0; i--)
             {
