@@ -147,7 +147,7 @@ public sealed class MainWindow : Window
     /// True while Reflatten swaps the grid source, so the selection handler ignores events raised
     /// by that swap and Reflatten cannot re-enter itself.
     /// </summary>
-    private bool _reflapping;
+    private bool _reflattening;
     /// <summary>
     /// Node whose history is shown; history results for any other node are dropped when they
     /// arrive.
@@ -1088,7 +1088,7 @@ public sealed class MainWindow : Window
         // expanded and the grid rebuilt, because in-place changes do not add rows.
         src.RowSelection!.SelectionChanged += (_, _) =>
         {
-            if (_reflapping) return; // no feedback loop from our own Reflatten-on-select
+            if (_reflattening) return; // no feedback loop from our own Reflatten-on-select
             var tag = src.RowSelection.SelectedItem;
             if (tag is null) return;
             SelectNode(tag);
@@ -1122,8 +1122,8 @@ public sealed class MainWindow : Window
     // TreeDataGrid renders flattened rows; mutating Children/expanded in place does not refresh rows.
     private void Reflatten()
     {
-        if (_reflapping) return;
-        _reflapping = true;
+        if (_reflattening) return;
+        _reflattening = true;
         try
         {
             _treeSource = CreateTreeSource();
@@ -1134,7 +1134,7 @@ public sealed class MainWindow : Window
         }
         finally
         {
-            _reflapping = false;
+            _reflattening = false;
         }
     }
 
