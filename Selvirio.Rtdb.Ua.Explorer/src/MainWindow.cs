@@ -534,19 +534,19 @@ public sealed class MainWindow : Window
         right.Children.Add(attrBorder);
 
         var writeBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 6, 0, 8) };
-        var writeBtn = new Button { Content = Lang.T("重读", "Reload") };
-        writeBtn.Click += (_, _) => { if (_selected is not null) LoadAttributes(_selected); };
-        var writeBtn2 = new Button { Content = Lang.T("写入", "Write") };
-        writeBtn2.Click += (_, _) => WriteSelectedValue();
+        var reloadBtn = new Button { Content = Lang.T("重读", "Reload") };
+        reloadBtn.Click += (_, _) => { if (_selected is not null) LoadAttributes(_selected); };
+        var writeBtn = new Button { Content = Lang.T("写入", "Write") };
+        writeBtn.Click += (_, _) => WriteSelectedValue();
         // Enablement of these two buttons is maintained by RefreshActions, which is why they are
         // kept in fields.
         _subAddBtn = new Button { Content = Lang.T("订阅所选", "Subscribe") };
         _subAddBtn.Click += (_, _) => AddSubscription();
         _subRmBtn = new Button { Content = Lang.T("解除订阅", "Unsubscribe"), MinWidth = 72 };
         _subRmBtn.Click += (_, _) => RemoveSelectedSubscription();
-        writeBar.Children.Add(writeBtn);
+        writeBar.Children.Add(reloadBtn);
         writeBar.Children.Add(_writeBox);
-        writeBar.Children.Add(writeBtn2);
+        writeBar.Children.Add(writeBtn);
         writeBar.Children.Add(_subAddBtn);
         writeBar.Children.Add(_subRmBtn);
         DockPanel.SetDock(writeBar, Dock.Bottom);
