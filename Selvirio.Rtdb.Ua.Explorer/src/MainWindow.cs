@@ -43,7 +43,7 @@ public sealed class MainWindow : Window
     /// Shared width reused for the security combo, the write box and the attribute-name column, so
     /// those widths change together.
     /// </summary>
-    private const double TreeColId = 150.0;
+    private const double SharedWidth = 150.0;
     private readonly TextBox _urlBox;
     private readonly ToggleButton _optToggle;
     private readonly ComboBox _security;
@@ -167,7 +167,7 @@ public sealed class MainWindow : Window
         {
             ItemsSource = new[] { "None", "Basic256Sha256", "Basic256Sha256-asyncua" },
             SelectedIndex = 0,
-            Width = TreeColId,
+            Width = SharedWidth,
             VerticalAlignment = VerticalAlignment.Center,
         };
         _user = new TextBox { Watermark = Lang.T("匿名", "(anonymous)"), Width = 110, VerticalAlignment = VerticalAlignment.Center, Background = CellWhite };
@@ -215,7 +215,7 @@ public sealed class MainWindow : Window
 
         _attrRows = new ObservableCollection<AttrRow>();
         _attrGrid = new TreeDataGrid();
-        _writeBox = new TextBox { Watermark = Lang.T("写入值", "Value"), Width = TreeColId, Background = CellWhite, VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Right };
+        _writeBox = new TextBox { Watermark = Lang.T("写入值", "Value"), Width = SharedWidth, Background = CellWhite, VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Right };
 
         _subRows = new ObservableCollection<SubRow>();
         _subGrid = new TreeDataGrid();
@@ -375,7 +375,7 @@ public sealed class MainWindow : Window
         {
             Columns =
             {
-                new TextColumn<AttrRow, string>(Lang.T("属性", "Attribute"), r => r.Name, width: new GridLength(TreeColId)),
+                new TextColumn<AttrRow, string>(Lang.T("属性", "Attribute"), r => r.Name, width: new GridLength(SharedWidth)),
                 new TextColumn<AttrRow, string>(Lang.T("值", "Value"), r => r.Value, width: new GridLength(2.5, GridUnitType.Star)),
                 new TextColumn<AttrRow, string>(Lang.T("数据类型", "DataType"), r => r.DType, width: new GridLength(1.0, GridUnitType.Star)),
             }
