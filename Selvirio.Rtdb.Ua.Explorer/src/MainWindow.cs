@@ -1269,18 +1269,18 @@ public sealed class MainWindow : Window
         // attribute ids: those rows show the source and server timestamps of the Value read.
         var init = new (string Name, uint Attr, string? DataType)[]
         {
-            ("NodeClass", 2u, "Int32"),
+            ("NodeClass", UaSv.AttrNodeClass, "Int32"),
             ("NodeId", 0u, "NodeId"),
-            ("BrowseName", 3u, "QualifiedName"),
-            ("DisplayName", 4u, "LocalizedText"),
-            ("Description", 5u, "LocalizedText"),
-            ("DataType", 14u, "NodeId"),
-            ("Value", 13u, null),
-            ("AccessLevel", 17u, "Byte"),
-            ("UserAccessLevel", 18u, "Byte"),
-            ("WriteMask", 6u, "UInt32"),
-            ("UserWriteMask", 7u, "UInt32"),
-            ("EventNotifier", 12u, "Byte"),
+            ("BrowseName", UaSv.AttrBrowseName, "QualifiedName"),
+            ("DisplayName", UaSv.AttrDisplayName, "LocalizedText"),
+            ("Description", UaSv.AttrDescription, "LocalizedText"),
+            ("DataType", UaSv.AttrDataType, "NodeId"),
+            ("Value", UaSv.AttrValue, null),
+            ("AccessLevel", UaSv.AttrAccessLevel, "Byte"),
+            ("UserAccessLevel", UaSv.AttrUserAccessLevel, "Byte"),
+            ("WriteMask", UaSv.AttrWriteMask, "UInt32"),
+            ("UserWriteMask", UaSv.AttrUserWriteMask, "UInt32"),
+            ("EventNotifier", UaSv.AttrEventNotifier, "Byte"),
             ("SourceTimestamp", 81u, "DateTime"),
             ("ServerTimestamp", 82u, "DateTime"),
         };
@@ -1301,7 +1301,7 @@ public sealed class MainWindow : Window
             }
             // Only variables have a readable value, so for other node classes the Value row shows
             // a note instead of a read.
-            if (tag.Class != 2 && attr == 13u)
+            if (tag.Class != 2 && attr == UaSv.AttrValue)
             {
                 row.Value = Lang.T("（非变量节点）", "(not a variable)");
                 continue;
@@ -1311,7 +1311,7 @@ public sealed class MainWindow : Window
             {
                 try
                 {
-                    var dv = client.ReadDataValue(tag.Id, attr is 81u or 82u ? 13u : attr);
+                    var dv = client.ReadDataValue(tag.Id, attr is 81u or 82u ? UaSv.AttrValue : attr);
                     var (status, value) = (dv.Status, attr switch
                     {
                         81u => new UaVariant(dv.SourceTimestamp),
@@ -1334,13 +1334,13 @@ public sealed class MainWindow : Window
                         row.Value = Fmt(value);
                         // The DataType attribute is a NodeId; its numeric part is shown by name,
                         // so 11 becomes "Double" and an id outside the table becomes "i=<id>".
-                        if (attr == 14u)
+                        if (attr == UaSv.AttrDataType)
                         {
                             var ut = ToU32(value);
                             row.Value = ut is { } t ? BuiltInName(t) : Fmt(value);
                             return;
                         }
-                        if (attr == 13u)
+                        if (attr == UaSv.AttrValue)
                         {
                             // The DataType column of the Value row comes from the type of the
                             // variant that was read.
@@ -1529,7 +1529,7 @@ public sealed class MainWindow : Window
         {
             try
             {
-                var (st, v) = client.Read(row.Node, 13u);
+                var (st, v) = client.Read(row.Node, UaSv.AttrValue);
                 Dispatcher.UIThread.Post(() =>
                 {
                     if (!ReferenceEquals(_client, client)) return;
@@ -1728,7 +1728,7 @@ public sealed class MainWindow : Window
         {
             try
             {
-                var (status, value) = client.Read(tag.Id, 12u);
+                var (status, value) = client.Read(tag.Id, UaSv.AttrEventNotifier);
                 Dispatcher.UIThread.Post(() =>
                 {
                     _eventLog.Items.Add($"{tag.Name}  EventNotifier={(status.IsGood ? Fmt(value) : "—")}  {StatusText(status)}  <{DateTime.Now:HH:mm:ss}>");
