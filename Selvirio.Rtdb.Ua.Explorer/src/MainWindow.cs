@@ -657,8 +657,7 @@ public sealed class MainWindow : Window
     /// </summary>
     private static Border Bordered(Control c)
     {
-        var b = new Border { Child = c, Background = CellWhite, BorderBrush = GridLine, BorderThickness = new Thickness(1) };
-        return b;
+        return new Border { Child = c, Background = CellWhite, BorderBrush = GridLine, BorderThickness = new Thickness(1) };
     }
 
     // ── Connection ──────────────────────────────────────────────────────────
