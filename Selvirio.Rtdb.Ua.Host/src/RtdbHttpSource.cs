@@ -51,7 +51,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         /// <summary>
         /// Bool and the integer kinds share the default Tick branch. They start at the range
         /// midpoint (50 for the built-in 0..100 range) and gain 1 per second with no clamp.
-        /// ConvertV decides how the stored double is shown for each kind.
+        /// ConvertValue decides how the stored double is shown for each kind.
         /// </summary>
         Bool, SByte, Byte, Int16, UInt16, Int32, UInt32, Int64, UInt64,
         /// <summary>单精度浮点数（每秒 +0.5，值从区间中点开始）。</summary>
@@ -229,7 +229,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
 
     /// <summary>
     /// Per-tag simulation state. Value is always stored as a double and only shaped into the
-    /// declared type on read by ConvertV. Hist holds (microseconds since epoch, value) pairs,
+    /// declared type on read by ConvertValue. Hist holds (microseconds since epoch, value) pairs,
     /// oldest first. Outside the constructor, callers lock the instance before touching it.
     /// </summary>
     private sealed class SimState
@@ -281,11 +281,11 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
                     Value += 0.5;
                     break;
                 case SimKind.Time:
-                    break; // ConvertV 把 Utc 映射成 DateTime；刷新时刻由上面做了
+                    break; // ConvertValue 把 Utc 映射成 DateTime；刷新时刻由上面做了
                 case SimKind.Perf:
                     break; // 采样值由 SimTick 每秒写入
                 default:
-                    // Integer kinds, Bool and String share this counter, and ConvertV then shapes
+                    // Integer kinds, Bool and String share this counter, and ConvertValue then shapes
                     // it. For example, Value 51 reads as true for Bool, 51 for Int32 and sim-51
                     // for String.
                     Value++;
@@ -296,7 +296,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
             AppendNow();
         }
         /// <summary>历史点投影成位号值（Time 投影 DateTime，其余按种类取整）。</summary>
-        public object ConvertV(double v, DateTime when) => Kind switch
+        public object ConvertValue(double v, DateTime when) => Kind switch
         {
             SimKind.Time => when,
             SimKind.Bool => (long)v % 2 == 1,
@@ -313,7 +313,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
             _ => v,
         };
         /// <summary>当前值按种类转成位号值（Time 单独投影成 DateTime）。</summary>
-        public object CurrentValue() => ConvertV(Value, Utc);
+        public object CurrentValue() => ConvertValue(Value, Utc);
     }
 
     /// <summary>
@@ -581,9 +581,9 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
                     // Both bounds are inclusive, and points come out oldest first.
                     if (us < fromUs || us > toUs) continue;
                     DateTime tm = UnixEpochUtc.AddTicks(us * 10);
-                    // ConvertV receives the point's own time, so Time tags replay their historical
+                    // ConvertValue receives the point's own time, so Time tags replay their historical
                     // timestamps.
-                    list.Add(new UaTagValue(sim.ConvertV(val, tm), 192, tm));
+                    list.Add(new UaTagValue(sim.ConvertValue(val, tm), 192, tm));
                 }
                 // maxValues ≤ 0 means no limit. Otherwise the oldest matching points are kept,
                 // e.g. 10 matches with maxValues 3 return the first three.
