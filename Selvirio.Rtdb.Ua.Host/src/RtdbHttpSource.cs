@@ -475,8 +475,8 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
         var d = v.Value switch
         {
             double dd => dd,
-            long ll => (double)ll,
-            int ii => (double)ii,
+            long ll => ll,
+            int ii => ii,
             _ => double.NaN,
         };
         // Only double, long and int values are perturbed; bools, strings and null pass through.
