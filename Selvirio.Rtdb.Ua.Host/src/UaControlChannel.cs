@@ -11,7 +11,7 @@ using System.Text;
 namespace Selvirio.Rtdb.Ua.Host;
 
 /// <summary>
-/// 控制通道（CCONSOLE §9.15 四）：本地 Unix Domain Socket 通道——
+/// 控制通道：本地 Unix Domain Socket 通道——
 /// 附接客户端经此拉取状态面板与日志、执行命令，不占任何业务连接。
 /// 协议（每连接一问一答）：
 ///   请求行：CMD &lt;行&gt; | LOG [n [cursor]] | INFO | STATS | PING 之一；
@@ -172,7 +172,7 @@ public sealed class UaControlChannel : IDisposable
     }
 }
 
-/// <summary>附接端的控制通道客户端（CCONSOLE §9.15 四）。每次操作独立连接（请求-应答，与主机侧一致）。</summary>
+/// <summary>附接端的控制通道客户端。每次操作独立连接（请求-应答，与主机侧一致）。</summary>
 public sealed class UaControlChannelClient : IDisposable
 {
     private readonly string _path;

@@ -9,7 +9,7 @@
 namespace Selvirio.Rtdb.Ua.Host;
 
 /// <summary>
-/// 常驻控制台的终端层（UIDASHBOARD §3）：两列状态面板 + 独占日志区 + 命令输入行（CCONSOLE §9.15 三）。
+/// 常驻控制台的终端层：两列状态面板 + 独占日志区 + 命令输入行。
 /// </summary>
 public sealed class UaDashboard : IDisposable
 {
@@ -54,7 +54,7 @@ public sealed class UaDashboard : IDisposable
         return d;
     }
 
-    /// <summary>追加一行日志（日志区独占整段屏幕，自动滚动；CCONSOLE §9.15 三）。</summary>
+    /// <summary>追加一行日志（日志区独占整段屏幕，自动滚动）。</summary>
     public void AppendLog(string line) => AppendLogCore(line);
 
     private void AppendLogCore(string line)

@@ -5,7 +5,7 @@
 namespace Selvirio.Rtdb.Ua.Host;
 
 /// <summary>
-/// 日志环形缓冲：持有 Ua.Host 控制台输出的最近 N 行，供嵌入式控制台滚动浏览与回看（CCONSOLE §9.15 三）。
+/// 日志环形缓冲：持有 Ua.Host 控制台输出的最近 N 行，供嵌入式控制台滚动浏览与回看。
 /// 线程安全：多个线程会并发写日志，读取端从同一把锁读取。
 /// </summary>
 public sealed class UaLogRing
