@@ -9,7 +9,7 @@
  */
 namespace Selvirio.TsFile.Core;
 
-/// <summary>多分区出口合并 + 墓碑过滤 + 窗口聚合（ch06 §6、§7）。</summary>
+/// <summary>多分区出口合并 + 墓碑过滤 + 窗口聚合。</summary>
 public sealed partial class TsDatabase
 {
     /// <summary>
@@ -20,7 +20,7 @@ public sealed partial class TsDatabase
         "min", "max", "avg", "sum", "count", "first", "last", "step",
     };
 
-    /// <summary>闭区间查询，可选 before/after 邻点（区间外最近一点，ch06 §6.3）；limit 保留最晚 N 条；desc 降序。返回 <see cref="RangeResult"/>。</summary>
+    /// <summary>闭区间查询，可选 before/after 邻点（区间外最近一点）；limit 保留最晚 N 条；desc 降序。返回 <see cref="RangeResult"/>。</summary>
     public RangeResult Range(string deviceId, string measurementId, long fromUs, long toUs,
         bool withBounds = false, int limit = 0, bool desc = false)
     {
@@ -57,7 +57,7 @@ public sealed partial class TsDatabase
     }
 
     /// <summary>
-    /// 窗口聚合（API 契约第 4 节）。
+    /// 窗口聚合。
     /// 只请求 count/min/max 且序列无墓碑时，完全落入单个桶的 chunk 直接使用 chunk 统计；其余情况读点累积。
     /// </summary>
     public List<AggregateBucket> Aggregate(string deviceId, string measurementId, long fromUs, long toUs,
@@ -160,7 +160,7 @@ public sealed partial class TsDatabase
         }
     }
 
-    /// <summary>每个时间戳取 at-or-before 的快照（非插值，ch03 §9.5）；输出与输入等长。</summary>
+    /// <summary>每个时间戳取 at-or-before 的快照（非插值）；输出与输入等长。</summary>
     public List<PointData?> Sample(string deviceId, string measurementId, IReadOnlyList<long> timesUs)
     {
         lock (_writeLock)
@@ -249,7 +249,7 @@ public sealed partial class TsDatabase
         }
     }
 
-    /// <summary>枚举已注册的时序（ListTimeSeries）。返回 <see cref="SeriesInfo"/>（契约第 5.2 节）。</summary>
+    /// <summary>枚举已注册的时序（ListTimeSeries）。返回 <see cref="SeriesInfo"/>。</summary>
     public List<SeriesInfo> ListSeries(string? devicePrefix = null, int limit = 1000)
     {
         lock (_writeLock)

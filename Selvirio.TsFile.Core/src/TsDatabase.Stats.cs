@@ -51,7 +51,7 @@ public sealed partial class TsDatabase
             remainingDays);
     }
 
-    /// <summary>最旧数据时间戳 min(seq 文件 StartTimeUs, MemTable 最早点)（ch06 §19.6）；空库 null。</summary>
+    /// <summary>最旧数据时间戳 min(seq 文件 StartTimeUs, MemTable 最早点)；空库 null。</summary>
     private long? OldestTimeUsCore()
     {
         long? oldest = null;

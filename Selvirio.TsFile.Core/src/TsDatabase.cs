@@ -13,10 +13,10 @@ namespace Selvirio.TsFile.Core;
 /// <summary>
 /// 多分区引擎（第 6 章）：
 /// - 写入按 DeviceID+时间戳 路由到 <see cref="PartitionId"/> 分区目录；每分区独立 WAL、MemTable、seq 文件；
-/// - <b>顺序写保证</b>（ch06 §5.3）：batch 内与每序列已写入最大时间比较；点所在分区早于"活跃分区"（最近写入点所在分区）→
+/// - <b>顺序写保证</b>：batch 内与每序列已写入最大时间比较；点所在分区早于"活跃分区"（最近写入点所在分区）→
 ///   <see cref="TsFileException.OutOfPartition"/>；
-/// - <b>删除墓碑</b>（ch06 §7）：<see cref="DeleteRange"/> 先写 engine.log，再登记区间表，读出口过滤；
-/// - 读出口：Range 跨分区归并（§7.2）。
+/// - <b>删除墓碑</b>：<see cref="DeleteRange"/> 先写 engine.log，再登记区间表，读出口过滤；
+/// - 读出口：Range 跨分区归并。
 /// </summary>
 public sealed partial class TsDatabase : IDisposable
 {
@@ -241,7 +241,7 @@ public sealed partial class TsDatabase : IDisposable
     }
 
     /// <summary>
-    /// 手动合并：先全量 flush 再合并各分区（ch06 §14）。
+    /// 手动合并：先全量 flush 再合并各分区。
     /// 返回实际发生合并的分区数。
     /// </summary>
     public int MergeAll()
@@ -304,7 +304,7 @@ public sealed partial class TsDatabase : IDisposable
     }
 
     /// <summary>
-    /// 删除墓碑（ch06 §7.3）：时间点删除 from==to；先写 engine.log 持久化，再登记内存区间表（读出口过滤）。
+    /// 删除墓碑：时间点删除 from==to；先写 engine.log 持久化，再登记内存区间表（读出口过滤）。
     /// 序列必须已存在；from>to → Corrupt。
     /// </summary>
     public void DeleteRange(string deviceId, string measurementId, long fromUs, long toUs)
@@ -430,7 +430,7 @@ public sealed partial class TsDatabase : IDisposable
         }
     }
 
-    /// <summary>按 engine.log + 磁盘 seq 文件 + 各分区 WAL 恢复状态（ch06 §3 步骤 3-5）。</summary>
+    /// <summary>按 engine.log + 磁盘 seq 文件 + 各分区 WAL 恢复状态。</summary>
     private void Recover(List<EngineLogRecord> mlog)
     {
         // 先按 engine.log 顺序恢复各分区的磁盘 seq 文件集合；flush 点由 marker 提供。
@@ -493,7 +493,7 @@ public sealed partial class TsDatabase : IDisposable
                     }
                     else if (!alreadyMerged.Contains(record.SeqFileName))
                     {
-                        // seq 缺失且未被后续 merge 覆盖 → 停止恢复，保证一致状态（ch06 §3）
+                        // seq 缺失且未被后续 merge 覆盖 → 停止恢复，保证一致状态
                         break;
                     }
                     // else：该 flush 已被后续 merge 消费并删除（语义等价，幂等继续）
@@ -567,7 +567,7 @@ public sealed partial class TsDatabase : IDisposable
             state.SeqFiles = state.SeqFiles.OrderBy(f => f, StringComparer.Ordinal).ToList();
         }
 
-        // 每分区 WAL 恢复（ch06 §3 步骤 4-5）
+        // 每分区 WAL 恢复
         long? maxTime = null;
         foreach (var state in _partitions.Values.OrderBy(p => p.Id, StringComparer.Ordinal))
         {
@@ -611,7 +611,7 @@ public sealed partial class TsDatabase : IDisposable
         MaxTimeUs = maxTime;
     }
 
-    /// <summary>整批校验：类型收敛、batch 内乱序、与 MemTable 中序列最大时间比较、活跃分区判据（ch06 §5.3）。整体通过后才登记新序列类型。</summary>
+    /// <summary>整批校验：类型收敛、batch 内乱序、与 MemTable 中序列最大时间比较、活跃分区判据。整体通过后才登记新序列类型。</summary>
     /// <remarks>
     /// 返回每个点的分区 ID，避免落盘时重复计算。类型在整批校验成功后才进入 SeriesRegistry，
     /// 因此同批内冲突不会在失败时留下半成品。
@@ -657,7 +657,7 @@ public sealed partial class TsDatabase : IDisposable
                 newTypes[point.SeriesKey] = type;
             }
 
-            // 乱序检测（ch06 §5.3）：当前点早于 batch 内前序点或 MemTable 中该序列最大时间 → 整批拒绝
+            // 乱序检测：当前点早于 batch 内前序点或 MemTable 中该序列最大时间 → 整批拒绝
             long? lastTime;
             // The reference time is the previous point of the same series in this batch. Without
             // one, it is the highest MemTable time across all partitions; seq files are not

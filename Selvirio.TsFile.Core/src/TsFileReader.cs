@@ -15,7 +15,7 @@ using System.Linq;
 namespace Selvirio.TsFile.Core;
 
 /// <summary>
-/// Selvirio 时序文件读取（design-docs/02-tsfile-format.md §D4-B）：
+/// Selvirio 时序文件读取：
 /// 两段式打开——尾块（末 24 字节）校验 →<c>indexOffset</c> 定位 device-index →反序列化设备目录
 /// →设备布隆过滤器。之后按 DeviceId[]+chunk 偏移随机读取。
 /// 任何结构校验失败抛 <see cref="TsFileException"/>——读失败时不猜测，整文件不可用。

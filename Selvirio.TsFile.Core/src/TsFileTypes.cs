@@ -64,7 +64,7 @@ public readonly struct WritePoint(string deviceId, string measurementId, long ti
     public ushort Status { get; } = status;
     public object Value { get; } = value;
 
-    /// <summary>存储键（契约 §8.2 的 SeriesId）= device + sep + measurement。</summary>
+    /// <summary>存储键（SeriesId）= device + sep + measurement。</summary>
     public string SeriesKey => SeriesRegistry.Key(DeviceId, MeasurementId);
 }
 
@@ -119,7 +119,7 @@ public sealed class TsDatabaseConfig
     /// </summary>
     public long MemBudgetBytes { get; set; } = 64L << 20;
     public TsCompressor Compressor { get; set; } = TsCompressor.Lz4;
-    /// <summary>clear-partitions 移 trash 的分钟数，后台按此回收（契约 Maintenance.trashRetentionMinutes；v0.3 起只在 DataRoot 内部）。</summary>
+    /// <summary>clear-partitions 移 trash 的分钟数，后台按此回收（trash 只在 DataRoot 内部）。</summary>
     public int TrashRetentionMinutes { get; set; } = 60;
     /// <summary>顺序末端压实阈值；达到上限后才合并顺序文件。</summary>
     public int MergeSeqThreshold { get; set; } = 8;
@@ -146,7 +146,7 @@ public sealed class TsDatabaseConfig
     }
 }
 
-/// <summary>删除标记（契约：失效区间 + 墓碑区分「写入 null」与「被删除」；区间语义按 TS 决议 11）。</summary>
+/// <summary>删除标记（契约：失效区间 + 墓碑区分「写入 null」与「被删除」）。</summary>
 public readonly record struct DeleteMark(string Device, string Measurement, long FromUs, long ToUs);
 
 /// <summary>契约 RangeResult 对应物：窗口内点 + 判定所需上下邻。</summary>
