@@ -5,7 +5,7 @@
 namespace Selvirio.Rtdb.Core;
 
 /// <summary>
-/// RTDB 合并层异常：携带稳定错误码（对齐 spec/03 §2），
+/// RTDB 合并层异常：携带稳定错误码，
 /// 协议层/DTO 层负责映射为 ErrorBody(code, message) HTTP 响应。
 /// </summary>
 public sealed class RtdbException : Exception
