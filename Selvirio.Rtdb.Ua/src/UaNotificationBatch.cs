@@ -3,4 +3,4 @@
  */
 namespace Selvirio.Rtdb.Ua;
 
-internal sealed record UaNotificationBatch(List<(uint ServerId, uint ClientHandle, UaDataValue Value)> Changes);
+internal sealed record UaNotificationBatch(List<(uint ClientHandle, uint ServerId, UaDataValue Value)> Changes);

@@ -536,9 +536,9 @@ public readonly struct UaDataValue
         var mask = r.Byte();
         var value = (mask & 0x01) != 0 ? UaVariant.ReadFrom(r) : UaVariant.Null;
         var status = (mask & 0x02) != 0 ? new UaStatus(r.UInt32()) : UaStatus.Good;
-        var sts = (mask & 0x04) != 0 ? r.DateTime() : (System.DateTime?)null;
-        var ghost = (mask & 0x08) != 0 ? r.DateTime() : (System.DateTime?)null;
-        return new UaDataValue(value, status, sts, ghost);
+        var sourceTs = (mask & 0x04) != 0 ? r.DateTime() : (System.DateTime?)null;
+        var serverTs = (mask & 0x08) != 0 ? r.DateTime() : (System.DateTime?)null;
+        return new UaDataValue(value, status, sourceTs, serverTs);
     }
 }
 
