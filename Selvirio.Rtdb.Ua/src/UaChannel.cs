@@ -131,12 +131,12 @@ public sealed class UaChannel : IDisposable
                 byte[] chunkWire = ReadExact(chunkBody);
                 var r = new UaReader(chunkWire);
 
-                uint chanId = 0, reqId = 0;
+                uint chanId = 0, tokenId = 0;
                 string policyUri = null;
                 byte[] senderCert = null;
-                // In MSG and CLO the second clear field lands in reqId, but it is used as the
-                // token id: it is looked up in _tokens and returned as TokenId, while the request
-                // id arrives later as reqId2.
+                // In MSG and CLO the second clear field is the token id: it is looked up in
+                // _tokens and returned as TokenId, while the request id arrives later as
+                // requestId.
                 if (type == UaMsgType.Open)
                 {
                     chanId = r.UInt32();
@@ -147,10 +147,10 @@ public sealed class UaChannel : IDisposable
                 else if (type == UaMsgType.Close || type == UaMsgType.Msg)
                 {
                     chanId = r.UInt32();
-                    reqId = r.UInt32();
+                    tokenId = r.UInt32();
                 }
 
-                uint seq = 0, reqId2 = 0;
+                uint seq = 0, requestId = 0;
                 byte[] plain;
                 // Only an OPN with a non-empty policy URI other than None is decrypted
                 // asymmetrically; an OPN under None or with an empty URI takes the plain path
@@ -179,9 +179,8 @@ public sealed class UaChannel : IDisposable
                     // The certificate comes from the chunk itself and is disposed after
                     // decryption; PeerCertificate is not consulted here.
                     using var peerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(senderCert);
-                    (uint rq, uint sq, byte[] pp) = UaSecurity.DecryptAsymmetricBody(
+                    (requestId, seq, plain) = UaSecurity.DecryptAsymmetricBody(
                         OwnCertificate, peerCert, header, r.Take(r.Remaining));
-                    (reqId2, seq, plain) = (rq, sq, pp);
                 }
                 else
                 {
@@ -189,14 +188,14 @@ public sealed class UaChannel : IDisposable
                     // its id was registered; otherwise tok stays null.
                     UaTokenSecurity tok = SecurePolicyActive &&
                                           (type == UaMsgType.Msg || type == UaMsgType.Close) &&
-                                          _tokens.TryGetValue(reqId, out var found)
+                                          _tokens.TryGetValue(tokenId, out var found)
                         ? found
                         : null;
                     if (tok != null)
                     {
                         // A registered token that is no longer live fails the whole receive rather
                         // than just this chunk.
-                        if (!tok.IsLive) throw new UaCodecException($"SecurityToken 已失效：tokenId={reqId}");
+                        if (!tok.IsLive) throw new UaCodecException($"SecurityToken 已失效：tokenId={tokenId}");
                         var header = new byte[8 + r.Position];
                         Buffer.BlockCopy(hdrSaved, 0, header, 0, 8);
                         Buffer.BlockCopy(chunkWire, 0, header, 8, r.Position);
@@ -207,15 +206,14 @@ public sealed class UaChannel : IDisposable
                         byte[] wire = r.Take(r.Remaining);
                         if (UaChannelDebug.Enabled)
                         {
-                            UaChannelDebug.Log($"recv-sec type={type} tok={reqId} wireLen={wire.Length} " +
+                            UaChannelDebug.Log($"recv-sec type={type} tok={tokenId} wireLen={wire.Length} " +
                                 $"prefix={Convert.ToHexString(header)} " +
                                 $"wire0={Convert.ToHexString(wire.AsSpan(0, Math.Min(32, wire.Length)))}");
                             UaChannelDebug.Log("WIREFULL " + Convert.ToHexString(wire));
                         }
-                        (uint tk, uint sq, byte[] pp) = UaSecurity.DecryptBody(keys, header, wire);
-                        // The tuple's first element is stored as reqId2 and becomes the returned
+                        // The tuple's first element is stored as requestId and becomes the returned
                         // RequestId.
-                        reqId2 = tk; seq = sq; plain = pp;
+                        (requestId, seq, plain) = UaSecurity.DecryptBody(keys, header, wire);
                     }
                     else
                     {
@@ -223,14 +221,14 @@ public sealed class UaChannel : IDisposable
                         // rejected instead of having its ciphertext read as plain fields.
                         if (SecurePolicyActive &&
                             (type == UaMsgType.Close || type == UaMsgType.Msg))
-                            throw new UaCodecException($"未知 SecurityToken：tokenId={reqId}");
+                            throw new UaCodecException($"未知 SecurityToken：tokenId={tokenId}");
                         // On the plain path the sequence number precedes the request id; HEL and
                         // ACK bodies skip both and pass through whole.
                         if (type == UaMsgType.Close || type == UaMsgType.Msg ||
                             type == UaMsgType.Open)
                         {
                             seq = r.UInt32();
-                            reqId2 = r.UInt32();
+                            requestId = r.UInt32();
                         }
                         plain = r.Take(r.Remaining);
                     }
@@ -250,9 +248,9 @@ public sealed class UaChannel : IDisposable
                     {
                         Type = type,
                         ChannelId = chanId,
-                        TokenId = reqId,
+                        TokenId = tokenId,
                         PolicyUri = policyUri,
-                        RequestId = reqId2,
+                        RequestId = requestId,
                         SequenceNumber = seq,
                         SenderCertificate = senderCert,
                         Body = bodyAcc.ToArray()
@@ -532,7 +530,7 @@ public sealed class UaChannel : IDisposable
             throw new UaCodecException("块长度异常：" + total);
         bodyLen = total - 8;
         more = chunked;
-        var type = (typeWord & 0xFFFFFF00u) switch
+        return (typeWord & 0xFFFFFF00u) switch
         {
             0x48454C00u => UaMsgType.Hello,
             0x41434B00u => UaMsgType.Ack,
@@ -542,7 +540,6 @@ public sealed class UaChannel : IDisposable
             0x4D534700u => UaMsgType.Msg,
             _ => throw new UaCodecException("未知消息类型 0x" + typeWord.ToString("X8"))
         };
-        return type;
     }
 
     /// <summary>
