@@ -156,7 +156,7 @@ public sealed class UaChannel : IDisposable
                 // asymmetrically; an OPN under None or with an empty URI takes the plain path
                 // below.
                 bool securedNeg = type == UaMsgType.Open && !string.IsNullOrEmpty(policyUri)
-                                  && policyUri != "http://opcfoundation.org/UA/SecurityPolicy#None";
+                                  && policyUri != UaSv.PolicyNoneUri;
                 if (securedNeg)
                 {
                     if (OwnCertificate == null) throw new UaCodecException("安全 OPN 但本端未配置证书");

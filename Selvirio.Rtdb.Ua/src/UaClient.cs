@@ -79,7 +79,7 @@ public sealed class UaClient : IDisposable
         if (ack.Type != UaMsgType.Ack) throw new UaCodecException("期望 ACK，收到 " + ack.Type);
 
         var secure = _options.IsSecure;
-        var clientNonce = new byte[32];
+        var clientNonce = new byte[UaSecurity.NonceLength];
         RandomNumberGenerator.Fill(clientNonce);
         if (secure)
         {
@@ -87,7 +87,7 @@ public sealed class UaClient : IDisposable
             List<UaStructs.UaEndpointDescription> endpoints;
             using (var discovery = new UaClient($"opc.tcp://{_host}:{_port}{_path}")) { discovery.Connect(); endpoints = discovery.GetServerEndpoints(); }
             var endpoint = endpoints.FirstOrDefault(e =>
-                e.PolicyUri == "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" && e.SecurityMode == 3);
+                e.PolicyUri == UaSecurity.Basic256Sha256Uri && e.SecurityMode == 3);
             if (endpoint is null) throw new UaCodecException("服务器未暴露 Basic256Sha256/SignAndEncrypt 端点");
             _serverCertDer = endpoint.ServerCertificate;
             using (var sc = new X509Certificate2(_serverCertDer))
@@ -115,10 +115,10 @@ public sealed class UaClient : IDisposable
             Header = NewHeader(), RequestType = 1, SecurityMode = secure ? 3u : 1u, ClientNonce = clientNonce, RequestedLifetime = 3600000,
         };
         if (secure) opn.ClientSignature = UaSecurity.RsaSha256Sign(_ownCert!, clientNonce);
-        var ow = new UaWriter(); ow.TypeId(446); opn.WriteBody(ow);
+        var ow = new UaWriter(); ow.TypeId(UaSv.OpenSecureChannelReq); opn.WriteBody(ow);
         uint opnRid = _requestId;
         _ch.Send(UaMsgType.Open, opnRid, ow.ToArray(), 0,
-            secure ? "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" : "http://opcfoundation.org/UA/SecurityPolicy#None",
+            secure ? UaSecurity.Basic256Sha256Uri : UaSv.PolicyNoneUri,
             secure ? _ownCert!.RawData : null,
             secure ? UaSecurity.Sha1(_serverCertDer) : null);
 
@@ -191,7 +191,7 @@ public sealed class UaClient : IDisposable
     /// <summary>GetEndpoints：发现服务器端点（含证书 DER）。需已建通道。</summary>
     public List<UaStructs.UaEndpointDescription> GetServerEndpoints()
     {
-        var w = new UaWriter(); w.TypeId(428);
+        var w = new UaWriter(); w.TypeId(UaSv.GetEndpointsReq);
         NewHeader().Write(w);
         w.String($"opc.tcp://{_host}:{_port}{_path}"); w.Int32(0); w.Int32(0);
         var b = Request(w).Body;
@@ -207,11 +207,11 @@ public sealed class UaClient : IDisposable
     public void CreateSession(string name = "selvirio-client")
     {
         var req = new UaStructs.CreateSessionRequest { Header = NewHeader(), SessionName = name, RequestedSessionTimeout = 120000 };
-        RandomNumberGenerator.Fill(req.ClientNonce = new byte[32]);
+        RandomNumberGenerator.Fill(req.ClientNonce = new byte[UaSecurity.NonceLength]);
         // Session 层 nonce 与 OPN 阶段的 nonce 分开保存
         _sessionClientNonce = req.ClientNonce;
         req.ClientCertificate = _ownCert?.RawData ?? Array.Empty<byte>();
-        var w = new UaWriter(); w.TypeId(461); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateSessionReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
         SessionId = NodeId.Num(0, 0);
@@ -249,7 +249,7 @@ public sealed class UaClient : IDisposable
             if (_sessionServerNonce.Length != 0)
                 req.UserTokenSig = UaSecurity.RsaSha256Sign(uc, _sessionServerNonce);
         }
-        var w = new UaWriter(); w.TypeId(467); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.ActivateSessionReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
     }
@@ -257,7 +257,7 @@ public sealed class UaClient : IDisposable
     /// <summary>CloseSession：显式关闭会话。</summary>
     public void CloseSession()
     {
-        var w = new UaWriter(); w.TypeId(473);
+        var w = new UaWriter(); w.TypeId(UaSv.CloseSessionReq);
         NewHeader().Write(w);
         w.Byte(0); // deleteSubscriptions=false
         _ = Request(w);
@@ -266,7 +266,7 @@ public sealed class UaClient : IDisposable
     /// <summary>会话保活：发送保活请求，返回响应中的服务器时间。</summary>
     public DateTime SendKeepAlive()
     {
-        var w = new UaWriter(); w.TypeId(929);
+        var w = new UaWriter(); w.TypeId(UaSv.SendKeepAliveReq);
         NewHeader().Write(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
@@ -274,18 +274,18 @@ public sealed class UaClient : IDisposable
     }
 
     /// <summary>F.3.B Read（单节点，默认 Value 属性）。直接回 StatusCode。</summary>
-    public (UaStatus Status, UaVariant Value) Read(NodeId node, uint attr = 13)
+    public (UaStatus Status, UaVariant Value) Read(NodeId node, uint attr = UaSv.AttrValue)
     {
         var dv = ReadDataValue(node, attr);
         return (dv.Status, dv.Value);
     }
 
     /// <summary>单节点 Read，回整个 DataValue（含源时间戳、服务器时间戳）。</summary>
-    public UaDataValue ReadDataValue(NodeId node, uint attr = 13)
+    public UaDataValue ReadDataValue(NodeId node, uint attr = UaSv.AttrValue)
     {
         var req = new UaStructs.ReadRequest { Header = NewHeader() };
         req.NodesToRead.Add(new UaStructs.ReadValueId { Node = node, AttributeId = attr, DataEncoding = new QualifiedName(0, null) });
-        var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.ReadReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
         ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
@@ -299,8 +299,8 @@ public sealed class UaClient : IDisposable
     {
         var req = new UaStructs.ReadRequest { Header = NewHeader() };
         foreach (var node in nodes)
-            req.NodesToRead.Add(new UaStructs.ReadValueId { Node = node, AttributeId = 13, DataEncoding = new QualifiedName(0, null) });
-        var w = new UaWriter(); w.TypeId(631); req.WriteBody(w);
+            req.NodesToRead.Add(new UaStructs.ReadValueId { Node = node, AttributeId = UaSv.AttrValue, DataEncoding = new QualifiedName(0, null) });
+        var w = new UaWriter(); w.TypeId(UaSv.ReadReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
         ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
@@ -322,7 +322,7 @@ public sealed class UaClient : IDisposable
         var req = new UaStructs.HistoryReadRequest { Header = NewHeader(), DetailsRaw = true,
             StartUtc = startUtc ?? DateTime.MinValue, EndUtc = endUtc ?? DateTime.MinValue, NumValuesPerNode = numPerNode };
         req.Nodes.Add(new UaStructs.HistoryReadValueIdEntry(node, continuationPoint));
-        var w = new UaWriter(); w.TypeId(664); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.HistoryReadReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         if (r.Int32() < 1) throw new UaCodecException("HistoryReadResponse 无结果");
@@ -364,8 +364,8 @@ public sealed class UaClient : IDisposable
         details.Int32(points.Count);
         foreach (var p in points)
             new UaDataValue(new UaVariant(p.Value), UaStatus.Good, p.SourceUtc, null).WriteTo(details);
-        req.Details.Add(new UaExtensionObject(NodeId.Num(0, 682), details.ToArray()));
-        var w = new UaWriter(); w.TypeId(700); req.WriteBody(w);
+        req.Details.Add(new UaExtensionObject(NodeId.Num(0, UaSv.UpdateDataDetailsEnc), details.ToArray()));
+        var w = new UaWriter(); w.TypeId(UaSv.HistoryUpdateReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         if (r.Int32() < 1) throw new UaCodecException("HistoryUpdateResponse 无结果");
@@ -381,8 +381,8 @@ public sealed class UaClient : IDisposable
     {
         var req = new UaStructs.WriteRequest { Header = NewHeader() };
         foreach (var (node, value) in writes)
-            req.NodesToWrite.Add(new UaStructs.WriteValue { Node = node, AttributeId = 13, Value = new UaDataValue(new UaVariant(value), UaStatus.Good) });
-        var w = new UaWriter(); w.TypeId(673); req.WriteBody(w);
+            req.NodesToWrite.Add(new UaStructs.WriteValue { Node = node, AttributeId = UaSv.AttrValue, Value = new UaDataValue(new UaVariant(value), UaStatus.Good) });
+        var w = new UaWriter(); w.TypeId(UaSv.WriteReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
@@ -396,7 +396,7 @@ public sealed class UaClient : IDisposable
     {
         var req = new UaStructs.BrowseRequest { Header = NewHeader() };
         req.NodesToBrowse.Add(new UaStructs.BrowseDescription { Node = node, Direction = 0 }); // Forward=0
-        var w = new UaWriter(); w.TypeId(527); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.BrowseReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
         return UaStructs.ReadBrowseResponse(r);
@@ -407,7 +407,7 @@ public sealed class UaClient : IDisposable
     {
         var req = new UaStructs.CreateSubscriptionRequest { Header = NewHeader() };
         req.RequestedPublishingInterval = intervalMs; req.RequestedMaxKeepAliveCount = 2; req.RequestedLifetimeCount = 100; req.PublishingEnabled = true;
-        var w = new UaWriter(); w.TypeId(787); req.WriteBody(w);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateSubscriptionReq); req.WriteBody(w);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         return r.UInt32();                // subscriptionId
@@ -418,12 +418,12 @@ public sealed class UaClient : IDisposable
 
     /// <summary>带数据变化触发/过滤的 CreateMonitoredItems：filter 为 null 时不带过滤器。</summary>
     public UaStatus[] CreateMonitoredItems(uint subId, UaExtensionObject? filter, params (NodeId Node, uint ClientHandle)[] items)
-        => CreateMonitoredItems(subId, 13, filter, items);
+        => CreateMonitoredItems(subId, UaSv.AttrValue, filter, items);
 
     /// <summary>带数据变化触发/过滤的 CreateMonitoredItems：可指定目标属性。</summary>
     public UaStatus[] CreateMonitoredItems(uint subId, uint attributeId, UaExtensionObject? filter, params (NodeId Node, uint ClientHandle)[] items)
     {
-        var w = new UaWriter(); w.TypeId(751);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateMonitoredItemsReq);
         NewHeader().Write(w);
         w.UInt32(subId);
         w.UInt32(0); // timestampsToReturn = Source
@@ -517,7 +517,7 @@ public sealed class UaClient : IDisposable
                 _waiters[rid] = waiter;
                 _publishWaiter = waiter;
                 var w = new UaWriter();
-                w.TypeId(826);
+                w.TypeId(UaSv.PublishReq);
                 NewHeader().Write(w);
                 w.Int32(0); // subscription ack（MVP 忽略）
                 _ch!.Send(UaMsgType.Msg, rid, w.ToArray(), _tokenId);
@@ -573,7 +573,7 @@ public sealed class UaClient : IDisposable
     /// <summary>Republish：重传指定序列号，仅返回服务结果。</summary>
     public UaStatus Republish(uint subId, uint seq)
     {
-        var w = new UaWriter(); w.TypeId(832);
+        var w = new UaWriter(); w.TypeId(UaSv.RepublishReq);
         NewHeader().Write(w); w.UInt32(subId); w.UInt32(seq);
         var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r);
@@ -583,7 +583,7 @@ public sealed class UaClient : IDisposable
     /// <summary>Republish：返回指定序列号的通知消息（丢失回补历史值）。</summary>
     public PublishResult? RepublishGet(uint subId, uint seq)
     {
-        var w = new UaWriter(); w.TypeId(832);
+        var w = new UaWriter(); w.TypeId(UaSv.RepublishReq);
         NewHeader().Write(w); w.UInt32(subId); w.UInt32(seq);
         var resp = Request(w);
         var r = new UaReader(resp.Body);
@@ -623,7 +623,7 @@ public sealed class UaClient : IDisposable
     /// <summary>DeleteSubscriptions（1 订阅）。</summary>
     public void DeleteSubscription(uint subId)
     {
-        var w = new UaWriter(); w.TypeId(847);
+        var w = new UaWriter(); w.TypeId(UaSv.DeleteSubscriptionsReq);
         NewHeader().Write(w);
         w.Int32(1);
         w.UInt32(subId);

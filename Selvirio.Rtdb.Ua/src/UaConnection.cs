@@ -128,7 +128,7 @@ internal sealed class UaConnection : IDisposable
         }
         if (msg.Type == UaMsgType.Close)
         {
-            var cw = new UaWriter(); cw.TypeId(455);
+            var cw = new UaWriter(); cw.TypeId(UaSv.CloseSecureChannelResp);
             UaStructs.WriteResponseHeader(cw, msg.RequestId, UaStatus.Good); cw.UInt32(1 /* CloseSecureChannelResponse */);
             lock (_sync) _ch.Send(UaMsgType.Close, msg.RequestId, cw.ToArray(), _tokenId, null, null);
             return;
@@ -138,7 +138,7 @@ internal sealed class UaConnection : IDisposable
         var r = new UaReader(msg.Body);
         var tid = NodeId.ReadFrom(r);
         // 发现与会话建立/关闭之外的服务须在已激活的会话内调用
-        bool sessionless = tid.Numeric is 422 or 428 or 461 or 467 or 473 or 452;
+        bool sessionless = tid.Numeric is UaSv.FindServersReq or UaSv.GetEndpointsReq or UaSv.CreateSessionReq or UaSv.ActivateSessionReq or UaSv.CloseSessionReq or UaSv.CloseSecureChannelReq;
         if (!sessionless)
         {
             bool active;
@@ -147,31 +147,31 @@ internal sealed class UaConnection : IDisposable
         }
         switch (tid.Numeric)
         {
-            case 422: HandleFindServers(msg, r); break;
-            case 428: HandleGetEndpoints(msg, r); break;
-            case 461: HandleCreateSession(msg, r); break;
-            case 467: HandleActivateSession(msg, r); break;
-            case 473: HandleCloseSession(msg, r); break;
-            case 452 /* CloseSessionRequest */: HandleCloseSession(msg, r); break;
-            case 631: HandleRead(msg, r); break;
-            case 673: HandleWrite(msg, r); break;
-            case 664: HandleHistoryRead(msg, r); break;       // R18 HistoryReadRequest
-            case 700: HandleHistoryUpdate(msg, r); break;     // HistoryUpdateRequest
-            case 527: HandleBrowse(msg, r); break;
-            case 533: HandleBrowseNext(msg, r); break;
-            case 560: HandleRegisterNodes(msg, r); break;
-            case 554: HandleTranslatePaths(msg, r); break;
-            case 787: HandleCreateSubscription(msg, r); break;
-            case 793: HandleModifySubscription(msg, r); break;
-            case 799: HandleSetPublishingMode(msg, r); break;
-            case 751: HandleCreateMonitoredItems(msg, r); break;
-            case 763: HandleModifyMonitoredItems(msg, r); break;
-            case 781: HandleDeleteMonitoredItems(msg, r); break;
-            case 826: HandlePublish(msg, r); break;
-            case 832: HandleRepublish(msg, r); break;
-            case 841: HandleTransferSubscriptions(msg, r); break;
-            case 847: HandleDeleteSubscriptions(msg, r); break;
-            case 929 /* SendKeepAliveRequest */: HandleSendKeepAlive(msg, r); break;
+            case UaSv.FindServersReq: HandleFindServers(msg, r); break;
+            case UaSv.GetEndpointsReq: HandleGetEndpoints(msg, r); break;
+            case UaSv.CreateSessionReq: HandleCreateSession(msg, r); break;
+            case UaSv.ActivateSessionReq: HandleActivateSession(msg, r); break;
+            case UaSv.CloseSessionReq: HandleCloseSession(msg, r); break;
+            case UaSv.CloseSecureChannelReq: HandleCloseSession(msg, r); break;
+            case UaSv.ReadReq: HandleRead(msg, r); break;
+            case UaSv.WriteReq: HandleWrite(msg, r); break;
+            case UaSv.HistoryReadReq: HandleHistoryRead(msg, r); break;
+            case UaSv.HistoryUpdateReq: HandleHistoryUpdate(msg, r); break;
+            case UaSv.BrowseReq: HandleBrowse(msg, r); break;
+            case UaSv.BrowseNextReq: HandleBrowseNext(msg, r); break;
+            case UaSv.RegisterNodesReq: HandleRegisterNodes(msg, r); break;
+            case UaSv.TranslateBrowsePathsReq: HandleTranslatePaths(msg, r); break;
+            case UaSv.CreateSubscriptionReq: HandleCreateSubscription(msg, r); break;
+            case UaSv.ModifySubscriptionReq: HandleModifySubscription(msg, r); break;
+            case UaSv.SetPublishingModeReq: HandleSetPublishingMode(msg, r); break;
+            case UaSv.CreateMonitoredItemsReq: HandleCreateMonitoredItems(msg, r); break;
+            case UaSv.ModifyMonitoredItemsReq: HandleModifyMonitoredItems(msg, r); break;
+            case UaSv.DeleteMonitoredItemsReq: HandleDeleteMonitoredItems(msg, r); break;
+            case UaSv.PublishReq: HandlePublish(msg, r); break;
+            case UaSv.RepublishReq: HandleRepublish(msg, r); break;
+            case UaSv.TransferSubscriptionsReq: HandleTransferSubscriptions(msg, r); break;
+            case UaSv.DeleteSubscriptionsReq: HandleDeleteSubscriptions(msg, r); break;
+            case UaSv.SendKeepAliveReq: HandleSendKeepAlive(msg, r); break;
             default: RespondUnsupported(msg.RequestId, UaStructs.RequestHeader.Read(r).RequestHandle); break;
         }
     }
@@ -182,13 +182,13 @@ internal sealed class UaConnection : IDisposable
     {
         var r = new UaReader(msg.Body);
         var tid = NodeId.ReadFrom(r);
-        var req = tid.Numeric == 446 ? UaStructs.OpenSecureChannelRequest.ReadBody(r) : new UaStructs.OpenSecureChannelRequest();
+        var req = tid.Numeric == UaSv.OpenSecureChannelReq ? UaStructs.OpenSecureChannelRequest.ReadBody(r) : new UaStructs.OpenSecureChannelRequest();
 
         // 选策略：SecurityPolicyUri 非 None 即 Basic256Sha256（我们仅支持 256）
-        bool secure = !string.IsNullOrEmpty(msg.PolicyUri) && msg.PolicyUri != "http://opcfoundation.org/UA/SecurityPolicy#None";
+        bool secure = !string.IsNullOrEmpty(msg.PolicyUri) && msg.PolicyUri != UaSv.PolicyNoneUri;
         if (secure)
         {
-            if (msg.PolicyUri != "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256")
+            if (msg.PolicyUri != UaSecurity.Basic256Sha256Uri)
             { _ch.SendError(UaStatus.BadSecurityPolicyRejected.Code, "不支持的 SecurityPolicy：" + msg.PolicyUri); return; }
             if (!_server.SecureEnabled)
             { _ch.SendError(UaStatus.BadSecurityPolicyRejected.Code, "服务器未启用 Basic256Sha256"); return; }
@@ -221,7 +221,7 @@ internal sealed class UaConnection : IDisposable
         {
             if (renew) _ch.CloseToken(_tokenId); // Renew 旧 token 进宽限期（旧延 close，宽限与 expiry 共用）
             _tokenId = ++_tokenSeq;
-            serverNonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+            serverNonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(UaSecurity.NonceLength);
             var sec = UaSecurity.DeriveKeys(req.ClientNonce, serverNonce, _tokenId, lifetime, _server.EncryptionKeyLength);
             if (UaChannelDebug.Enabled)
             {
@@ -238,7 +238,7 @@ internal sealed class UaConnection : IDisposable
         }
 
         var w = new UaWriter();
-        w.TypeId(449); // OpenSecureChannelResponse
+        w.TypeId(UaSv.OpenSecureChannelResp);
         // ServerProof = 用服务器证书对 serverNonce 的 RSA-SHA256 签名
         byte[]? serverProof = secure && _server.ServerCertificate != null && serverNonce != null
             ? UaSecurity.RsaSha256Sign(_server.ServerCertificate, serverNonce) : null;
@@ -246,7 +246,7 @@ internal sealed class UaConnection : IDisposable
             System.DateTime.UtcNow, lifetime, serverNonce, serverProof);
         if (_server.Options.NodeIdDialect == "asyncua") UaNodeIdDialect.AsyncuaFourByte = true;
         lock (_sync) _ch.Send(UaMsgType.Open, msg.RequestId, w.ToArray(), _tokenId,
-            secure ? "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" : "http://opcfoundation.org/UA/SecurityPolicy#None", null);
+            secure ? UaSecurity.Basic256Sha256Uri : UaSv.PolicyNoneUri, null);
     }
 
     // ======================= 客户端证书信任 =======================
@@ -294,13 +294,13 @@ internal sealed class UaConnection : IDisposable
     }
     private static byte[] NewNonce()
     {
-        return System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        return System.Security.Cryptography.RandomNumberGenerator.GetBytes(UaSecurity.NonceLength);
     }
 
     private void HandleFindServers(UaReceived msg, UaReader r)
     {
         var h = UaStructs.RequestHeader.Read(r);
-        var w = new UaWriter(); w.TypeId(425);
+        var w = new UaWriter(); w.TypeId(UaSv.FindServersResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         w.Int32(1); UaStructs.WriteApplicationDescription(w, _server.Options.ApplicationUri, "Selvirio RTDB", _server.Options.ApplicationName);
         Send(msg.RequestId, w);
@@ -309,7 +309,7 @@ internal sealed class UaConnection : IDisposable
     private void HandleGetEndpoints(UaReceived msg, UaReader r)
     {
         var h = UaStructs.RequestHeader.Read(r);
-        var w = new UaWriter(); w.TypeId(431);
+        var w = new UaWriter(); w.TypeId(UaSv.GetEndpointsResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         w.Int32(_server.SecureEnabled ? 2 : 1);
         UaStructs.WriteEndpointDescription(w, _server.EndpointUrl, _server.Options.ApplicationUri, "Selvirio RTDB", _server.Options.ApplicationName, 1 /* None */, null, null, _server.Options.AuthUser.Length > 0, _server.Options.X509Auth);
@@ -336,7 +336,7 @@ internal sealed class UaConnection : IDisposable
             Buffer.BlockCopy(req.ClientNonce, 0, toSign, _ch.PeerCertificate.RawData.Length, req.ClientNonce.Length);
             serverSig = UaSecurity.RsaSha256Sign(cert, toSign);
         }
-        var w = new UaWriter(); w.TypeId(464);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateSessionResp);
         UaStructs.WriteCreateSessionResponse(w, req.Header.RequestHandle, s.Id, s.Id,
             req.RequestedSessionTimeout <= 0 || req.RequestedSessionTimeout > 3_600_000 ? 120_000 : req.RequestedSessionTimeout, s.Nonce,
             _server.EndpointUrl, _server.Options.ApplicationUri, 3 /* SignAndEncrypt */, cert != null ? _server.SecurityPolicyUri : null, cert?.RawData, serverSig, _server.Options.AuthUser.Length > 0);
@@ -355,13 +355,13 @@ internal sealed class UaConnection : IDisposable
         {
             lock (_sync) { _activated = true; s.Nonce = NewNonce(); } // 激活成功即轮换 nonce，旧签名不能重放
             _server.Log($"[INFO] 客户端会话激活 remote={_ch.RemoteEndpoint} session={s.Id}");
-            w.TypeId(470);
+            w.TypeId(UaSv.ActivateSessionResp);
             UaStructs.WriteActivateSessionResponse(w, req.Header.RequestHandle, s.Nonce);
         }
         else
         {
             _server.Log($"[WARNING] 会话激活拒绝（身份校验）remote={_ch.RemoteEndpoint}");
-            w.TypeId(397 /* ServiceFault */);
+            w.TypeId(UaSv.ServiceFaultEnc);
             UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, status);
         }
         Send(msg.RequestId, w);
@@ -369,7 +369,7 @@ internal sealed class UaConnection : IDisposable
 
     private UaStatus CheckIdentity(UaStructs.ActivateSessionRequest req, byte[]? sessionNonce)
     {
-        bool isAnon = req.TokenId == NodeId.Null || (req.TokenId.Namespace == 0 && req.TokenId.Numeric == 321);
+        bool isAnon = req.TokenId == NodeId.Null || (req.TokenId.Namespace == 0 && req.TokenId.Numeric == UaSv.AnonymousTokenEnc);
         UaChannelDebug.Log($"identity tok={req.TokenId.Namespace}:{req.TokenId.Numeric} user={req.UserName} alg={req.PasswordAlg ?? "null"} pwlen={req.UserPasswordEnc?.Length ?? -1}");
         if (isAnon)
         {
@@ -378,7 +378,7 @@ internal sealed class UaConnection : IDisposable
             return UaStatus.Good;
         }
         // X509IdentityToken（i=327）：校验证书与 UserTokenSignature
-        if (req.TokenId.Namespace == 0 && req.TokenId.Numeric == 327 && req.TokenCertificate is { Length: > 0 })
+        if (req.TokenId.Namespace == 0 && req.TokenId.Numeric == UaSv.X509TokenEnc && req.TokenCertificate is { Length: > 0 })
         {
             if (!_server.Options.X509Auth) return UaStatus.BadIdentityTokenRejected;
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert;
@@ -398,7 +398,7 @@ internal sealed class UaConnection : IDisposable
                 { _server.Log($"[WARNING] ua-x509: 缺 userTokenSignature，拒绝 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
                 else
                 {
-                    if (!string.Equals(req.UserTokenAlg, "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", StringComparison.Ordinal) || sessionNonce == null)
+                    if (!string.Equals(req.UserTokenAlg, UaSv.RsaSha256Alg, StringComparison.Ordinal) || sessionNonce == null)
                     { _server.Log($"[WARNING] ua-x509: userTokenSignature 算法/nonce 不符 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
                     bool ok = UaSecurity.RsaSha256Verify(cert, sessionNonce, req.UserTokenSig);
                     if (!ok && _server.ServerCertificate != null)
@@ -416,7 +416,7 @@ internal sealed class UaConnection : IDisposable
             return UaStatus.Good;
         }
         // UserName + Basic128Rsa15：UserPasswordEnc=RSA 密文 → 服务器私钥解密
-        bool isBasic128 = req.TokenId.Namespace == 0 && req.TokenId.Numeric == 324 && req.UserName != null && req.UserPasswordEnc != null;
+        bool isBasic128 = req.TokenId.Namespace == 0 && req.TokenId.Numeric == UaSv.UserNameTokenEnc && req.UserName != null && req.UserPasswordEnc != null;
         if (!isBasic128) { _server.Log($"ua-identity: 拒绝未知令牌 tok={req.TokenId.Namespace}:{req.TokenId.Numeric} user={(req.UserName == null ? "null" : "set")} cert={(req.TokenCertificate == null ? "null" : req.TokenCertificate.Length + "B")}"); return UaStatus.BadIdentityTokenRejected; }
         if (_server.Options.AuthUser.Length == 0) return UaStatus.BadIdentityTokenRejected; // 服务器未启用认证时拒绝 UserName 令牌
         byte[] pwBytes = req.UserPasswordEnc!;
@@ -459,7 +459,7 @@ internal sealed class UaConnection : IDisposable
             if (_session == null) { status = UaStatus.BadSessionIdInvalid; }
             else _session.LastActivityUtc = System.DateTime.UtcNow;
         }
-        var w = new UaWriter(); w.TypeId(932);
+        var w = new UaWriter(); w.TypeId(UaSv.SendKeepAliveResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, status);
         w.DateTime(System.DateTime.UtcNow);
         Send(msg.RequestId, w);
@@ -477,7 +477,7 @@ internal sealed class UaConnection : IDisposable
             _activated = false;
         }
         if (was) _server.Log($"[INFO] 客户端会话关闭 remote={_ch.RemoteEndpoint}");
-        var w = new UaWriter(); w.TypeId(476 /* CloseSessionResponse */);
+        var w = new UaWriter(); w.TypeId(UaSv.CloseSessionResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         Send(msg.RequestId, w);
     }
@@ -497,14 +497,14 @@ internal sealed class UaConnection : IDisposable
     private void RespondSessionFault(UaReceived msg, UaReader r)
     {
         var h = UaStructs.RequestHeader.Read(r);
-        var w = new UaWriter(); w.TypeId(397 /* ServiceFault */);
+        var w = new UaWriter(); w.TypeId(UaSv.ServiceFaultEnc);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadSessionIdInvalid);
         Send(msg.RequestId, w);
     }
 
     private void RespondUnsupported(uint requestId, uint requestHandle)
     {
-        var w = new UaWriter(); w.TypeId(397 /* ServiceFault */);
+        var w = new UaWriter(); w.TypeId(UaSv.ServiceFaultEnc);
         UaStructs.WriteResponseHeader(w, requestHandle, UaStatus.BadServiceUnsupported);
         Send(requestId, w);
     }
@@ -532,7 +532,7 @@ internal sealed class UaConnection : IDisposable
     private void HandleHistoryRead(UaReceived msg, UaReader r)
     {
         var req = UaStructs.HistoryReadRequest.ReadBody(r);
-        var w = new UaWriter(); w.TypeId(667);
+        var w = new UaWriter(); w.TypeId(UaSv.HistoryReadResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.Int32(req.Nodes.Count);
         foreach (var n in req.Nodes) WriteHistoryResult(w, req, n);
@@ -598,13 +598,13 @@ internal sealed class UaConnection : IDisposable
         var inner = new UaWriter();
         inner.Int32(dvs.Count);
         foreach (var dv in dvs) dv.WriteTo(inner);
-        new UaExtensionObject(NodeId.Num(0, /* HistoryData */ 658), inner.ToArray()).WriteTo(w);
+        new UaExtensionObject(NodeId.Num(0, UaSv.HistoryDataEnc), inner.ToArray()).WriteTo(w);
     }
 
     private void HandleHistoryUpdate(UaReceived msg, UaReader r)
     {
         var req = UaStructs.HistoryUpdateRequest.ReadBody(r);
-        var w = new UaWriter(); w.TypeId(703);
+        var w = new UaWriter(); w.TypeId(UaSv.HistoryUpdateResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.Int32(req.Details.Count);
         foreach (var eo in req.Details) WriteHistoryUpdateResult(w, eo);
@@ -616,7 +616,7 @@ internal sealed class UaConnection : IDisposable
     {
         UaStatus result = UaStatus.Good;
         int replaced = 0;
-        if (eo.TypeId.Numeric != /* UpdateDataDetails */ 682 || eo.Encoded == null)
+        if (eo.TypeId.Numeric != UaSv.UpdateDataDetailsEnc || eo.Encoded == null)
             result = UaStatus.BadHistoryOperationUnsupported;
         else
         {
@@ -776,7 +776,7 @@ internal sealed class UaConnection : IDisposable
     private void HandleBrowse(UaReceived msg, UaReader r)
     {
         var req = UaStructs.BrowseRequest.ReadBody(r);
-        var w = new UaWriter(); w.TypeId(530);
+        var w = new UaWriter(); w.TypeId(UaSv.BrowseResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.Int32(req.NodesToBrowse.Count);
         foreach (var b in req.NodesToBrowse)
@@ -811,7 +811,7 @@ internal sealed class UaConnection : IDisposable
         bool release = r.Byte() != 0;
         int n = r.Int32();
         for (int i = 0; i < n; i++) r.ByteString();
-        var w = new UaWriter(); w.TypeId(536);
+        var w = new UaWriter(); w.TypeId(UaSv.BrowseNextResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         w.Int32(n);
         for (int i = 0; i < n; i++)
@@ -830,7 +830,7 @@ internal sealed class UaConnection : IDisposable
         int n = r.Int32();
         var ids = new NodeId[n];
         for (int i = 0; i < n; i++) ids[i] = NodeId.ReadFrom(r);
-        var w = new UaWriter(); w.TypeId(563);
+        var w = new UaWriter(); w.TypeId(UaSv.RegisterNodesResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         w.Int32(n);
         foreach (var id in ids) id.WriteTo(w);
@@ -841,7 +841,7 @@ internal sealed class UaConnection : IDisposable
     {
         var h = UaStructs.RequestHeader.Read(r);
         int n = r.Int32();
-        var w = new UaWriter(); w.TypeId(557);
+        var w = new UaWriter(); w.TypeId(UaSv.TranslateBrowsePathsResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         w.Int32(n);
         for (int i = 0; i < n; i++)
@@ -907,7 +907,7 @@ internal sealed class UaConnection : IDisposable
         if (key.K != NodeKey.KindType.Unknown)
         {
             if (attr == UaSv.AttrNodeId) { dv = GoodV(new UaVariant(key.ToNodeId()), now); return UaStatus.Good; }
-            if (attr is 6 or 7) // WriteMask / UserWriteMask
+            if (attr is UaSv.AttrWriteMask or UaSv.AttrUserWriteMask)
             { dv = GoodV(new UaVariant(0u), now); return UaStatus.Good; }
         }
         switch (key.K)
@@ -1004,7 +1004,7 @@ internal sealed class UaConnection : IDisposable
     private void HandleRead(UaReceived msg, UaReader r)
     {
         var req = UaStructs.ReadRequest.ReadBody(r);
-        var w = new UaWriter(); w.TypeId(634);
+        var w = new UaWriter(); w.TypeId(UaSv.ReadResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.Int32(req.NodesToRead.Count);
         foreach (var n in req.NodesToRead)
@@ -1040,7 +1040,7 @@ internal sealed class UaConnection : IDisposable
             // 下发失败 → OPC UA 写入失败
             results[i] = writeOk ? UaStatus.Good : UaStatus.BadNotWritable;
         }
-        var w = new UaWriter(); w.TypeId(676);
+        var w = new UaWriter(); w.TypeId(UaSv.WriteResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.Int32(results.Length);
         foreach (var rs in results) w.UInt32(rs.Code);
@@ -1076,7 +1076,7 @@ internal sealed class UaConnection : IDisposable
         sampler.Start();
         _wake.Set();
         // 响应
-        var w = new UaWriter(); w.TypeId(790);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateSubscriptionResp);
         UaStructs.WriteResponseHeader(w, req.Header.RequestHandle, UaStatus.Good);
         w.UInt32(sub.Id);
         w.Double(sub.PublishingInterval);
@@ -1092,7 +1092,7 @@ internal sealed class UaConnection : IDisposable
         double pi = r.Double();
         uint lc = r.UInt32();
         uint kk = r.UInt32();
-        var w = new UaWriter(); w.TypeId(796);
+        var w = new UaWriter(); w.TypeId(UaSv.ModifySubscriptionResp);
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
@@ -1126,7 +1126,7 @@ internal sealed class UaConnection : IDisposable
         var ids = new uint[n];
         var results = new UaStatus[n];
         for (int i = 0; i < n; i++) ids[i] = r.UInt32();
-        var w = new UaWriter(); w.TypeId(802);
+        var w = new UaWriter(); w.TypeId(UaSv.SetPublishingModeResp);
         lock (_sync)
         {
             for (int i = 0; i < n; i++)
@@ -1152,7 +1152,7 @@ internal sealed class UaConnection : IDisposable
         int n = r.Int32();
         var items = new UaStructs.MonitoredItemCreateRequest[n];
         for (int i = 0; i < n; i++) items[i] = UaStructs.MonitoredItemCreateRequest.Read(r);
-        var w = new UaWriter(); w.TypeId(754);
+        var w = new UaWriter(); w.TypeId(UaSv.CreateMonitoredItemsResp);
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
@@ -1252,7 +1252,7 @@ internal sealed class UaConnection : IDisposable
         uint sid = r.UInt32();
         r.UInt32(); // timestampsToReturn
         int n = r.Int32();
-        var w = new UaWriter(); w.TypeId(766);
+        var w = new UaWriter(); w.TypeId(UaSv.ModifyMonitoredItemsResp);
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
@@ -1290,7 +1290,7 @@ internal sealed class UaConnection : IDisposable
         int n = r.Int32();
         var ids = new uint[n];
         for (int i = 0; i < n; i++) ids[i] = r.UInt32();
-        var w = new UaWriter(); w.TypeId(784);
+        var w = new UaWriter(); w.TypeId(UaSv.DeleteMonitoredItemsResp);
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
@@ -1314,7 +1314,7 @@ internal sealed class UaConnection : IDisposable
         var ids = new uint[n];
         for (int i = 0; i < n; i++) ids[i] = r.UInt32();
         if (n >= 0 && r.Remaining >= 1) r.Byte();
-        var w = new UaWriter(); w.TypeId(844);
+        var w = new UaWriter(); w.TypeId(UaSv.TransferSubscriptionsResp);
         lock (_sync)
         {
             UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
@@ -1336,7 +1336,7 @@ internal sealed class UaConnection : IDisposable
         int n = r.Int32();
         var ids = new uint[n];
         for (int i = 0; i < n; i++) ids[i] = r.UInt32();
-        var w = new UaWriter(); w.TypeId(850);
+        var w = new UaWriter(); w.TypeId(UaSv.DeleteSubscriptionsResp);
         lock (_sync)
         {
             UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
@@ -1368,7 +1368,7 @@ internal sealed class UaConnection : IDisposable
         var h = UaStructs.RequestHeader.Read(r);
         uint sid = r.UInt32();
         uint seq = r.UInt32();
-        var w = new UaWriter(); w.TypeId(835);
+        var w = new UaWriter(); w.TypeId(UaSv.RepublishResp);
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
@@ -1469,7 +1469,7 @@ internal sealed class UaConnection : IDisposable
                 pp = _pendingPublish[0]; _pendingPublish.RemoveAt(0);
                 sub = due;
 
-                w.TypeId(829);
+                w.TypeId(UaSv.PublishResp);
                 bool hasData = sub.Outbox.Count > 0;
                 uint seq = hasData ? ++sub.SequenceNumber : sub.SequenceNumber + 1; // KeepAlive 只报下一个序号，不占用
                 UaNotificationBatch? nb = null;

@@ -7,7 +7,7 @@ namespace Selvirio.Rtdb.Ua;
 internal sealed class UaMonitoredItem
 {
     public NodeId Node = NodeId.Null;
-    public uint AttrId = 13u;
+    public uint AttrId = UaSv.AttrValue;
     public uint ServerId;
     public uint ClientHandle;
     public double SamplingInterval;

@@ -69,7 +69,7 @@ public sealed class UaServer : IDisposable
     public int EncryptionKeyLength => EncryptionKeyLengthFor(_options.Security);
 
     public string SecurityPolicyUri =>
-        "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256";
+        UaSecurity.Basic256Sha256Uri;
 
     /// <summary>服务器证书：CertPath 文件里带私钥（PFX，或同名 .key 的 PEM）。</summary>
     private static X509Certificate2 LoadCertificate(UaServerOptions options)

@@ -182,7 +182,7 @@ public static class UaStructs
         w.UInt32(securityMode);
         // A null policyUri falls back to the same None policy URI that every token policy below
         // uses.
-        w.String(policyUri ?? "http://opcfoundation.org/UA/SecurityPolicy#None");
+        w.String(policyUri ?? UaSv.PolicyNoneUri);
         // Anonymous is always listed, and each enabled option adds one; for example, userNameAuth
         // true and x509Auth false gives 2. The count must equal the number of policy blocks
         // written after it.
@@ -194,7 +194,7 @@ public static class UaStructs
         w.UInt32(0);                   // TokenType = Anonymous
         w.String(null);                // IssuedTokenType
         w.String(string.Empty);        // IssuerEndpointUrl
-        w.String("http://opcfoundation.org/UA/SecurityPolicy#None"); // SecurityPolicyUri
+        w.String(UaSv.PolicyNoneUri); // SecurityPolicyUri
 
         // Each optional policy block has the same five fields as the anonymous one, so a reader
         // can skip any block with a fixed String, UInt32, String, String, String sequence.
@@ -204,7 +204,7 @@ public static class UaStructs
             w.UInt32(1);               // UserName
             w.String(null);
             w.String(string.Empty);
-            w.String("http://opcfoundation.org/UA/SecurityPolicy#None");
+            w.String(UaSv.PolicyNoneUri);
         }
         if (x509Auth)
         {
@@ -212,7 +212,7 @@ public static class UaStructs
             w.UInt32(2);               // Certificate
             w.String(null);
             w.String(string.Empty);
-            w.String("http://opcfoundation.org/UA/SecurityPolicy#None");
+            w.String(UaSv.PolicyNoneUri);
         }
 
         // A transport profile URI and a security level of 0 close the description.
@@ -327,7 +327,7 @@ public static class UaStructs
             w.UInt32(RequestedLifetime);
             // The algorithm URI is written only when ClientSignature is non-empty; otherwise a
             // null algorithm precedes the empty signature.
-            w.String(ClientSignature.Length > 0 ? "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256" : null);
+            w.String(ClientSignature.Length > 0 ? UaSv.RsaSha256Alg : null);
             w.ByteString(ClientSignature);
         }
     }
@@ -347,10 +347,10 @@ public static class UaStructs
         w.DateTime(createdAt);
         w.UInt32(revisedLifetime);
         // When no nonce is supplied, 32 zero bytes are sent.
-        w.ByteString(serverNonce ?? new byte[32]);
+        w.ByteString(serverNonce ?? new byte[UaSecurity.NonceLength]);
         // The algorithm URI and the signature are paired: the URI is written only for a non-null
         // signature, and a null signature writes null for both.
-        w.String(serverSignature != null ? "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256" : null);
+        w.String(serverSignature != null ? UaSv.RsaSha256Alg : null);
         w.ByteString(serverSignature);
     }
 
@@ -441,7 +441,7 @@ public static class UaStructs
         // fields are null.
         if (serverSignature != null)
         {
-            w.String("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+            w.String(UaSv.RsaSha256Alg);
             w.ByteString(serverSignature);
         }
         else
@@ -547,7 +547,7 @@ public static class UaStructs
 
             // This branch reads the token body as a policy id, a user name, password bytes and an
             // optional algorithm, through a separate reader over the encoded bytes.
-            if (ext.TypeId.Numeric == 324u && ext.TypeId.Namespace == 0 && ext.Encoded != null)
+            if (ext.TypeId.Numeric == UaSv.UserNameTokenEnc && ext.TypeId.Namespace == 0 && ext.Encoded != null)
             {
                 var tr = new UaReader(ext.Encoded);
                 tr.String(); // PolicyId
@@ -558,7 +558,7 @@ public static class UaStructs
                 // null.
                 q.PasswordAlg = tr.Remaining >= 4 ? tr.String() : null;
             }
-            else if (ext.TypeId.Numeric == 327u && ext.TypeId.Namespace == 0 && ext.Encoded != null)
+            else if (ext.TypeId.Numeric == UaSv.X509TokenEnc && ext.TypeId.Namespace == 0 && ext.Encoded != null)
             {
                 // Example: a 104-byte body whose first Int32 is 100 is taken as a bare
                 // certificate, bytes 4 to 103. A body that begins with an 8-character policy id
@@ -589,7 +589,7 @@ public static class UaStructs
         public void WriteBody(UaWriter w)
         {
             Header.Write(w);
-            w.String(ClientSignature.Length > 0 ? "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256" : null);
+            w.String(ClientSignature.Length > 0 ? UaSv.RsaSha256Alg : null);
             w.ByteString(ClientSignature);            // clientSignature(SignatureData)
             w.Int32(0);                               // ClientSoftwareCertificates
             w.Int32(1);                               // LocaleIds：zh-CN
@@ -601,14 +601,14 @@ public static class UaStructs
                 tw.String("x509cert");
                 tw.ByteString(UserTokenDer);
                 // Uses type id 327, the same id that ReadBody decodes as a certificate token.
-                new UaExtensionObject(NodeId.Num(0, 327u), tw.ToArray()).WriteTo(w);
+                new UaExtensionObject(NodeId.Num(0, UaSv.X509TokenEnc), tw.ToArray()).WriteTo(w);
             }
             else if (string.IsNullOrEmpty(UserName))
             {
                 var tw = new UaWriter();
                 tw.String("anonymous");
                 // The anonymous token body holds only its policy id.
-                new UaExtensionObject(NodeId.Num(0, 321u), tw.ToArray()).WriteTo(w);
+                new UaExtensionObject(NodeId.Num(0, UaSv.AnonymousTokenEnc), tw.ToArray()).WriteTo(w);
             }
             else
             {
@@ -619,13 +619,13 @@ public static class UaStructs
                 // becomes an empty byte string.
                 tw.ByteString(Encoding.UTF8.GetBytes(UserPassword ?? string.Empty));
                 tw.String(null);                // EncryptionAlgorithm
-                new UaExtensionObject(NodeId.Num(0, 324u), tw.ToArray()).WriteTo(w);
+                new UaExtensionObject(NodeId.Num(0, UaSv.UserNameTokenEnc), tw.ToArray()).WriteTo(w);
             }
             // The algorithm URI is written only with a non-empty user token signature; otherwise
             // both fields are null.
             if (UserTokenSig.Length > 0)
             {
-                w.String("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+                w.String(UaSv.RsaSha256Alg);
                 w.ByteString(UserTokenSig);
             }
             else
@@ -1051,7 +1051,7 @@ public static class UaStructs
             var details = UaExtensionObject.ReadFrom(r);
             // When DetailsRaw is true, Encoded is known to be non-null, which the null-forgiving
             // access below relies on.
-            q.DetailsRaw = details.TypeId.Numeric == 649u && details.Encoded != null;
+            q.DetailsRaw = details.TypeId.Numeric == UaSv.ReadRawModifiedDetailsEnc && details.Encoded != null;
             if (q.DetailsRaw)
             {
                 var dr = new UaReader(details.Encoded!);
@@ -1089,7 +1089,7 @@ public static class UaStructs
             dw.DateTime(EndUtc);
             dw.UInt32(NumValuesPerNode);
             dw.Byte(ReturnBounds ? (byte)1 : (byte)0);
-            new UaExtensionObject(NodeId.Num(0, 649u), dw.ToArray()).WriteTo(w);
+            new UaExtensionObject(NodeId.Num(0, UaSv.ReadRawModifiedDetailsEnc), dw.ToArray()).WriteTo(w);
             w.UInt32(2); // timestampsToReturn = Server
             w.Byte(ReleaseContinuationPoints ? (byte)1 : (byte)0);
             w.Int32(Nodes.Count);
