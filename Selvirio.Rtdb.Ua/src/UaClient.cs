@@ -273,7 +273,7 @@ public sealed class UaClient : IDisposable
         return r.DateTime();
     }
 
-    /// <summary>F.3.B Read（单节点，默认 Value 属性）。直接回 StatusCode。</summary>
+    /// <summary>Read（单节点，默认 Value 属性）。直接回 StatusCode。</summary>
     public (UaStatus Status, UaVariant Value) Read(NodeId node, uint attr = UaSv.AttrValue)
     {
         var dv = ReadDataValue(node, attr);
@@ -316,7 +316,7 @@ public sealed class UaClient : IDisposable
         return results;
     }
 
-    /// <summary>F.4 HistoryRead Raw：按节点拉一段原始值（分页调用方循环）。返回结果列表与 continuation point。</summary>
+    /// <summary>HistoryRead Raw：按节点拉一段原始值（分页调用方循环）。返回结果列表与 continuation point。</summary>
     public (UaStatus Status, List<UaDataValue> Values, byte[]? Continuation) ReadHistoryRaw(NodeId node, DateTime? startUtc, DateTime? endUtc, uint numPerNode, byte[]? continuationPoint = null)
     {
         var req = new UaStructs.HistoryReadRequest { Header = NewHeader(), DetailsRaw = true,
@@ -354,7 +354,7 @@ public sealed class UaClient : IDisposable
         return all;
     }
 
-    /// <summary>F.5 HistoryUpdate：向服务器注入原始历史值。</summary>
+    /// <summary>HistoryUpdate：向服务器注入原始历史值。</summary>
     public (UaStatus Status, List<UaStatus> OpResults) WriteHistoryRaw(NodeId node, IReadOnlyList<UaTagValue> points, bool replace = false)
     {
         var req = new UaStructs.HistoryUpdateRequest { Header = NewHeader() };
@@ -376,7 +376,7 @@ public sealed class UaClient : IDisposable
         return (status, ops);
     }
 
-    /// <summary>F.3.B Write（Value 属性；按 object 含 DateTime/UInt16/Double/Int32/Byte/String/Single）。</summary>
+    /// <summary>Write（Value 属性；按 object 含 DateTime/UInt16/Double/Int32/Byte/String/Single）。</summary>
     public UaStatus[] Write(params (NodeId Node, object Value)[] writes)
     {
         var req = new UaStructs.WriteRequest { Header = NewHeader() };
@@ -519,7 +519,7 @@ public sealed class UaClient : IDisposable
                 var w = new UaWriter();
                 w.TypeId(UaSv.PublishReq);
                 NewHeader().Write(w);
-                w.Int32(0); // subscription ack（MVP 忽略）
+                w.Int32(0); // subscription ack（忽略）
                 _ch!.Send(UaMsgType.Msg, rid, w.ToArray(), _tokenId);
             }
         }

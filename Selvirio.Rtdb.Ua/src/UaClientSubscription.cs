@@ -9,7 +9,7 @@ using System.Collections.Concurrent;
 namespace Selvirio.Rtdb.Ua;
 
 /// <summary>
-/// 客户端持续订阅（§7A.4.3.2）：把服务端推送的 <see cref="UaClient.PublishResult"/> 分发到回调。
+/// 客户端持续订阅：把服务端推送的 <see cref="UaClient.PublishResult"/> 分发到回调。
 /// 含序号检测：发现缺号即调 <see cref="UaClient.RepublishGet"/> 补拉。
 /// </summary>
 public sealed class UaClientSubscription : IDisposable

@@ -521,7 +521,7 @@ internal sealed class UaConnection : IDisposable
         _server.Log($"[INFO] 客户端连接关闭 remote={remote}");
     }
 
-    // ======================= R18 HistoryRead / HistoryUpdate =======================
+    // ======================= HistoryRead / HistoryUpdate =======================
 
     /// <summary>
     /// HistoryReadRequest(664) → HistoryReadResponse(667)。
@@ -1048,7 +1048,7 @@ internal sealed class UaConnection : IDisposable
         Send(msg.RequestId, w);
     }
 
-    // ======================= M2 Subscription / MonitoredItem =======================
+    // ======================= Subscription / MonitoredItem =======================
 
     /// <summary>间隔（毫秒）非正或 NaN 时用默认值，否则限制在 50–600000 之间。</summary>
     private static double ClampInterval(double requested, double def) =>
