@@ -66,8 +66,7 @@ public sealed class UaWriter
         const long epochDiff = 504911232000000000L; // 0001-01-01 → 1601-01-01
         // Non-UTC inputs are converted first, and ToUniversalTime treats Unspecified kind as local
         // time; the epoch instant itself encodes as 0, and anything earlier gives negative ticks.
-        long ticks = u.Ticks - epochDiff;
-        Int64(ticks);
+        Int64(u.Ticks - epochDiff);
     }
 
     public void Guid(System.Guid g)

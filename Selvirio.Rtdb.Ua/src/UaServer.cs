@@ -39,7 +39,7 @@ public sealed class UaServer : IDisposable
         _options = options;
         // A null log becomes a no-op delegate, so members can call _log without checking for null.
         _log = log ?? (_ => { });
-        _listener = new TcpListener(IPAddress.Parse(options.Bind == "0.0.0.0" ? "0.0.0.0" : options.Bind),
+        _listener = new TcpListener(IPAddress.Parse(options.Bind),
                                     options.Port);
 
         // Any Security value other than "None", compared case-insensitively, turns secure mode on;

@@ -304,7 +304,7 @@ public static class UaStructs
         /// </summary>
         public static OpenSecureChannelRequest ReadBody(UaReader r)
         {
-            var q = new OpenSecureChannelRequest
+            return new OpenSecureChannelRequest
             {
                 Header = RequestHeader.Read(r),
                 ClientProtocolVersion = r.UInt32(),
@@ -313,7 +313,6 @@ public static class UaStructs
                 ClientNonce = r.ByteString() ?? Array.Empty<byte>(),
                 RequestedLifetime = r.UInt32()
             };
-            return q;
         }
 
         public void WriteBody(UaWriter w)
