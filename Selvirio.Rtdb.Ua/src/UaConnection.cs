@@ -445,9 +445,9 @@ internal sealed class UaConnection : IDisposable
             catch (UaCodecException) { return UaStatus.BadIdentityTokenRejected; }
             catch (System.Security.Cryptography.CryptographicException) { return UaStatus.BadIdentityTokenRejected; }
         }
-        bool match2 = req.UserName == _server.Options.AuthUser &&
+        bool credentialsMatch = req.UserName == _server.Options.AuthUser &&
                       System.Text.Encoding.UTF8.GetString(pwBytes) == _server.Options.AuthPassword;
-        return match2 ? UaStatus.Good : UaStatus.BadIdentityTokenRejected;
+        return credentialsMatch ? UaStatus.Good : UaStatus.BadIdentityTokenRejected;
     }
 
     private void HandleSendKeepAlive(UaReceived msg, UaReader r)
@@ -883,20 +883,20 @@ internal sealed class UaConnection : IDisposable
 
     private static int BuiltinTypeId(string dataType) => dataType.Trim().ToLowerInvariant() switch
     {
-        "boolean" or "bool" => 1,
-        "sbyte" => 2,
-        "byte" => 3,
-        "int16" or "short" => 4,
-        "uint16" => 5,
-        "int32" or "int" => 6,
-        "uint32" => 7,
-        "long" or "int64" => 8,
-        "uint64" => 9,
-        "float" or "single" => 10,
-        "double" => 11,
-        "string" => 12,
-        "datetime" => 13,
-        _ => 12
+        "boolean" or "bool" => UaVariant.TypeBoolean,
+        "sbyte" => UaVariant.TypeSByte,
+        "byte" => UaVariant.TypeByte,
+        "int16" or "short" => UaVariant.TypeInt16,
+        "uint16" => UaVariant.TypeUInt16,
+        "int32" or "int" => UaVariant.TypeInt32,
+        "uint32" => UaVariant.TypeUInt32,
+        "long" or "int64" => UaVariant.TypeInt64,
+        "uint64" => UaVariant.TypeUInt64,
+        "float" or "single" => UaVariant.TypeFloat,
+        "double" => UaVariant.TypeDouble,
+        "string" => UaVariant.TypeString,
+        "datetime" => UaVariant.TypeDateTime,
+        _ => UaVariant.TypeString
     };
 
     private UaStatus ReadAttr(NodeKey key, uint attr, out UaDataValue dv)
@@ -948,7 +948,7 @@ internal sealed class UaConnection : IDisposable
                 switch (attr)
                 {
                     case UaSv.AttrValue: dv = GoodV(new UaVariant(0), now); return UaStatus.Good;
-                    case UaSv.AttrDataType: dv = GoodV(new UaVariant(NodeId.Num(0, 6)), now); return UaStatus.Good;
+                    case UaSv.AttrDataType: dv = GoodV(new UaVariant(NodeId.Num(0, UaVariant.TypeInt32)), now); return UaStatus.Good;
                     case UaSv.AttrNodeClass: dv = GoodV(new UaVariant(2), now); return UaStatus.Good;
                     case UaSv.AttrBrowseName: dv = GoodV(new UaVariant(new QualifiedName(0, "State")), now); return UaStatus.Good;
                     case UaSv.AttrDisplayName: dv = GoodV(new UaVariant(new LocalizedText(null, "State")), now); return UaStatus.Good;
@@ -1059,16 +1059,16 @@ internal sealed class UaConnection : IDisposable
         var req = UaStructs.CreateSubscriptionRequest.ReadBody(r);
         UaConnection.UaSession s;
         UaSubscription sub;
-        double pi;
-        uint kka, lcount, maxk;
+        double interval;
+        uint keepAlive, lifetime;
         lock (_sync)
         {
             s = Session();
-            pi = ClampInterval(req.RequestedPublishingInterval, 500);
-            kka = Math.Max(req.RequestedMaxKeepAliveCount, 2);
-            lcount = Math.Max(req.RequestedLifetimeCount, 3);
+            interval = ClampInterval(req.RequestedPublishingInterval, 500);
+            keepAlive = Math.Max(req.RequestedMaxKeepAliveCount, 2);
+            lifetime = Math.Max(req.RequestedLifetimeCount, 3);
             var id = s.NextSubId++;
-            sub = new UaSubscription(id, pi, lcount, kka) { Enabled = req.PublishingEnabled };
+            sub = new UaSubscription(id, interval, lifetime, keepAlive) { Enabled = req.PublishingEnabled };
             s.Subs[sub.Id] = sub;
         }
         var sampler = new Thread(() => SamplerLoop(sub)) { IsBackground = true, Name = "ua-sampler-" + sub.Id };
@@ -1089,9 +1089,9 @@ internal sealed class UaConnection : IDisposable
     {
         var h = UaStructs.RequestHeader.Read(r);
         uint sid = r.UInt32();
-        double pi = r.Double();
-        uint lc = r.UInt32();
-        uint kk = r.UInt32();
+        double interval = r.Double();
+        uint lifetime = r.UInt32();
+        uint keepAlive = r.UInt32();
         var w = new UaWriter(); w.TypeId(UaSv.ModifySubscriptionResp);
         lock (_sync)
         {
@@ -1105,9 +1105,9 @@ internal sealed class UaConnection : IDisposable
             {
                 lock (sub.ItemsLock)
                 {
-                    sub.PublishingInterval = ClampInterval(pi, sub.PublishingInterval);
-                    sub.LifetimeCount = Math.Max(lc, 3);
-                    sub.KeepAliveCount = Math.Max(kk, 2);
+                    sub.PublishingInterval = ClampInterval(interval, sub.PublishingInterval);
+                    sub.LifetimeCount = Math.Max(lifetime, 3);
+                    sub.KeepAliveCount = Math.Max(keepAlive, 2);
                 }
                 UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
                 w.Double(sub.PublishingInterval);
