@@ -373,16 +373,16 @@ public static class UaStructs
         /// </summary>
         public static CreateSessionRequest ReadBody(UaReader r)
         {
-            var q = new CreateSessionRequest { Header = RequestHeader.Read(r) };
+            var req = new CreateSessionRequest { Header = RequestHeader.Read(r) };
             ReadApplicationDescriptionBody(r);     // ClientDescription
             r.String();                            // ServerUri
             r.String();                            // EndpointUrl
-            q.SessionName = r.String() ?? string.Empty;
-            q.ClientNonce = r.ByteString() ?? Array.Empty<byte>();
+            req.SessionName = r.String() ?? string.Empty;
+            req.ClientNonce = r.ByteString() ?? Array.Empty<byte>();
             r.ByteString();                        // ClientCertificate
-            q.RequestedSessionTimeout = r.Double();
-            q.MaxResponseMessageSize = r.UInt32();
-            return q;
+            req.RequestedSessionTimeout = r.Double();
+            req.MaxResponseMessageSize = r.UInt32();
+            return req;
         }
 
         public void WriteBody(UaWriter w)
@@ -532,7 +532,7 @@ public static class UaStructs
         /// </summary>
         public static ActivateSessionRequest ReadBody(UaReader r)
         {
-            var q = new ActivateSessionRequest { Header = RequestHeader.Read(r) };
+            var req = new ActivateSessionRequest { Header = RequestHeader.Read(r) };
             ReadSignatureDataBody(r); // clientSignature(SignatureData)
             var items = r.Int32();
             for (var i = 0; i < items; i++) UaExtensionObject.ReadFrom(r); // ClientSoftwareCertificates
@@ -541,8 +541,8 @@ public static class UaStructs
             // The identity token is an extension object, and its type id selects which of the
             // decodings below applies.
             var ext = UaExtensionObject.ReadFrom(r);                        // UserIdentityToken
-            q.TokenId = ext.TypeId;
-            q.IdentityTokenXml = ext.Encoded != null ? Encoding.UTF8.GetString(ext.Encoded) : null;
+            req.TokenId = ext.TypeId;
+            req.IdentityTokenXml = ext.Encoded != null ? Encoding.UTF8.GetString(ext.Encoded) : null;
 
             // This branch reads the token body as a policy id, a user name, password bytes and an
             // optional algorithm, through a separate reader over the encoded bytes.
@@ -550,12 +550,12 @@ public static class UaStructs
             {
                 var tr = new UaReader(ext.Encoded);
                 tr.String(); // PolicyId
-                q.UserName = tr.String() ?? string.Empty;
-                q.UserPasswordEnc = tr.ByteString();
+                req.UserName = tr.String() ?? string.Empty;
+                req.UserPasswordEnc = tr.ByteString();
                 // The algorithm string is read only if at least four bytes, enough for a string
                 // length prefix, remain. A token that ends after the password therefore yields
                 // null.
-                q.PasswordAlg = tr.Remaining >= 4 ? tr.String() : null;
+                req.PasswordAlg = tr.Remaining >= 4 ? tr.String() : null;
             }
             else if (ext.TypeId.Numeric == UaSv.X509TokenEnc && ext.TypeId.Namespace == 0 && ext.Encoded != null)
             {
@@ -568,17 +568,17 @@ public static class UaStructs
                 // 两种编码：扩展体直接是证书 ByteString；或 PolicyId + 证书 ByteString 的令牌结构。
                 // 长度前缀恰等于余量 → 直接取证书；否则按令牌结构解析
                 if (e.Length >= 4 && BitConverter.ToInt32(e, 0) is var n && n >= 0 && n == e.Length - 4)
-                    q.TokenCertificate = e.AsSpan(4, n).ToArray();
+                    req.TokenCertificate = e.AsSpan(4, n).ToArray();
                 else if (e.Length >= 4)
                 {
                     var tr = new UaReader(e);
                     tr.String(); // PolicyId
-                    q.TokenCertificate = tr.ByteString();
+                    req.TokenCertificate = tr.ByteString();
                 }
             }
             // userTokenSignature
-            (q.UserTokenAlg, q.UserTokenSig) = ReadSignatureDataBody(r);
-            return q;
+            (req.UserTokenAlg, req.UserTokenSig) = ReadSignatureDataBody(r);
+            return req;
         }
 
         /// <summary>
@@ -672,14 +672,14 @@ public static class UaStructs
         public static BrowseRequest ReadBody(UaReader r)
         {
             // A NodeId, a DateTime and a UInt32 precede MaxRefsPerNode; they are read and dropped.
-            var q = new BrowseRequest { Header = RequestHeader.Read(r) };
+            var req = new BrowseRequest { Header = RequestHeader.Read(r) };
             NodeId.ReadFrom(r);
             r.DateTime();
             r.UInt32();
-            q.MaxRefsPerNode = r.UInt32();
+            req.MaxRefsPerNode = r.UInt32();
             var n = r.Int32();
-            for (var i = 0; i < n; i++) q.NodesToBrowse.Add(BrowseDescription.Read(r));
-            return q;
+            for (var i = 0; i < n; i++) req.NodesToBrowse.Add(BrowseDescription.Read(r));
+            return req;
         }
 
         public void WriteBody(UaWriter w)
@@ -828,12 +828,12 @@ public static class UaStructs
         /// </summary>
         public static ReadRequest ReadBody(UaReader r)
         {
-            var q = new ReadRequest { Header = RequestHeader.Read(r) };
-            q.MaxAge = r.Double();
-            q.TimestampsToReturn = r.UInt32();
+            var req = new ReadRequest { Header = RequestHeader.Read(r) };
+            req.MaxAge = r.Double();
+            req.TimestampsToReturn = r.UInt32();
             var n = r.Int32();
-            for (var i = 0; i < n; i++) q.NodesToRead.Add(ReadValueId.Read(r));
-            return q;
+            for (var i = 0; i < n; i++) req.NodesToRead.Add(ReadValueId.Read(r));
+            return req;
         }
 
         public void WriteBody(UaWriter w)
@@ -883,11 +883,11 @@ public static class UaStructs
 
         public static WriteRequest ReadBody(UaReader r)
         {
-            var q = new WriteRequest { Header = RequestHeader.Read(r) };
+            var req = new WriteRequest { Header = RequestHeader.Read(r) };
             var count = r.Int32();
             // A count of 0 or -1 leaves NodesToWrite empty.
-            for (var i = 0; i < count; i++) q.NodesToWrite.Add(WriteValue.Read(r));
-            return q;
+            for (var i = 0; i < count; i++) req.NodesToWrite.Add(WriteValue.Read(r));
+            return req;
         }
 
         public void WriteBody(UaWriter w)
@@ -990,15 +990,15 @@ public static class UaStructs
 
         public static PublishRequest ReadBody(UaReader r)
         {
-            var q = new PublishRequest { Header = RequestHeader.Read(r) };
+            var req = new PublishRequest { Header = RequestHeader.Read(r) };
             var n = r.Int32();
             for (var i = 0; i < n; i++)
             {
                 var s = r.UInt32();
                 var seq = r.UInt32();
-                q.Acknowledgements.Add((s, seq));
+                req.Acknowledgements.Add((s, seq));
             }
-            return q;
+            return req;
         }
 
         public void WriteBody(UaWriter w)
@@ -1046,22 +1046,22 @@ public static class UaStructs
         /// </summary>
         public static HistoryReadRequest ReadBody(UaReader r)
         {
-            var q = new HistoryReadRequest { Header = RequestHeader.Read(r) };
+            var req = new HistoryReadRequest { Header = RequestHeader.Read(r) };
             var details = UaExtensionObject.ReadFrom(r);
             // When DetailsRaw is true, Encoded is known to be non-null, which the null-forgiving
             // access below relies on.
-            q.DetailsRaw = details.TypeId.Numeric == UaSv.ReadRawModifiedDetailsEnc && details.Encoded != null;
-            if (q.DetailsRaw)
+            req.DetailsRaw = details.TypeId.Numeric == UaSv.ReadRawModifiedDetailsEnc && details.Encoded != null;
+            if (req.DetailsRaw)
             {
                 var dr = new UaReader(details.Encoded!);
-                q.IsReadModified = dr.Byte() != 0;
-                q.StartUtc = dr.DateTime();
-                q.EndUtc = dr.DateTime();
-                q.NumValuesPerNode = dr.UInt32();
-                q.ReturnBounds = dr.Byte() != 0;
+                req.IsReadModified = dr.Byte() != 0;
+                req.StartUtc = dr.DateTime();
+                req.EndUtc = dr.DateTime();
+                req.NumValuesPerNode = dr.UInt32();
+                req.ReturnBounds = dr.Byte() != 0;
             }
             r.UInt32(); // timestampsToReturn（忽略）
-            q.ReleaseContinuationPoints = r.Byte() != 0;
+            req.ReleaseContinuationPoints = r.Byte() != 0;
             var n = r.Int32();
             for (var i = 0; i < n; i++)
             {
@@ -1070,9 +1070,9 @@ public static class UaStructs
                 QualifiedName.ReadFrom(r);
                 // The continuation point is stored as read, which can be null when none was sent.
                 var cp = r.ByteString();
-                q.Nodes.Add(new HistoryReadValueIdEntry(node, cp));
+                req.Nodes.Add(new HistoryReadValueIdEntry(node, cp));
             }
-            return q;
+            return req;
         }
 
         /// <summary>
@@ -1113,10 +1113,10 @@ public static class UaStructs
         /// </summary>
         public static HistoryUpdateRequest ReadBody(UaReader r)
         {
-            var q = new HistoryUpdateRequest { Header = RequestHeader.Read(r) };
+            var req = new HistoryUpdateRequest { Header = RequestHeader.Read(r) };
             var n = r.Int32();
-            for (var i = 0; i < n; i++) q.Details.Add(UaExtensionObject.ReadFrom(r));
-            return q;
+            for (var i = 0; i < n; i++) req.Details.Add(UaExtensionObject.ReadFrom(r));
+            return req;
         }
 
         public void WriteBody(UaWriter w)
