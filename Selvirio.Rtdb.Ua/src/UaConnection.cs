@@ -33,8 +33,8 @@ internal sealed class UaConnection : IDisposable
     public void Run() { _recvThread.Start(); _pumpThread.Start(); }
 
     /// <summary>查看-客户端：会话/订阅/监控项快照（数据取采集源当前值；只读）。</summary>
-    internal (string Endpoint, string? SessionId, bool Activated, int Subs, int Items,
-        DateTime? LastActivityUtc, IReadOnlyList<UaServer.UaSubscriptionSnap> Subscriptions) ClientInfo()
+    internal (string Remote, string? SessionId, bool Activated, int Subscriptions, int MonitoredItems,
+        DateTime? LastActivityUtc, IReadOnlyList<UaServer.UaSubscriptionSnap> Subs) ClientInfo()
     {
         lock (_sync)
         {
