@@ -53,7 +53,7 @@ internal sealed class UaConnection : IDisposable
                         {
                             string val = "-", qual = "-", time = null;
                             var k = NodeKey.From(mi.Node);
-                            if (k.K == NodeKey.KindType.Var) // 监控项为变量 → 当前值 + 质量 + 源时
+                            if (k.Kind == NodeKey.KindType.Var) // 监控项为变量 → 当前值 + 质量 + 源时
                             {
                                 var tv = _server.Source.ReadTag(k.Dev, k.Meas);
                                 if (tv != null)
@@ -549,7 +549,7 @@ internal sealed class UaConnection : IDisposable
 
         if (!req.DetailsRaw) result = UaStatus.BadHistoryOperationUnsupported;
         else if (req.ReleaseContinuationPoints) result = UaStatus.Good;
-        else if (k.K != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
+        else if (k.Kind != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
         else if (_server.Source is not IUaHistorySource) result = UaStatus.BadHistoryOperationUnsupported;
         else
         {
@@ -627,7 +627,7 @@ internal sealed class UaConnection : IDisposable
             int count = rr.Int32();
             var dvs = new List<UaTagValue>();
 
-            if (k.K != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
+            if (k.Kind != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
             else if (_server.Source is not IUaHistoryUpdate writer) result = UaStatus.BadHistoryOperationUnsupported;
             else
             {
@@ -661,8 +661,8 @@ internal sealed class UaConnection : IDisposable
     /// <summary>把 NodeId 分类：系统 Root/Objects/Server 虚拟节点 + rtdb/标签设备树。</summary>
     private readonly struct NodeKey
     {
-        public NodeKey(KindType k, string dev = "", string meas = "") { K = k; Dev = dev; Meas = meas; }
-        public KindType K { get; } public string Dev { get; } public string Meas { get; }
+        public NodeKey(KindType k, string dev = "", string meas = "") { Kind = k; Dev = dev; Meas = meas; }
+        public KindType Kind { get; } public string Dev { get; } public string Meas { get; }
 
         public enum KindType { Root84, Objects85, Rtdb, Dev, Var, ServerState, TypeNode, Unknown }
 
@@ -688,7 +688,7 @@ internal sealed class UaConnection : IDisposable
             return new NodeKey(KindType.Unknown);
         }
 
-        public NodeId ToNodeId() => K switch
+        public NodeId ToNodeId() => Kind switch
         {
             KindType.Root84 => NodeId.Num(0, 84),
             KindType.Objects85 => NodeId.Num(0, 85),
@@ -718,7 +718,7 @@ internal sealed class UaConnection : IDisposable
     private List<UaStructs.UaReference> BrowseForward(NodeKey key)
     {
         var refs = new List<UaStructs.UaReference>();
-        switch (key.K)
+        switch (key.Kind)
         {
             case NodeKey.KindType.Root84:
                 // Root → Objects（运维工具走 Root 能到的业务树）
@@ -747,7 +747,7 @@ internal sealed class UaConnection : IDisposable
     /// <summary>Inverse 方向：从子往"上"走的引用。Objects→Root、子→父。</summary>
     private static List<UaStructs.UaReference> BrowseBackward(NodeKey key, string appName)
     {
-        return key.K switch
+        return key.Kind switch
         {
             NodeKey.KindType.Objects85 => new() { Ref(OrganizesType, false, NodeId.Num(0, 84), 0, "Root", "Root", 1, NodeId.Null) },
             NodeKey.KindType.Rtdb => new() { Ref(OrganizesType, false, NodeId.Num(0, 85), 0, "Objects", "Objects", 1, NodeId.Null) },
@@ -782,7 +782,7 @@ internal sealed class UaConnection : IDisposable
         foreach (var b in req.NodesToBrowse)
         {
             var key = NodeKey.From(b.Node);
-            if (key.K == NodeKey.KindType.Unknown) { w.UInt32(UaStatus.BadNodeIdUnknown.Code); w.ByteString(null); w.Int32(0); continue; }
+            if (key.Kind == NodeKey.KindType.Unknown) { w.UInt32(UaStatus.BadNodeIdUnknown.Code); w.ByteString(null); w.Int32(0); continue; }
             var refs = new List<UaStructs.UaReference>();
             if (b.Direction is 0 or 2) refs.AddRange(BrowseForward(key));
             if (b.Direction is 1 or 2) refs.AddRange(BrowseBackward(key, _server.Options.ApplicationName));
@@ -904,13 +904,13 @@ internal sealed class UaConnection : IDisposable
         var now = System.DateTime.UtcNow;
         dv = UaDataValue.Bad(UaStatus.BadAttributeIdInvalid);
         // 通用节点元数据（任意已知节点类型都返）
-        if (key.K != NodeKey.KindType.Unknown)
+        if (key.Kind != NodeKey.KindType.Unknown)
         {
             if (attr == UaSv.AttrNodeId) { dv = GoodV(new UaVariant(key.ToNodeId()), now); return UaStatus.Good; }
             if (attr is UaSv.AttrWriteMask or UaSv.AttrUserWriteMask)
             { dv = GoodV(new UaVariant(0u), now); return UaStatus.Good; }
         }
-        switch (key.K)
+        switch (key.Kind)
         {
             case NodeKey.KindType.Var:
             {
@@ -961,11 +961,11 @@ internal sealed class UaConnection : IDisposable
             case NodeKey.KindType.Dev:
             {
                 // 系统/设备文件夹节点（Object）
-                var name = key.K switch {
+                var name = key.Kind switch {
                     NodeKey.KindType.Root84 or NodeKey.KindType.Objects85 => "Objects",
                     NodeKey.KindType.Rtdb => "rtdb",
                     _ => key.Dev };
-                bool isSys = key.K <= NodeKey.KindType.Objects85;
+                bool isSys = key.Kind <= NodeKey.KindType.Objects85;
                 switch (attr)
                 {
                     case UaSv.AttrNodeClass: dv = GoodV(new UaVariant(1), now); return UaStatus.Good; // Object
@@ -1025,7 +1025,7 @@ internal sealed class UaConnection : IDisposable
         {
             var nw = req.NodesToWrite[i];
             var key = NodeKey.From(nw.Node);
-            if (key.K != NodeKey.KindType.Var)
+            if (key.Kind != NodeKey.KindType.Var)
                 { results[i] = UaStatus.BadNodeIdUnknown; continue; } // 只有标签 Variable 可写
             if (nw.AttributeId != UaSv.AttrValue)
                 { results[i] = UaStatus.BadAttributeIdInvalid; continue; }
@@ -1177,7 +1177,7 @@ internal sealed class UaConnection : IDisposable
                         SamplingInterval = ClampInterval(mr.SamplingInterval, sub.PublishingInterval),
                     };
                     uint itemId = 0, revised = Math.Max(mr.QueueSize, 1);
-                    if (key.K == NodeKey.KindType.Unknown) itemResult = UaStatus.BadNodeIdUnknown;
+                    if (key.Kind == NodeKey.KindType.Unknown) itemResult = UaStatus.BadNodeIdUnknown;
                     else if (it.AttrId == UaSv.AttrEventNotifier)
                     {
                         lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
@@ -1187,7 +1187,7 @@ internal sealed class UaConnection : IDisposable
                     {
                         itemResult = UaStatus.BadAttributeIdInvalid;
                     }
-                    else if (key.K is not (NodeKey.KindType.Var or NodeKey.KindType.ServerState))
+                    else if (key.Kind is not (NodeKey.KindType.Var or NodeKey.KindType.ServerState))
                     {
                         // 文件夹/类型等节点的 Value 监控：接受但不产生变化
                         lock (sub.ItemsLock) { itemId = sub.NextItemId++; it.ServerId = itemId; sub.Items.Add(it); }
@@ -1410,7 +1410,7 @@ internal sealed class UaConnection : IDisposable
                 {
                     if (it.AttrId != UaSv.AttrValue) continue;
                     var key = NodeKey.From(it.Node);
-                    if (key.K != NodeKey.KindType.Var) continue;
+                    if (key.Kind != NodeKey.KindType.Var) continue;
                     var tv = _server.Source.ReadTag(key.Dev, key.Meas);
                     object? raw = tv?.Value;
                     if (!it.Changed(raw)) continue;
