@@ -194,8 +194,7 @@ public sealed class UaClient : IDisposable
         var w = new UaWriter(); w.TypeId(UaSv.GetEndpointsReq);
         NewHeader().Write(w);
         w.String($"opc.tcp://{_host}:{_port}{_path}"); w.Int32(0); w.Int32(0);
-        var b = Request(w).Body;
-        var r = new UaReader(b);
+        var r = new UaReader(Request(w).Body);
         _ = NodeId.ReadFrom(r); ThrowIfBad(UaStructs.ReadResponseHeader(r).ServiceResult);
         int n = r.Int32();
         var list = new List<UaStructs.UaEndpointDescription>();
