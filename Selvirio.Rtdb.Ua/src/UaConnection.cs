@@ -468,15 +468,15 @@ internal sealed class UaConnection : IDisposable
     private void HandleCloseSession(UaReceived msg, UaReader r)
     {
         var h = UaStructs.RequestHeader.Read(r);
-        bool was;
+        bool hadSession;
         lock (_sync)
         {
-            was = _session != null;
+            hadSession = _session != null;
             StopAllSubscriptions();
             _session = null;
             _activated = false;
         }
-        if (was) _server.Log($"[INFO] 客户端会话关闭 remote={_ch.RemoteEndpoint}");
+        if (hadSession) _server.Log($"[INFO] 客户端会话关闭 remote={_ch.RemoteEndpoint}");
         var w = new UaWriter(); w.TypeId(UaSv.CloseSessionResp);
         UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.Good);
         Send(msg.RequestId, w);
@@ -625,7 +625,7 @@ internal sealed class UaConnection : IDisposable
             var k = NodeKey.From(nid);
             rr.Int32(); // PerformUpdateType
             int count = rr.Int32();
-            var dvs = new List<UaTagValue>();
+            var points = new List<UaTagValue>();
 
             if (k.Kind != NodeKey.KindType.Var) result = UaStatus.BadNodeIdUnknown;
             else if (_server.Source is not IUaHistoryUpdate writer) result = UaStatus.BadHistoryOperationUnsupported;
@@ -635,15 +635,15 @@ internal sealed class UaConnection : IDisposable
                 {
                     var dv = UaDataValue.ReadFrom(rr);
                     if (!dv.SourceTimestamp.HasValue || dv.Value.Value == null)
-                    { result = UaStatus.BadHistoryOperationInvalid; dvs.Clear(); break; }
+                    { result = UaStatus.BadHistoryOperationInvalid; points.Clear(); break; }
                     ushort q = dv.Status.IsGood ? (ushort)0xC0 : (ushort)0;
-                    dvs.Add(new UaTagValue(dv.Value.Value!, q, dv.SourceTimestamp!.Value));
+                    points.Add(new UaTagValue(dv.Value.Value!, q, dv.SourceTimestamp!.Value));
                 }
                 if (result.IsGood)
                 {
-                    try { result = writer.UpdateHistory(k.Dev, k.Meas, dvs) ?? UaStatus.Good; }
+                    try { result = writer.UpdateHistory(k.Dev, k.Meas, points) ?? UaStatus.Good; }
                     catch (System.Exception) { result = UaStatus.BadHistoryOperationInvalid; }
-                    if (result.IsGood) replaced = dvs.Count;
+                    if (result.IsGood) replaced = points.Count;
                 }
             }
         }
@@ -1233,10 +1233,10 @@ internal sealed class UaConnection : IDisposable
             {
                 var fr = new UaReader(filter.Encoded);
                 fr.UInt32(); // Trigger
-                uint typeV = fr.UInt32();
-                double dv = fr.Double();
-                if (typeV == 0) { deadband = 0; return true; }   // None
-                if (typeV == 1) { deadband = dv; return true; }  // Absolute：绝对变化量阈值
+                uint deadbandType = fr.UInt32();
+                double deadbandValue = fr.Double();
+                if (deadbandType == 0) { deadband = 0; return true; }   // None
+                if (deadbandType == 1) { deadband = deadbandValue; return true; }  // Absolute：绝对变化量阈值
                 result = UaStatus.BadFilterNotAllowed;            // Percent 不支持（需 EU 信息）
                 return false;
             }
