@@ -72,8 +72,7 @@ public sealed class UaWriter
     public void Guid(System.Guid g)
     {
         // GUID 在 UA 里按它自身的字节布局编码（Data1 Data2 Data3 为 little-endian）。
-        var b = g.ToByteArray();
-        _ms.Write(b);
+        _ms.Write(g.ToByteArray());
     }
 
     public void Bytes(ReadOnlySpan<byte> b) => _ms.Write(b);

@@ -265,7 +265,6 @@ public sealed class UaChannel : IDisposable
                 hdrSaved = (byte[])_rhdr.Clone();
             }
 
-            byte[] full = bodyAcc.ToArray();
             return new UaReceived
             {
                 Type = meta.Type,
@@ -275,7 +274,7 @@ public sealed class UaChannel : IDisposable
                 RequestId = meta.RequestId,
                 SequenceNumber = meta.SequenceNumber,
                 SenderCertificate = meta.SenderCertificate,
-                Body = full
+                Body = bodyAcc.ToArray()
             };
         }
         finally { bodyAcc.Dispose(); }

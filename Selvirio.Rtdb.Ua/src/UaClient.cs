@@ -533,8 +533,7 @@ public sealed class UaClient : IDisposable
         {
             _publishWaiter = null;
         }
-        var resp = waiter.Message ?? throw NewChannelClosed();
-        return ParsePublish(resp);
+        return ParsePublish(waiter.Message ?? throw NewChannelClosed());
     }
 
     private static PublishResult ParsePublish(UaReceived resp)

@@ -1148,7 +1148,7 @@ internal sealed class UaConnection : IDisposable
     {
         var h = UaStructs.RequestHeader.Read(r);
         uint sid = r.UInt32();
-        uint tsToReturn = r.UInt32(); // timestampsToReturn
+        r.UInt32(); // timestampsToReturn
         int n = r.Int32();
         var items = new UaStructs.MonitoredItemCreateRequest[n];
         for (int i = 0; i < n; i++) items[i] = UaStructs.MonitoredItemCreateRequest.Read(r);
