@@ -179,9 +179,9 @@ public sealed class UaReader
     {
         // UA DateTime 是 UTC 锚定；用 UTC 重建，绝不随本地时区偏移显示。
         // 超界的 Int64 返回 MinValue，不抛异常。
-        var dt = Int64();
+        var ticks = Int64();
         const long epochDiff = 504911232000000000L;
-        var utcTicks = dt + epochDiff;
+        var utcTicks = ticks + epochDiff;
         if (utcTicks < System.DateTime.MinValue.Ticks || utcTicks > System.DateTime.MaxValue.Ticks)
             return System.DateTime.MinValue;
         return new System.DateTime(utcTicks, DateTimeKind.Utc);

@@ -484,9 +484,9 @@ public sealed class UaClient : IDisposable
         {
             while (true)
             {
-                var r = NextPublish(500);
-                if (r is null) continue;
-                if (_subQueues.TryGetValue(r.SubscriptionId, out var q)) q.Add(r);
+                var result = NextPublish(500);
+                if (result is null) continue;
+                if (_subQueues.TryGetValue(result.SubscriptionId, out var q)) q.Add(result);
             }
         }
         catch (Exception) { }

@@ -133,9 +133,9 @@ public static class UaSecurity
         // The server nonce as secret with the client nonce as seed yields the client-to-server
         // keys. Swapping the two yields the server-to-client keys, so both ends derive the same
         // pair from the same two nonces.
-        var streamA = PSha256(serverNonce, clientNonce, length);
-        var streamB = PSha256(clientNonce, serverNonce, length);
-        return new UaTokenSecurity(Split(streamA), Split(streamB), tokenId, lifetimeMs);
+        var clientToServer = PSha256(serverNonce, clientNonce, length);
+        var serverToClient = PSha256(clientNonce, serverNonce, length);
+        return new UaTokenSecurity(Split(clientToServer), Split(serverToClient), tokenId, lifetimeMs);
     }
 
     /// <summary>构造一个对称加密的消息体：SequenceHeader + 消息体 + Padding + Signature，再 AES-CBC 加密。</summary>
