@@ -404,10 +404,10 @@ internal sealed class UaConnection : IDisposable
                     if (!ok && _server.ServerCertificate != null)
                     {
                         var certRaw = _server.ServerCertificate.RawData;
-                        var ext = new byte[certRaw.Length + sessionNonce.Length];
-                        Buffer.BlockCopy(certRaw, 0, ext, 0, certRaw.Length);
-                        Buffer.BlockCopy(sessionNonce, 0, ext, certRaw.Length, sessionNonce.Length);
-                        ok = UaSecurity.RsaSha256Verify(cert, ext, req.UserTokenSig);
+                        var certAndNonce = new byte[certRaw.Length + sessionNonce.Length];
+                        Buffer.BlockCopy(certRaw, 0, certAndNonce, 0, certRaw.Length);
+                        Buffer.BlockCopy(sessionNonce, 0, certAndNonce, certRaw.Length, sessionNonce.Length);
+                        ok = UaSecurity.RsaSha256Verify(cert, certAndNonce, req.UserTokenSig);
                     }
                     if (!ok) { _server.Log($"[WARNING] ua-x509: userTokenSignature 验签失败 subject={cert.Subject}"); return UaStatus.BadUserAccessDenied; }
                 }
@@ -1372,10 +1372,10 @@ internal sealed class UaConnection : IDisposable
         lock (_sync)
         {
             var sub = _session != null && _session.Subs.TryGetValue(sid, out var s) ? s : null;
-            (uint seq2, byte[] buf)? found = null;
+            (uint storedSeq, byte[] buf)? found = null;
             if (sub != null)
-                foreach (var (seq2, buf) in sub.RepublishBuf)
-                    if (seq2 == seq) { found = (seq2, buf); break; }
+                foreach (var (storedSeq, buf) in sub.RepublishBuf)
+                    if (storedSeq == seq) { found = (storedSeq, buf); break; }
             if (found == null)
             {
                 UaStructs.WriteResponseHeader(w, h.RequestHandle, UaStatus.BadNoCommunication);
