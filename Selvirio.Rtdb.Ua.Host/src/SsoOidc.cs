@@ -62,13 +62,13 @@ public sealed class SsoOidc
     public async Task<(string Url, string State)?> BuildAuthorizeUrlAsync()
     {
         var disc = await DiscoverAsync().ConfigureAwait(false);
-        if (disc is null || !disc.Value.TryGetProperty("authorization_endpoint", out var au)) return null;
+        if (disc is null || !disc.Value.TryGetProperty("authorization_endpoint", out var authorizeEndpoint)) return null;
         // Eight random bytes become a 16-character uppercase hex state. Nothing in this class
         // stores it; only the caller receives it with the URL.
         var state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8));
         // Every query value except state is percent-escaped, so the space in the scope is sent as
         // %20.
-        var url = $"{au.GetString()}?response_type=code&client_id={Uri.EscapeDataString(_clientId)}" +
+        var url = $"{authorizeEndpoint.GetString()}?response_type=code&client_id={Uri.EscapeDataString(_clientId)}" +
                   $"&redirect_uri={Uri.EscapeDataString(_redirectUri)}&scope={Uri.EscapeDataString("openid profile")}&state={state}";
         return (url, state);
     }
@@ -79,7 +79,7 @@ public sealed class SsoOidc
         var disc = await DiscoverAsync().ConfigureAwait(false);
         // For id_token_signing_alg_values_supported, only its presence is required; its contents
         // are not used.
-        if (disc is null || !disc.Value.TryGetProperty("token_endpoint", out var tu) ||
+        if (disc is null || !disc.Value.TryGetProperty("token_endpoint", out var tokenEndpoint) ||
             !disc.Value.TryGetProperty("id_token_signing_alg_values_supported", out _)) return null;
         var body = new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string>
         {
@@ -88,7 +88,7 @@ public sealed class SsoOidc
         });
         try
         {
-            using var resp = await Http.PostAsync(tu.GetString(), body).ConfigureAwait(false);
+            using var resp = await Http.PostAsync(tokenEndpoint.GetString(), body).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) { _log?.Invoke($"[WARN] Web SSO：token 端点返回 {(int)resp.StatusCode}"); return null; }
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             using var tok = System.Text.Json.JsonDocument.Parse(json);
@@ -97,7 +97,7 @@ public sealed class SsoOidc
             if (!root.TryGetProperty("id_token", out var idt)) return null;
             var idToken = idt.GetString() ?? "";
             // Falls back to issuer plus /.well-known/jwks.json only when discovery has no jwks_uri.
-            var jwks = disc.Value.TryGetProperty("jwks_uri", out var ju) ? ju.GetString() : IssuerUrl() + "/.well-known/jwks.json";
+            var jwks = disc.Value.TryGetProperty("jwks_uri", out var jwksUri) ? jwksUri.GetString() : IssuerUrl() + "/.well-known/jwks.json";
             return await ValidateIdTokenAsync(idToken, jwks!).ConfigureAwait(false);
         }
         // 超时、连不上或非 JSON 回复：同 discovery 失败，记日志返回 null
@@ -114,9 +114,9 @@ public sealed class SsoOidc
             var full = _issuer.StartsWith("http", StringComparison.Ordinal) ? _issuer : "http://" + _issuer;
             // An issuer that already points into a .well-known path is fetched verbatim instead of
             // being extended.
-            var wkc = full.Contains("/.well-known/", StringComparison.Ordinal)
+            var discoveryUrl = full.Contains("/.well-known/", StringComparison.Ordinal)
                 ? full : full.TrimEnd('/') + "/.well-known/openid-configuration";
-            var txt = await Http.GetStringAsync(wkc).ConfigureAwait(false);
+            var txt = await Http.GetStringAsync(discoveryUrl).ConfigureAwait(false);
             using var jd = System.Text.Json.JsonDocument.Parse(txt);
             // Clone is needed because jd is disposed when this block ends; without it the cached
             // element would refer to released memory.
@@ -195,13 +195,13 @@ public sealed class SsoOidc
         {
             // With a non-empty kid, keys lacking kid or holding a different one are skipped.
             if (kid != "" && (!key.TryGetProperty("kid", out var kk) || kk.GetString() != kid)) continue;
-            if (key.TryGetProperty("n", out var n) && key.TryGetProperty("e", out var ex))
+            if (key.TryGetProperty("n", out var n) && key.TryGetProperty("e", out var e))
             {
                 var rsa = System.Security.Cryptography.RSA.Create();
                 rsa.ImportParameters(new System.Security.Cryptography.RSAParameters
                 {
                     Modulus = B64UrlDecodeBytes(n.GetString()!),
-                    Exponent = B64UrlDecodeBytes(ex.GetString()!),
+                    Exponent = B64UrlDecodeBytes(e.GetString()!),
                 });
                 return rsa;
             }
