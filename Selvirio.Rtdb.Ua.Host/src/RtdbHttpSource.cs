@@ -530,7 +530,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
             {
                 // Bool/整数/浮点 → 按声明类型转换；Bool 走字面值解析（不能直接 Convert.ToDouble("true")）。
                 try { newV = Convert.ToDouble(simState.Kind == SimKind.Bool
-                    ? (object)bool.Parse(strVal)
+                    ? bool.Parse(strVal)
                     : Convert.ChangeType(strVal, SimUnderlying(simState.Kind), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture); }
                 catch (Exception) { message = $"写入值与 {SimTypeName(simState.Kind)} 类型不符：{key}"; return false; }
             }
