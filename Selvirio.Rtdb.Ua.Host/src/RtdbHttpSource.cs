@@ -193,7 +193,7 @@ public sealed class RtdbHttpSource : IUaSource, IUaHistorySource, IUaHistoryUpda
             {
                 // Finds this tag's selector in BuiltinPerf by id and stores the sampled figure
                 // before Tick. That way the appended history point carries this second's reading.
-                if (s.Kind == SimKind.Perf) foreach (var (id, val) in BuiltinPerf) if (id == kv.Key) { s.Value = val(r); break; }
+                if (s.Kind == SimKind.Perf) foreach (var (id, select) in BuiltinPerf) if (id == kv.Key) { s.Value = select(r); break; }
                 s.Tick();
             }
         }
