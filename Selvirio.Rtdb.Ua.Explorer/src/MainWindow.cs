@@ -1081,8 +1081,7 @@ public sealed class MainWindow : Window
             if (e.Row.Model is NodeTag tag)
                 QueueLoad(tag);
         };
-        var sel = new TreeDataGridRowSelectionModel<NodeTag>(src) { SingleSelect = true };
-        src.Selection = sel;
+        src.Selection = new TreeDataGridRowSelectionModel<NodeTag>(src) { SingleSelect = true };
         // On a user selection, shows the node and starts its browse; a node with children is
         // expanded and the grid rebuilt, because in-place changes do not add rows.
         src.RowSelection!.SelectionChanged += (_, _) =>
