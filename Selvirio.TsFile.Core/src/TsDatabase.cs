@@ -11,7 +11,7 @@
 namespace Selvirio.TsFile.Core;
 
 /// <summary>
-/// 多分区引擎（第 6 章）：
+/// 多分区引擎：
 /// - 写入按 DeviceID+时间戳 路由到 <see cref="PartitionId"/> 分区目录；每分区独立 WAL、MemTable、seq 文件；
 /// - <b>顺序写保证</b>：batch 内与每序列已写入最大时间比较；点所在分区早于"活跃分区"（最近写入点所在分区）→
 ///   <see cref="TsFileException.OutOfPartition"/>；

@@ -9,7 +9,7 @@ using Selvirio.TsFile.Core.Encoding;
 namespace Selvirio.TsFile.Core;
 
 /// <summary>
-/// Flush 批（契约 FlushBatch）：一个 seal 周期从 MemTable 倒出的 chunk 集合。
+/// Flush 批：一个 seal 周期从 MemTable 倒出的 chunk 集合。
 /// 构造时校验：deviceId/measurementId 非空；同序列时间非降序；值类型与序列类型一致。
 /// </summary>
 public sealed class FlushBatch
@@ -78,7 +78,7 @@ public sealed class FlushBatch
     }
 }
 
-/// <summary>chunk 索引条目（契约 ChunkIndexEntry）：序列、类型、压缩、时间范围、文件内偏移与长度、点数、页数及统计。</summary>
+/// <summary>chunk 索引条目：序列、类型、压缩、时间范围、文件内偏移与长度、点数、页数及统计。</summary>
 public sealed class ChunkInfo(string deviceId, string measurementId, TsDataType dataType, TsCompressor compressor, long startTimeUs, long endTimeUs, long offset, long length, int pointsNum, int pageCount, PageStat stat)
 {
     public string DeviceId { get; } = deviceId;

@@ -55,7 +55,7 @@ public static class PartitionId
     }
 }
 
-/// <summary>对外写点（契约 AppendPoints 一条）；内部 WAL/MemTable 存储模型是 SeriesKey→PointData。</summary>
+/// <summary>对外写点；内部 WAL/MemTable 存储模型是 SeriesKey→PointData。</summary>
 public readonly struct WritePoint(string deviceId, string measurementId, long timeUs, ushort status, object value)
 {
     public string DeviceId { get; } = deviceId;
@@ -149,7 +149,7 @@ public sealed class TsDatabaseConfig
 /// <summary>删除标记（契约：失效区间 + 墓碑区分「写入 null」与「被删除」）。</summary>
 public readonly record struct DeleteMark(string Device, string Measurement, long FromUs, long ToUs);
 
-/// <summary>契约 RangeResult 对应物：窗口内点 + 判定所需上下邻。</summary>
+/// <summary>窗口内点 + 判定所需上下邻。</summary>
 public sealed class RangeResult
 {
     public List<PointData> Points { get; init; } = [];
@@ -157,7 +157,7 @@ public sealed class RangeResult
     public PointData? After { get; init; }
 }
 
-/// <summary>aggregate 一格（契约 AggregateBucket 对应物）。</summary>
+/// <summary>aggregate 一格。</summary>
 public sealed class AggregateBucket
 {
     public long BucketEndUs { get; set; }
@@ -182,7 +182,7 @@ public readonly struct SeriesInfo(string deviceId, string measurementId, TsDataT
 }
 
 /// <summary>
-/// 类型契约（契约 types.ts）：序列首次写定类型，后续同名必须一致（TypeMismatch），不隐式转换。
+/// 类型契约：序列首次写定类型，后续同名必须一致（TypeMismatch），不隐式转换。
 /// 值类型共 6 种：boolean、int32、int64、float、double、text。
 /// </summary>
 public static class TsValueTypes
