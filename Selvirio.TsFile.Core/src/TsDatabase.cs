@@ -170,11 +170,11 @@ public sealed partial class TsDatabase : IDisposable
         var dir = Path.Combine(config.DataRoot, config.Database);
         // Creates data/database on first open; the engine log lives directly in this directory.
         Directory.CreateDirectory(dir);
-        var (log, mlog) = EngineLog.Open(Path.Combine(dir, EngineLogFile));
+        var (log, logRecords) = EngineLog.Open(Path.Combine(dir, EngineLogFile));
         var db = new TsDatabase(config, dir, log);
         // Recover runs before the instance is returned, so series types, tombstones and MemTables
         // are in place for the first Append.
-        db.Recover(mlog);
+        db.Recover(logRecords);
         return db;
     }
 
@@ -431,13 +431,13 @@ public sealed partial class TsDatabase : IDisposable
     }
 
     /// <summary>按 engine.log + 磁盘 seq 文件 + 各分区 WAL 恢复状态。</summary>
-    private void Recover(List<EngineLogRecord> mlog)
+    private void Recover(List<EngineLogRecord> logRecords)
     {
         // 先按 engine.log 顺序恢复各分区的磁盘 seq 文件集合；flush 点由 marker 提供。
         var flushThroughByPartition = new Dictionary<string, long>(StringComparer.Ordinal);
         // Flush and merge records are grouped per partition and keep log order inside each group.
         var eventsByPartition = new Dictionary<string, List<EngineLogRecord>>(StringComparer.Ordinal);
-        foreach (var record in mlog)
+        foreach (var record in logRecords)
         {
             if (record.Type == EngineLogRecordType.CreateSeries)
             {
