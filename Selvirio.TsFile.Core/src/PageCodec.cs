@@ -97,8 +97,7 @@ public static class PageCodec
         var body = page.Slice(PageHeaderSize);
 
         // Only the first 60 bytes are parsed here; the CRC field is read directly below.
-        var headerSpan = page.Slice(0, CrcOffset);
-        var reader = new TsBinaryReader(headerSpan);
+        var reader = new TsBinaryReader(page.Slice(0, CrcOffset));
         var stat = PageStat.ReadFrom(ref reader);
         var rawLength = reader.ReadInt32();
         var storedLength = reader.ReadInt32();

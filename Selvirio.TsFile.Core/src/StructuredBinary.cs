@@ -117,8 +117,7 @@ public ref struct TsBinaryReader
     public byte ReadByte()
     {
         Require(1);
-        var span = _data.Span;
-        return span[_position++];
+        return _data.Span[_position++];
     }
     public ushort ReadUInt16() => (ushort)ReadRaw(2);
     public int ReadInt32() => (int)ReadRaw(4);

@@ -22,8 +22,7 @@ public static class PartitionId
     /// </summary>
     public static string FromTimeUs(long timeUs, PartitionGranularity granularity)
     {
-        var micros = FloorDivMicroseconds(timeUs);
-        var instant = UnixEpoch + micros;
+        var instant = UnixEpoch + FloorDivMicroseconds(timeUs);
         return granularity == PartitionGranularity.Month
             ? instant.ToString("yyyy-MM", CultureInfo.InvariantCulture)
             : instant.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
