@@ -105,7 +105,7 @@ public sealed partial class TsDatabase : IDisposable
     private readonly List<DeleteMark> _deleteRanges = new();
     private bool _disposed;
 
-    /// <summary>合并阶段用的 seq reader 缓存（"partitionId/seq文件名" → reader）；出口统一释放。</summary>
+    /// <summary>合并与查询共用的 seq reader 缓存（"partitionId/seq文件名" → reader）；出口统一释放。</summary>
     private readonly Dictionary<string, TsFileReader> _seqReaders =
         new(StringComparer.Ordinal);
 
@@ -594,7 +594,7 @@ public sealed partial class TsDatabase : IDisposable
             // and replayed 51..53 give NextLsn 54.
             state.NextLsn = lastLsn + 1;
 
-            // seq 文件 ChunkMetadata 中的时间也计入 maxTime（WAL 截断后仍能决定活跃分区）
+            // seq 文件 ChunkInfo 中的时间也计入 maxTime（WAL 截断后仍能决定活跃分区）
             foreach (var file in state.SeqFiles)
             {
                 // Each seq file is opened again outside the reader cache, only to read chunk end
